@@ -1,0 +1,13 @@
+using System.Collections.ObjectModel;
+
+namespace DorlaTor.States
+{
+    public class StateSnapshot
+    {
+        public VPNConnectionState ConnectionState { get; internal set; }
+        /// <summary>
+        /// Internal setters let outside code read a snapshot but not change it.
+        /// </summary>
+        public ReadOnlyCollection<string> VPNState { get; internal set; }
+    }
+}

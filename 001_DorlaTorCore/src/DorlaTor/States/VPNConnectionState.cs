@@ -1,0 +1,17 @@
+namespace DorlaTor.States
+{
+
+    public enum VPNConnectionState
+    {
+        /// <summary>
+        /// Initializing is 0, so an unset state reads as Initializing.
+        /// </summary>
+        Initializing,
+        Connected,
+        Stopping,
+        Stopped,
+        Reconnecting,
+        Error
+    }
+
+}

@@ -1,0 +1,10 @@
+using System.ServiceModel;
+
+namespace DorlaTor.Core.InterProcCommunication
+{
+    public interface IOpenVpnConnectionCallback : IVpnConnectionCallback
+    {
+        [OperationContract]
+        bool CanReconnect();
+    }
+}

@@ -1,0 +1,8 @@
+namespace DorlaTor.Core.InterProcCommunication
+{
+    public class KillSwitchSettings
+    {
+        public bool? IsKillSwitchEnabled { get; set; }
+        public bool? IsLocalPrinterConnectionAllowed { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace DorlaTor.Core.Security
+{
+    public class IntegrityCheckException : Exception
+    {
+        public IntegrityCheckException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using MessagePack;
+
+namespace DorlaTor.Core.Snowplow
+{
+}

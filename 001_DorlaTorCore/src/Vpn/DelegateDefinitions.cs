@@ -1,0 +1,6 @@
+using System.Net;
+
+namespace DorlaTor.Core.Vpn
+{
+    public delegate IPAddress[] GetHostAddressesDelegate(string hostName);
+}

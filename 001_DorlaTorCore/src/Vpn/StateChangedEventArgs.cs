@@ -1,0 +1,9 @@
+using System;
+
+namespace DorlaTor.Core.Vpn
+{
+    public class StateChangedEventArgs : EventArgs
+    {
+        public VPNConnectionState NewState { get; set; }
+    }
+}

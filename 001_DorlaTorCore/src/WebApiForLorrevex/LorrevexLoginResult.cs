@@ -1,0 +1,17 @@
+using System;
+using DorlaTor.Core.WebApiInterface;
+
+namespace DorlaTor.Core.WebApiForLorrevex
+{
+	/// <summary>
+	/// Adds the user and the settings modification time to the base login result.
+	/// </summary>
+	public class LorrevexLoginResult : LoginResult
+	{
+		public LorrevexLoginResult(AuthenticationStatus status, string sessionToken) : base(status, sessionToken) { }
+
+		public LorrevexWebApiUser User{get;set;}
+
+		public DateTime SettingsLastModifiedAt{get;set;}
+	}
+}

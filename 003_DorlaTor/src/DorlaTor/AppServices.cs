@@ -1,0 +1,12 @@
+namespace DorlaTor
+{
+	internal class AppServices
+	{
+		public ServiceMonitor ServiceMonitor { get; private set; }
+
+		public AppServices()
+		{
+			ServiceMonitor = new ServiceMonitor();
+		}
+	}
+}

@@ -1,0 +1,18 @@
+using FilterIp.Services;
+using GalaSoft.MvvmLight.Command;
+using DorlaTor.Models;
+using DorlaTor.ViewModel.Base;
+
+namespace DorlaTor.ViewModel
+{
+    /// <summary>
+    /// Navigation options handed to the workspace selection page.
+    /// </summary>
+    public class WorkspaceSelectionPageParams
+    {
+        /// <summary>
+        /// Whether to attempt silent login on load.
+        /// </summary>
+        public bool AttemptSilentLoginOnLoad { get; set; } = true;
+    }
+}
