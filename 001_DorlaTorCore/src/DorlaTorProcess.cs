@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using DorlaTor.Core.Misc;
+using DorlaTor.Core.Extensions;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using NLog;
@@ -340,9 +341,7 @@ namespace DorlaTor.Core
                 if (version == null || !Version.TryParse(version.ToString(), out var latest)
                                     || !VersionHelper.NeedUpdateTo(
                                         currentVersion,
-                                        latest,
-                                        VersionUpdateMode
-                                            .AutoUpdate))
+                                        latest))
                 {
                     return false;
                 }

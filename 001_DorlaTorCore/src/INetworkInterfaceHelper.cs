@@ -1,9 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Win32;
-using OutlookUtils.Extensions;
-using DorlaTor.Core.NetworkInfo;
-using DorlaTor.Core.Sdp;
 
 namespace DorlaTor.Core;
 

@@ -107,7 +107,7 @@ namespace DorlaTor.Core
         {
             try
             {
-                var resolveTask = Dns.GetHostAddressesAsync(hostOrIp, cancellationToken);
+                var resolveTask = Dns.GetHostAddressesAsync(hostOrIp);
 
                 // The lookup keeps running after a timeout, and this continuation observes its
                 // later fault.

@@ -1,8 +1,5 @@
-using OutlookUtils.Extensions;
 using DorlaTor.Core;
-using DorlaTor.Core.Sdp;
 using DorlaTor.Core.Vpn;
-using DorlaTor.Core.EventReporters;
 
 namespace DorlaTor.Core.EventReporter;
 

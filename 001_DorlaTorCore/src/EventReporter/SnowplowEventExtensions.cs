@@ -4,7 +4,6 @@ using System.Text;
 
 using Microsoft.Win32;
 
-using DorlaTor.Core.Services;
 
 using TimeZoneConverter;
 

@@ -109,7 +109,7 @@ namespace DorlaTor.Core.Extensions
 			Guid iid = typeof(T).GUID;
 			IntPtr unknown = Marshal.GetIUnknownForObject(sourceObject);
 			IntPtr ptr = IntPtr.Zero;
-			var errorCode = Marshal.QueryInterface(unknown, in iid, out ptr);
+			var errorCode = Marshal.QueryInterface(unknown, ref iid, out ptr);
 			// A nonzero result becomes a COMException whose ErrorCode is that HRESULT.
 			if (errorCode != 0)
 				throw new COMException("Failed to retrieve interface " + typeof(T).Name, errorCode);

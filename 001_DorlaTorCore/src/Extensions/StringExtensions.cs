@@ -95,5 +95,21 @@ namespace DorlaTor.Core.Extensions
 
 			return res.ToArray();
 		}
+
+
+		/// <summary>
+		/// string.Replace with a comparison, which the .NET Framework lacks.
+		/// </summary>
+		public static string Replace(this string str, string oldValue, string newValue, StringComparison comparisonType)
+		{
+			var sb = new StringBuilder();
+			int start = 0, index;
+			while ((index = str.IndexOf(oldValue, start, comparisonType)) >= 0)
+			{
+				sb.Append(str, start, index - start).Append(newValue);
+				start = index + oldValue.Length;
+			}
+			return sb.Append(str, start, str.Length - start).ToString();
+		}
 	}
 }

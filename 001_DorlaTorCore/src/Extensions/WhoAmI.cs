@@ -1,5 +1,5 @@
 using Microsoft.Win32.SafeHandles;
-using DorlaTor.Utilities.Extensions;
+using NLog;
 using System.IO;
 
 namespace DorlaTor.Core.Extensions

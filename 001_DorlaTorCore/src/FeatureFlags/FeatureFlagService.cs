@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
+using NLog;
+
 namespace DorlaTor.Core.FeatureFlags
 {
 	/// <summary>

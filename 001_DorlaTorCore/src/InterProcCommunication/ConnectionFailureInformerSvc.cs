@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 
-using OutlookUtils.Extensions;
 
 namespace DorlaTor.Core.InterProcCommunication;
 

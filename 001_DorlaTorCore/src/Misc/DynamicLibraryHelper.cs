@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using NLog;
 using System.ComponentModel;
+using DorlaTor.Core.Native.DllLoader;
 
 
 namespace DorlaTor.Core.Misc

@@ -35,8 +35,7 @@ namespace DorlaTor.Core.Misc
         public static string ToIana(TimeZoneInfo zone)
         {
             // TryConvertWindowsIdToIanaId is the built-in fallback.
-            if (TZConvert.TryWindowsToIana(zone.Id, out var iana) ||
-                TimeZoneInfo.TryConvertWindowsIdToIanaId(zone.Id, out iana))
+            if (TZConvert.TryWindowsToIana(zone.Id, out var iana))
             {
                 return iana;
             }

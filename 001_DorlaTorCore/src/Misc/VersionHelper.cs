@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using NLog;
 using DorlaTor.Core;
-using DorlaTor.Core.Updater;
 
 namespace DorlaTor.Core.Misc
 {

@@ -1,4 +1,3 @@
-using DorlaTor.Core.WebApiInterface.Model;
 
 namespace DorlaTor.Core.WebApiInterface
 {

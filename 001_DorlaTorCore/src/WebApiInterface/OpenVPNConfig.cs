@@ -19,6 +19,8 @@ namespace DorlaTor.Core.WebApiInterface
 
         public string Username { get; set; }
 
+        public string OpenVpnLogPath { get; set; }
+
         [JsonIgnore] public string OpenVpnExePath => DorlaTorProcess.OpenVpnExePath;
 
         /// <summary>

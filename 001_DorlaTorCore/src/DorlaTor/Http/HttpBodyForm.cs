@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
-using DorlaTor.Core.WebApiInterface;
+using System.Web;
+using DorlaTor.Core.ParseApi;
 
 
 namespace DorlaTor.Http

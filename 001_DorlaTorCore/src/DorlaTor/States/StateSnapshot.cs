@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using DorlaTor.Core.Vpn;
 
 namespace DorlaTor.States
 {

@@ -1,4 +1,4 @@
-namespace DorlaTor.States
+namespace DorlaTor.Core.Vpn
 {
 
     public enum VPNConnectionState

@@ -48,7 +48,7 @@ namespace DorlaTor.Core.Http.Client
 			}
 
 			// Too many requests (rate-limited)
-			if (statusCode == HttpStatusCode.TooManyRequests)
+			if (statusCode == (HttpStatusCode)429)
 			{
 				return true;
 			}

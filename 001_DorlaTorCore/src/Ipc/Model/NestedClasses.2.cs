@@ -1,9 +1,6 @@
 using DorlaTor.Core.InterProcCommunication;
 using DorlaTor.Core.Ipc.Model.Wifi;
-using DorlaTor.Core.SwgAlwaysOn;
-using DorlaTor.Core.SwgAlwaysOn.Config;
 using DorlaTor.Core.WebApiInterface;
-using DorlaTor.Core.WinAPI;
 
 namespace DorlaTor.Core.Ipc.Model;
 
