@@ -8,7 +8,7 @@ namespace DorlaTor.Core
     {
         public T Content { get; set; }
         public string RawContent { get; set; }
-        public HttpHeaders Headers { get; set; }
+        public WebHeaderCollection Headers { get; set; }
         public HttpStatusCode HttpStatus { get; set; }
 
         /// <summary>

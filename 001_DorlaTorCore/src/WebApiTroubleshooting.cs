@@ -1,3 +1,4 @@
+using DorlaTor.Core.Services;
 using DorlaTor.Core.WebApiInterface;
 using System;
 

@@ -1,5 +1,6 @@
 using System;
 using DorlaTor.Core.WebApiInterface;
+using AuthenticationStatus = DorlaTor.Core.ParseApi.AuthenticationStatus;
 
 namespace DorlaTor.Core.WebApiForLorrevex
 {

@@ -9,11 +9,10 @@ using NLog;
 using DorlaTor.Core.Services;
 using DorlaTor.Core.WebApiInterface;
 using SessionStatus = DorlaTor.Core.WebApiInterface.SessionStatus;
+using AuthenticationStatus = DorlaTor.Core.ParseApi.AuthenticationStatus;
 
 namespace DorlaTor.Core.WebApiForLorrevex
 {
-    public delegate void SessionStatusCheckedHandler(string sessionToken, AccountAndSessionStatus accountAndSessionStatus);
-
     public class LorrevexWebApiClient : WebApiClientBase, IWebApiClient
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
@@ -36,6 +35,9 @@ namespace DorlaTor.Core.WebApiForLorrevex
 
             [JsonProperty("message")]
             public string Message { get; set; }
+
+            [JsonIgnore]
+            public string MessageCode => String.Empty;
         }
 
         private class LorrevexVpnCredentials

@@ -1,47 +1,35 @@
 using Newtonsoft.Json;
-using DorlaTor.Core.Sdp;
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
+using DorlaTor.Core.WebApiInterface.AbTests;
 
 namespace DorlaTor.Core.WebApiInterface
 {
 #nullable enable
+    /// <summary>
+    /// The remote app settings the client and the service read (LorrevexAppConfig).
+    /// </summary>
     public interface IAppConfig
     {
         string? LatestVersion { get; }
         string? LatestVersionDownloadLink { get; }
-        string? LatestVersionDownloadLinkArm64 { get; }
-        string? LinkAutoUpdate { get; }
-        string? LinkAutoUpdateArm64 { get; }
         DateTime? VpnConfigsUpdatedAt { get; }
-        DateTime LatestVersionDateTimeUTC { get; }
-        string? PrimaryNetworkIpResolver { get; }
-        string? SecondaryNetworkIpResolver { get; }
         string? KnowledgeBaseUrl { get; }
         string? OpenVpnConfigTemplate { get; }
-        string? LiveChatUrl { get; }
-        bool HideLiveChatUrl { get; }
-        List<SupportPhoneEntry>? SupportPhones { get; }
-        bool HideSupportPhones { get; }
-        bool HideKnowledgeBase { get; }
-        int LatencyMeasurementPollingInterval { get; }
-        string? TrueAlwaysOnConfirmationPresharedKey { get; }
-
-        /// <summary>
-        /// Picks the link that matches the process architecture, then turns the ".exe" name into
-        /// ".msi"; every ".exe" in the link is replaced.
-        /// </summary>
-        public string? GetInstallerDownloadLink()
-        {
-            var link = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? LatestVersionDownloadLinkArm64 : LatestVersionDownloadLink;
-            return link?.Replace(".exe", ".msi");
-        }
-
-        public string? GetLinkAutoUpdate()
-        {
-            return RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? LinkAutoUpdateArm64 : LinkAutoUpdate;
-        }
+        string? J2OpenVpnConfigTemplate { get; }
+        Uri? PublicIPInfoUrl { get; }
+        bool IsFreeTrialSignupDisabled { get; }
+        string? UpgradeUrl { get; }
+        string? PricingPageUrl { get; }
+        string? TermsOfUseUrl { get; }
+        string? ForgotPasswordUrl { get; }
+        string? IKEv2DomainNameSuffix { get; }
+        ProtocolsOrderAbTestConfig? ProtocolsFailoverOrder { get; }
+        string? DnsServerIp { get; }
+        bool NetworkKillSwitchEnabledDefault { get; }
+        int? IKEv2NetworkOutageSeconds { get; }
+        string GetDomain(string countryCode);
+        string GetDomainNameSuffix(string countryCode);
     }
 }
 #nullable disable

@@ -1,3 +1,5 @@
+using AuthenticationStatus = DorlaTor.Core.ParseApi.AuthenticationStatus;
+
 namespace DorlaTor.Core.WebApiInterface
 {
     /// <summary>

@@ -27,6 +27,8 @@ namespace DorlaTor.Core.WebApiInterface
 
         public string VpnPassword => Password;
 
+        public AccountAndSessionStatus AccountAndSessionStatus => new AccountAndSessionStatus(SessionStatus.SessionEnded);
+
         public bool IsAccountActive()
         {
             throw new InvalidOperationException("UnauthenticatedUser cannot check if account is active");
@@ -42,7 +44,7 @@ namespace DorlaTor.Core.WebApiInterface
             throw new InvalidOperationException("UnauthenticatedUser cannot remove favorite locations");
         }
 
-        public bool CheckInternetAccess()
+        public bool CheckInternetAccess(Uri fallbackProbeUrl)
         {
             // we cannot ask the server for internet access because user is not logged in, so we do not have session token
             throw new InvalidOperationException("UnauthenticatedUser cannot check for internet access");

@@ -1,9 +1,9 @@
 using System;
+using System.Configuration;
 using System.Security.Cryptography;
 using System.Web;
 using Newtonsoft.Json;
-using DorlaTor.Core.WebApiForSmb;
-using DorlaTor.Core.InterProcessCommunication;
+using DorlaTor.Core.WebApiForLorrevex;
 
 namespace DorlaTor.Core.WebApiInterface
 {
@@ -34,39 +34,21 @@ namespace DorlaTor.Core.WebApiInterface
         public static string AgentConfigEndpointUrl { get; set; }
         public static int? AgentConfigCheckInterval { get; set; }
         public static IWebApiUser CurrentUser { get; set; }
-        public static DateTime PrivateConfigsLastUpdatedAt { get => SmbWebApiClient.PrivateConfigsLastUpdatedAt; }
 
         public static IWebApiClient NewApiClient()
         {
-            return NewSmbWebApiClient();
+            return NewLorrevexWebApiClient();
         }
 
         /// <summary>
-        /// Copies the current static values, so later changes to them do not reach clients already
-        /// created.
+        /// A client for the current user, sending to the host the "WebApi.Host" setting names now.
         /// </summary>
-        public static SmbWebApiClient NewSmbWebApiClient(IEventReportingSvc eventReportingSvc = default)
+        public static LorrevexWebApiClient NewLorrevexWebApiClient()
         {
-            var result = new SmbWebApiClient(eventReportingSvc)
+            return new LorrevexWebApiClient
             {
-                Host = Host,
-                UserId = UserId,
-                DeviceId = DeviceId
+                Host = Host
             };
-
-            // Endpoint and interval overrides apply only when set, otherwise the client keeps its
-            // own defaults.
-            if (!String.IsNullOrEmpty(AgentConfigEndpointUrl))
-            {
-                result.AgentConfigEndpointUrl = AgentConfigEndpointUrl;
-            }
-
-            if (AgentConfigCheckInterval.HasValue)
-            {
-                result.AgentConfigCheckInterval = AgentConfigCheckInterval;
-            }
-
-            return result;
         }
 
     }

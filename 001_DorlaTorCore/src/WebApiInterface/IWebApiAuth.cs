@@ -1,0 +1,9 @@
+namespace DorlaTor.Core.WebApiInterface
+{
+    public interface IWebApiAuth
+    {
+        string SessionToken { get; }
+        string Username { get; }
+        string Password { get; }
+    }
+}
