@@ -10,6 +10,8 @@ namespace DorlaTor.Core
         /// Evaluated once at type load; OSVersion can report an older version to apps without a
         /// compatibility manifest.
         /// </summary>
-        public static bool IsWin7OrHigher { get; } = (Environment.OSVersion.Version >= Win7);
+        static readonly bool isWin7OrHigher = (Environment.OSVersion.Version >= Win7);
+
+        public static bool IsWin7OrHigher() => isWin7OrHigher;
     }
 }

@@ -157,7 +157,7 @@ public class ArpResolver
             target.InterfaceIndex = (uint)interfaceIndex;
             // Tries each interface that is up and returns the first successful resolution; null if
             // none succeed.
-            var result = NativeMethods.ResolveIpNetEntry2(ref target, nint.Zero);
+            var result = NativeMethods.ResolveIpNetEntry2(ref target, IntPtr.Zero);
             if (result == 0)
             {
                 var address = new byte[target.PhysicalAddressLength];

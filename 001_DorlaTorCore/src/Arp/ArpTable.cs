@@ -27,7 +27,7 @@ public class ArpTable
     /// </summary>
     public void Refresh()
     {
-        nint tablePtr = nint.Zero;
+        nint tablePtr = IntPtr.Zero;
         // Unspecified asks for both IPv4 and IPv6 neighbours; the return code is not checked, so a
         // failed call leaves tablePtr at zero.
         NativeMethods.GetIpNetTable2(AddressFamily.Unspecified, out tablePtr);

@@ -27,12 +27,12 @@ public class IpNetTable2
             // plus i times the row size.
             int rowSize = Marshal.SizeOf<MIB_IPNET_ROW2>();
             var offset = Marshal.OffsetOf<MIB_IPNET_TABLE2>("Table");
-            var firstRowPtr = nint.Add(unmanagedRawData, offset.ToInt32());
+            var firstRowPtr = IntPtr.Add(unmanagedRawData, offset.ToInt32());
 
             for (uint i = 0; i < rawData.NumEntries; ++i)
             {
                 // Row offsets are computed in int, so very large tables would overflow.
-                var row = new IpNetRow2(nint.Add(firstRowPtr, (int)(i * rowSize)));
+                var row = new IpNetRow2(IntPtr.Add(firstRowPtr, (int)(i * rowSize)));
                 Console.WriteLine("address: " + row.Address.ToString());
                 _items.Add(row);
             }

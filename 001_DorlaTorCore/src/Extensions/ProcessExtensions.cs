@@ -239,6 +239,33 @@ namespace DorlaTor.Core.Extensions
         }
         #endregion
 
+        #region method: StartProcessAsCurrentUser
+        /// <summary>
+        /// Starts a program for the user, e.g. the client from the service; returns false when it
+        /// could not be started.
+        /// </summary>
+        public static bool StartProcessAsCurrentUser(string appPath, string cmdLine, string workDir, bool visible)
+        {
+            try
+            {
+                using (Process.Start(new ProcessStartInfo(appPath, cmdLine)
+                {
+                    WorkingDirectory = workDir,
+                    UseShellExecute = false,
+                    CreateNoWindow = !visible
+                }))
+                {
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, $"Failed to start {appPath}");
+                return false;
+            }
+        }
+        #endregion
+
         #region method: KillProcess
         public static bool KillProcess(string processName)
         {

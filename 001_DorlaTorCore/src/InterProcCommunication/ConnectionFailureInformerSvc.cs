@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.ServiceModel;
 
 
 namespace DorlaTor.Core.InterProcCommunication;
@@ -15,27 +16,36 @@ public enum ConnectionAttemptErrorCode
     CantConnectAlreadyActive = 4
 }
 
+[ServiceContract]
 public interface IWifiSvc
 {
-    /// <summary>
-    /// Checks trusted-WiFi enables
-    /// </summary>
-    /// <returns>True if setting is enabled</returns>
-    Task<bool> IsTrustedSsidsEnabled();
-
     /// <summary>
     /// Checks if the notification is enabled for the corresponding platform
     /// </summary>
     /// <returns>Is the notification enabled</returns>
-    Task<bool> CheckWifiNotificationsEnabled();
-
-    /// <returns>Array of SSIDs that are trusted</returns>
-    Task<string[]> GetTrustedSsids();
+    [OperationContract]
+    bool CheckWifiNotificationsEnabled();
 
     /// <summary>
-    /// Raised when the trusted Wi-Fi state calls for connecting or disconnecting the tunnel.
+    /// Checks trusted-WiFi enables
     /// </summary>
-    event EventHandler<EventArgs> OnConnectRequired;
-    event EventHandler<EventArgs> OnDisconnectRequired;
+    /// <returns>True if setting is enabled</returns>
+    [OperationContract]
+    bool CheckTrustedSsidsEnabled();
 
+    [OperationContract]
+    void EnableWifiNotifications(bool enable);
+
+    [OperationContract]
+    void EnableTrustedSsids(bool enable);
+
+    [OperationContract]
+    void SetTrustedSsids(string[] trustedSsids);
+
+    [OperationContract]
+    void SetEnforcedTrustedSsids(string[] enforcedTrustedSsids);
+
+    /// <returns>Array of SSIDs that are trusted</returns>
+    [OperationContract]
+    string[] GetTrustedSsids();
 }

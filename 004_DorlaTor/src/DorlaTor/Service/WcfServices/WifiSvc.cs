@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using NLog;
 using Newtonsoft.Json;
 using DorlaTor.Core;
+using DorlaTor.Core.Extensions;
 using DorlaTor.Core.InterProcCommunication;
 using SimpleWifi;
 

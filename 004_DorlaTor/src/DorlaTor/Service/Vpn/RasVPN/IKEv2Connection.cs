@@ -3,7 +3,7 @@ using Dorlator.Core.V2RayLib;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Pilevpn;
 using DorlaTor.Service.RasApi;
-using DorlaTor.Service.Utils;
+using static DorlaTor.Service.Utils;
 using System;
 using System.Linq;
 using System.Net;
@@ -153,7 +153,7 @@ namespace DorlaTor.Service.Vpn.RasVPN
 			dialer.StateChanged += OnAuthenticated;
 		}
 
-		private void OnAuthenticated(object sender, StateChangedEventArgs args)
+		private void OnAuthenticated(object sender, RasApi.StateChangedEventArgs args)
 		{
 			if (args.State != ConnectionState.Authenticated)
 			{

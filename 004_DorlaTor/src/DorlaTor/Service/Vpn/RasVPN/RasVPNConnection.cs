@@ -301,7 +301,7 @@ namespace DorlaTor.Service.Vpn.RasVPN
 				Credentials = new NetworkCredential(this.config.VpnUsername, this.config.Password)
 			};
 			d.DialCompleted += Dialer_DialCompleted;
-			d.StateChanged += (object s, StateChangedEventArgs args) =>
+			d.StateChanged += (object s, RasApi.StateChangedEventArgs args) =>
 				Logger.Trace(args.Handle.GetHashCode().ToString() + " " + args.State.ToString());
 			return d;
 		}

@@ -1,0 +1,29 @@
+using Topshelf;
+
+namespace DorlaTor.Service
+{
+	internal static class Program
+	{
+		private static int Main()
+		{
+			return (int)HostFactory.Run(x =>
+			{
+				x.Service<Service>(s =>
+				{
+					s.ConstructUsing(() => new Service());
+					s.WhenStarted(svc => svc.Start());
+					s.WhenStopped(svc => svc.Stop());
+					s.WhenPowerEvent((svc, hostControl, arg) => svc.OnPowerEvent(hostControl, arg));
+					s.WhenSessionChanged((svc, hostControl, arg) => svc.OnSessionChanged(arg));
+					s.WhenShutdown((svc, hostControl) => svc.OnShutdown(hostControl));
+				});
+				x.EnablePowerEvents();
+				x.EnableSessionChanged();
+				x.EnableShutdown();
+				x.RunAsLocalSystem();
+				x.StartAutomatically();
+				x.SetServiceName(Utils.GetDefaultServiceName());
+			});
+		}
+	}
+}

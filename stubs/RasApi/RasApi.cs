@@ -1,0 +1,400 @@
+// Stand-in for the missing part of DorlaTor.Service.RasApi, the service's embedded wrapper of
+// Windows' Remote Access Service (rasapi32; a fork of DotRas, which no registry serves either).
+// Only the members the service calls. This machine has no RAS: phone book entries are kept in
+// memory per phone book path, there are no RAS devices and no active connections, and dialing
+// is not done here (it fails, as Connect already handles). A session's handle is the service's
+// ConnectionHandle (src/ConnectionHandles), compared by reference.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Net;
+
+namespace DorlaTor.Service.RasApi
+{
+	internal static class Guard
+	{
+		public static void ThrowArgumentNullException(string paramName) => throw new ArgumentNullException(paramName);
+	}
+
+	internal sealed class Ras
+	{
+		public static Ras Instance { get; } = new Ras();
+
+		public ReadOnlyCollection<VpnDevice> GetDevices() => new ReadOnlyCollection<VpnDevice>(new List<VpnDevice>());
+	}
+
+	public class RasException : Exception
+	{
+		public RasException(int errorCode, string message) : base(message)
+		{
+			ErrorCode = errorCode;
+		}
+
+		public int ErrorCode { get; }
+	}
+
+	/// <summary>Values of the Windows RASCONNSTATE enumeration.</summary>
+	public enum ConnectionState
+	{
+		OpenPort = 0,
+		PortOpened = 1,
+		ConnectDevice = 2,
+		DeviceConnected = 3,
+		AllDevicesConnected = 4,
+		Authenticate = 5,
+		AuthNotify = 6,
+		AuthRetry = 7,
+		AuthCallback = 8,
+		AuthChangePassword = 9,
+		AuthProject = 10,
+		AuthLinkSpeed = 11,
+		AuthAck = 12,
+		ReAuthenticate = 13,
+		Authenticated = 14,
+		Connected = 0x2000,
+		Disconnected = 0x2001
+	}
+
+	/// <summary>Values of the Windows VPNTSTRATEGY enumeration.</summary>
+	public enum VpnStrategy
+	{
+		Default = 0,
+		PptpOnly = 1,
+		PptpFirst = 2,
+		L2tpOnly = 3,
+		L2tpFirst = 4,
+		SstpOnly = 5,
+		SstpFirst = 6,
+		IkeV2Only = 7,
+		IkeV2First = 8
+	}
+
+	public enum PhoneBookType
+	{
+		User,
+		AllUsers
+	}
+
+	public enum PreSharedKey
+	{
+		Client,
+		Server,
+		Ddm
+	}
+
+	public class EapOpts
+	{
+		public EapOpts(bool nonInteractive, bool logon, bool preview)
+		{
+			NonInteractive = nonInteractive;
+			Logon = logon;
+			Preview = preview;
+		}
+
+		public bool NonInteractive { get; }
+
+		public bool Logon { get; }
+
+		public bool Preview { get; }
+	}
+
+	public class StateChangedEventArgs : EventArgs
+	{
+		public StateChangedEventArgs(ConnectionHandle handle, ConnectionState state)
+		{
+			Handle = handle;
+			State = state;
+		}
+
+		public ConnectionHandle Handle { get; }
+
+		public ConnectionState State { get; }
+	}
+
+	public class DialCompletedEventArgs : EventArgs
+	{
+		public ConnectionHandle Handle { get; set; }
+
+		public Exception Error { get; set; }
+
+		public bool Cancelled { get; set; }
+
+		public bool TimedOut { get; set; }
+
+		public bool Connected { get; set; }
+	}
+
+	public class ConnectionEventArgs : EventArgs
+	{
+		public ConnectionEventArgs(VpnConnection connection)
+		{
+			Connection = connection;
+		}
+
+		public VpnConnection Connection { get; }
+	}
+
+	public class EntryOptions
+	{
+		public bool ReconnectIfDropped { get; set; }
+		public bool PreviewDomain { get; set; }
+		public bool ShowDialingProgress { get; set; }
+		public bool PromoteAlternates { get; set; }
+		public bool DoNotNegotiateMultilink { get; set; }
+		public bool SecureLocalFiles { get; set; }
+		public bool SecureFileAndPrint { get; set; }
+		public bool SecureClientForMSNet { get; set; }
+		public bool Internet { get; set; }
+		public bool RequireEap { get; set; }
+		public bool RequireMSChap2 { get; set; }
+		public bool UsePreSharedKey { get; set; }
+		public bool RequirePap { get; set; }
+		public bool RequireChap { get; set; }
+		public bool RequireEncryptedPassword { get; set; }
+		public bool UseRasCredentials { get; set; }
+	}
+
+	public class NetworkProtocols
+	{
+		public bool IPv4 { get; set; } = true;
+
+		public bool IPv6 { get; set; } = true;
+	}
+
+	/// <summary>A phone book entry; IPAddress holds the server's name or address.</summary>
+	public class Entry
+	{
+		private readonly Dictionary<PreSharedKey, string> preSharedKeys = new Dictionary<PreSharedKey, string>();
+
+		public Entry(string name)
+		{
+			Name = name;
+		}
+
+		public string Name { get; }
+
+		public string IPAddress { get; set; }
+
+		public VpnStrategy VpnStrategy { get; set; }
+
+		public VpnDevice Device { get; set; }
+
+		public EntryOptions Opts { get; } = new EntryOptions();
+
+		public NetworkProtocols NetworkProtocols { get; } = new NetworkProtocols();
+
+		public int RedialPause { get; set; }
+
+		public int RedialCount { get; set; }
+
+		public int NetworkOutageTime { get; set; }
+
+		internal PhoneBook Owner { get; set; }
+
+		public static Entry CreateVpnEntry(string name, string serverAddress, VpnStrategy strategy, VpnDevice device, bool useRasCredentials = true)
+		{
+			if (name == null) Guard.ThrowArgumentNullException(nameof(name));
+			if (serverAddress == null) Guard.ThrowArgumentNullException(nameof(serverAddress));
+
+			var entry = new Entry(name)
+			{
+				IPAddress = serverAddress,
+				VpnStrategy = strategy,
+				Device = device
+			};
+			entry.Opts.UseRasCredentials = useRasCredentials;
+			return entry;
+		}
+
+		/// <summary>Writes the entry to its phone book; it must belong to one.</summary>
+		public bool Update()
+		{
+			if (Owner == null)
+				throw new InvalidOperationException("The entry does not belong to a phone book.");
+			return true;
+		}
+
+		public bool UpdateCredentials(PreSharedKey key, string value)
+		{
+			if (Owner == null)
+				throw new InvalidOperationException("The entry does not belong to a phone book.");
+			preSharedKeys[key] = value;
+			return true;
+		}
+	}
+
+	public class EntryCollection : IEnumerable<Entry>
+	{
+		/// <summary>ERROR_CANNOT_FIND_PHONEBOOK_ENTRY</summary>
+		private const int ErrorCannotFindPhonebookEntry = 623;
+		private readonly PhoneBook owner;
+		private readonly Dictionary<string, Entry> entries;
+
+		internal EntryCollection(PhoneBook owner, Dictionary<string, Entry> entries)
+		{
+			this.owner = owner;
+			this.entries = entries;
+		}
+
+		public Entry this[string name]
+		{
+			get
+			{
+				lock (entries)
+					return entries[name];
+			}
+		}
+
+		public void Add(Entry entry)
+		{
+			lock (entries)
+			{
+				if (entries.ContainsKey(entry.Name))
+					throw new ArgumentException("An entry with that name already exists.", nameof(entry));
+				entries.Add(entry.Name, entry);
+			}
+			entry.Owner = owner;
+		}
+
+		public bool Remove(string name)
+		{
+			lock (entries)
+			{
+				if (!entries.Remove(name))
+					throw new RasException(ErrorCannotFindPhonebookEntry, "The phone book entry " + name + " does not exist.");
+			}
+			return true;
+		}
+
+		public IEnumerator<Entry> GetEnumerator()
+		{
+			lock (entries)
+				return new List<Entry>(entries.Values).GetEnumerator();
+		}
+
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+	}
+
+	public sealed class PhoneBook : IDisposable
+	{
+		private static readonly Dictionary<string, Dictionary<string, Entry>> phoneBooks =
+			new Dictionary<string, Dictionary<string, Entry>>(StringComparer.OrdinalIgnoreCase);
+
+		public EntryCollection Entries { get; private set; }
+
+		public static string GetPhoneBookPath(PhoneBookType type)
+		{
+			var folder = type == PhoneBookType.AllUsers
+				? Environment.SpecialFolder.CommonApplicationData
+				: Environment.SpecialFolder.ApplicationData;
+			return Path.Combine(Environment.GetFolderPath(folder), "Microsoft", "Network", "Connections", "Pbk", "rasphone.pbk");
+		}
+
+		public void Open(string path)
+		{
+			lock (phoneBooks)
+			{
+				if (!phoneBooks.TryGetValue(path, out var entries))
+					phoneBooks[path] = entries = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
+				Entries = new EntryCollection(this, entries);
+			}
+		}
+
+		public void Dispose()
+		{
+			Entries = null;
+		}
+	}
+
+	public class ConnectionStatus
+	{
+		public ConnectionState State { get; set; }
+
+		public IPAddress RemoteIp { get; set; }
+	}
+
+	public class ConnectionStatistics
+	{
+		public TimeSpan ConnectionDuration { get; set; }
+	}
+
+	/// <summary>An active RAS connection.</summary>
+	public class VpnConnection
+	{
+		private static readonly List<VpnConnection> active = new List<VpnConnection>();
+
+		public ConnectionHandle Handle { get; } = new ConnectionHandle();
+
+		public string EntryName { get; set; }
+
+		public static ReadOnlyCollection<VpnConnection> GetActiveConnections()
+		{
+			lock (active)
+				return new ReadOnlyCollection<VpnConnection>(new List<VpnConnection>(active));
+		}
+
+		public ConnectionStatus GetConnectionStatus() => throw NotActive();
+
+		public ConnectionStatistics GetConnectionStatistics() => throw NotActive();
+
+		public void HangUp() => HangUp(true);
+
+		public void HangUp(bool pollForDisconnect)
+		{
+			lock (active)
+				active.Remove(this);
+		}
+
+		/// <summary>ERROR_INVALID_HANDLE: the session is not (or no longer) active.</summary>
+		private static RasException NotActive() => new RasException(6, "The connection is not active.");
+	}
+
+	public class ConnectionWatcher : IDisposable
+	{
+		public bool EnableEvents { get; set; }
+
+		public event EventHandler<ConnectionEventArgs> Connected;
+
+		public event EventHandler<ConnectionEventArgs> Disconnected;
+
+		public void Dispose()
+		{
+			EnableEvents = false;
+		}
+	}
+
+	public class Dialer : IDisposable
+	{
+		public EapOpts EapOpts { get; set; }
+
+		public int HangUpPollingInterval { get; set; }
+
+		public string EntryName { get; set; }
+
+		public string PhoneBookPath { get; set; }
+
+		public bool AllowUseStoredCredentials { get; set; }
+
+		public CredentialsUpdateStrategy AutoUpdateCredentials { get; set; }
+
+		public NetworkCredential Credentials { get; set; }
+
+		public bool IsBusy { get; private set; }
+
+		public event EventHandler<DialCompletedEventArgs> DialCompleted;
+
+		public event EventHandler<StateChangedEventArgs> StateChanged;
+
+		public ConnectionHandle DialAsync() => throw new NotSupportedException("This machine has no Remote Access Service to dial with.");
+
+		public void DialAsyncCancel()
+		{
+		}
+
+		public void Dispose()
+		{
+		}
+	}
+}
