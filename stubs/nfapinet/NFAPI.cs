@@ -1,12 +1,16 @@
 // Stand-in for the nfapinet wrapper of the NetFilter SDK kernel driver (not served by any
 // registry; the driver is a device this machine lacks). Only the members the service calls;
 // here the "driver" keeps its state in memory: the event handler it was given and its rule table.
+// TcpConnect and UdpSend stand for the driver seeing outgoing traffic: they match it against the
+// rule table and, for NF_FILTER rules, hand it to the event handler, whose decision comes out.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace nfapinet
 {
@@ -106,6 +110,9 @@ namespace nfapinet
 		private static readonly object syncRoot = new object();
 		private static readonly List<NF_RULE> rules = new List<NF_RULE>();
 		private static NF_EventHandler handler;
+		private static readonly HashSet<ulong> closedTcp = new HashSet<ulong>();
+		private static readonly HashSet<ulong> postedUdp = new HashSet<ulong>();
+		private static long lastId;
 
 		/// <summary>The handler given to nf_init; null when the driver is not initialized.</summary>
 		public static NF_EventHandler EventHandler => handler;
@@ -167,7 +174,7 @@ namespace nfapinet
 			return NF_STATUS.NF_STATUS_SUCCESS;
 		}
 
-		public static NF_STATUS nf_tcpClose(ulong id) => Initialized();
+		public static NF_STATUS nf_tcpClose(ulong id) => Record(closedTcp, id);
 
 		public static NF_STATUS nf_tcpPostReceive(ulong id, IntPtr buf, int len) => Initialized();
 
@@ -175,7 +182,7 @@ namespace nfapinet
 
 		public static NF_STATUS nf_udpPostReceive(ulong id, IntPtr remoteAddress, IntPtr buf, int len, IntPtr options) => Initialized();
 
-		public static NF_STATUS nf_udpPostSend(ulong id, IntPtr remoteAddress, IntPtr buf, int len, IntPtr options) => Initialized();
+		public static NF_STATUS nf_udpPostSend(ulong id, IntPtr remoteAddress, IntPtr buf, int len, IntPtr options) => Record(postedUdp, id);
 
 		/// <summary>
 		/// The full path of the process' executable, or an empty string when it can't be read.
@@ -191,6 +198,109 @@ namespace nfapinet
 			{
 				return string.Empty;
 			}
+		}
+
+		/// <summary>
+		/// An outgoing TCP connection: a blocking rule refuses it, a filtering rule hands it to the
+		/// event handler (connect request, then connected). True when it stays open.
+		/// </summary>
+		public static bool TcpConnect(IPEndPoint localEndpoint, IPEndPoint remoteEndpoint, uint processId)
+		{
+			var h = Filter(ProtocolType.Tcp, localEndpoint, remoteEndpoint, out bool blocked);
+			if (h == null)
+				return !blocked;
+
+			var id = (ulong)Interlocked.Increment(ref lastId);
+			var connInfo = new NF_TCP_CONN_INFO
+			{
+				processId = processId,
+				direction = (int)NF_DIRECTION.NF_D_OUT,
+				ip_family = (int)remoteEndpoint.AddressFamily,
+				localAddress = ToSockaddr(localEndpoint),
+				remoteAddress = ToSockaddr(remoteEndpoint)
+			};
+			h.tcpConnectRequest(id, ref connInfo);
+			h.tcpConnected(id, connInfo);
+			lock (syncRoot)
+				return !closedTcp.Remove(id);
+		}
+
+		/// <summary>
+		/// An outgoing UDP datagram from a new socket: a blocking rule drops it, a filtering rule
+		/// hands the socket and the datagram to the event handler. True when it is sent.
+		/// </summary>
+		public static bool UdpSend(IPEndPoint localEndpoint, IPEndPoint remoteEndpoint, uint processId)
+		{
+			var h = Filter(ProtocolType.Udp, localEndpoint, remoteEndpoint, out bool blocked);
+			if (h == null)
+				return !blocked;
+
+			var id = (ulong)Interlocked.Increment(ref lastId);
+			var connInfo = new NF_UDP_CONN_INFO
+			{
+				processId = processId,
+				ip_family = (int)localEndpoint.AddressFamily,
+				localAddress = ToSockaddr(localEndpoint)
+			};
+			var remoteAddress = ToSockaddr(remoteEndpoint);
+			var remotePtr = Marshal.AllocHGlobal(remoteAddress.Length);
+			try
+			{
+				Marshal.Copy(remoteAddress, 0, remotePtr, remoteAddress.Length);
+				h.udpCreated(id, connInfo);
+				h.udpSend(id, remotePtr, IntPtr.Zero, 0, IntPtr.Zero, 0);
+				h.udpClosed(id, connInfo);
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(remotePtr);
+			}
+			lock (syncRoot)
+				return postedUdp.Remove(id);
+		}
+
+		/// <summary>
+		/// The handler when the first matching rule filters the traffic, else null; blocked when
+		/// that rule blocks it. Unmatched traffic passes.
+		/// </summary>
+		private static NF_EventHandler Filter(ProtocolType protocol, IPEndPoint local, IPEndPoint remote, out bool blocked)
+		{
+			lock (syncRoot)
+			{
+				var rule = rules.FirstOrDefault(r =>
+					(r.protocol == 0 || r.protocol == (int)protocol)
+					&& (r.direction == 0 || (r.direction & (int)NF_DIRECTION.NF_D_OUT) != 0)
+					&& (r.ip_family == 0 || r.ip_family == (int)remote.AddressFamily)
+					&& Matches(r.localIpAddress, r.localPort, local)
+					&& Matches(r.remoteIpAddress, r.remotePort, remote));
+				var flag = (NF_FILTERING_FLAG)rule.filteringFlag;
+				blocked = (flag & NF_FILTERING_FLAG.NF_BLOCK) != 0;
+				return !blocked && (flag & NF_FILTERING_FLAG.NF_FILTER) != 0 ? handler : null;
+			}
+		}
+
+		private static bool Matches(byte[] address, ushort port, IPEndPoint endpoint) =>
+			(address == null || address.SequenceEqual(endpoint.Address.GetAddressBytes()))
+			&& (port == 0 || port == (ushort)IPAddress.HostToNetworkOrder((short)endpoint.Port));
+
+		private static byte[] ToSockaddr(IPEndPoint endpoint)
+		{
+			var sa = endpoint.Serialize();
+			var buf = new byte[sa.Size];
+			for (int i = 0; i < buf.Length; i++)
+				buf[i] = sa[i];
+			return buf;
+		}
+
+		private static NF_STATUS Record(HashSet<ulong> ids, ulong id)
+		{
+			lock (syncRoot)
+			{
+				if (handler == null)
+					return NF_STATUS.NF_STATUS_NOT_INITIALIZED;
+				ids.Add(id);
+			}
+			return NF_STATUS.NF_STATUS_SUCCESS;
 		}
 
 		private static NF_STATUS Initialized() =>

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace DorlaTor.Tests.Service
 {
+    [Collection("Service")]
     public class ServiceStartTests
     {
         [Fact]

@@ -194,7 +194,9 @@ namespace DorlaTor.Service.NetworkFiltering
 
         for (var i = 0; i < subnet.Cidr; i++)
         {
-          if (maskBits[i] != addressBits[i])
+          // BitArray holds each byte's lowest bit first; the prefix runs from the highest.
+          var bit = i / 8 * 8 + 7 - i % 8;
+          if (maskBits[bit] != addressBits[bit])
           {
             return false;
           }
