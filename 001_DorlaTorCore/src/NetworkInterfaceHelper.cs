@@ -37,7 +37,18 @@ namespace DorlaTor.Core
             if (addr.AddressFamily != AddressFamily.InterNetwork)
                 throw new ArgumentException("Only IPv4 addresses are supported: " + addr, nameof(addr));
 
-            int rc = GetBestInterface(BitConverter.ToUInt32(addr.GetAddressBytes(), 0), out uint index);
+            int rc;
+            uint index;
+            try
+            {
+                rc = GetBestInterface(BitConverter.ToUInt32(addr.GetAddressBytes(), 0), out index);
+            }
+            catch (DllNotFoundException) when (addr.Equals(IPAddress.Any))
+            {
+                // No IP Helper (Mono off Windows): the default route's interface is the one that is up with a gateway.
+                return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(ni =>
+                    ni.OperationalStatus == OperationalStatus.Up && ni.GetIPProperties().GatewayAddresses.Count > 0);
+            }
             if (rc != 0)
                 throw new NetworkInformationException(rc);
 

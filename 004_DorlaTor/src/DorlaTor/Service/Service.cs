@@ -46,7 +46,10 @@ namespace DorlaTor.Service
                 CreateAndStartWcfServiceHost(() => wifiSvc = new WifiSvc(), typeof(IWifiSvc));
 
                 var dns = new Dns(IPAddress.Parse("8.8.8.8"));
-                killSwitch = new KillSwitch(dns);
+                killSwitch = new KillSwitch(dns)
+                {
+                    IsLocalPrinterConnectionAllowed = ServiceSettings.Instance.IsLocalPrinterConnectionAllowed ?? false
+                };
                 dnsLeakFix = new DnsLeakFix
                 {
                     IsEnabled = ServiceSettings.Instance.DnsLeakFixEnabled ?? true
