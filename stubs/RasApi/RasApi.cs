@@ -1,15 +1,19 @@
 // Stand-in for the missing part of DorlaTor.Service.RasApi, the service's embedded wrapper of
 // Windows' Remote Access Service (rasapi32; a fork of DotRas, which no registry serves either).
-// Only the members the service calls. This machine has no RAS: phone book entries are kept in
-// memory per phone book path, there are no RAS devices and no active connections, and dialing
-// is not done here (it fails, as Connect already handles). A session's handle is the service's
-// ConnectionHandle (src/ConnectionHandles), compared by reference.
+// Only the members the service calls. This machine has no RAS, so the work is done in memory:
+// phone book entries are kept per phone book path; the dialer takes a session of an existing
+// entry through the dial states to Connected (the server name is resolved, but no server is asked
+// and there are no RAS devices); active sessions are listed with their status and duration until
+// hung up, and the connection watchers are told of each session that connects or disconnects.
+// A session's handle is the service's ConnectionHandle (src/ConnectionHandles), compared by
+// reference.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Net;
+using System.Threading;
 
 namespace DorlaTor.Service.RasApi
 {
@@ -306,6 +310,18 @@ namespace DorlaTor.Service.RasApi
 		{
 			Entries = null;
 		}
+
+		/// <summary>The entry of that name in the phone book at path, or null.</summary>
+		internal static Entry FindEntry(string path, string name)
+		{
+			lock (phoneBooks)
+			{
+				if (path == null || name == null || !phoneBooks.TryGetValue(path, out var entries))
+					return null;
+				lock (entries)
+					return entries.TryGetValue(name, out var entry) ? entry : null;
+			}
+		}
 	}
 
 	public class ConnectionStatus
@@ -320,14 +336,25 @@ namespace DorlaTor.Service.RasApi
 		public TimeSpan ConnectionDuration { get; set; }
 	}
 
-	/// <summary>An active RAS connection.</summary>
+	/// <summary>
+	/// A RAS connection: listed as active from the start of its dial until it is hung up.
+	/// </summary>
 	public class VpnConnection
 	{
 		private static readonly List<VpnConnection> active = new List<VpnConnection>();
+		private readonly object syncRoot = new object();
+		private ConnectionState state;
+		private IPAddress remoteIp;
+		private DateTime connectedAt;
+
+		internal VpnConnection(string entryName)
+		{
+			EntryName = entryName;
+		}
 
 		public ConnectionHandle Handle { get; } = new ConnectionHandle();
 
-		public string EntryName { get; set; }
+		public string EntryName { get; }
 
 		public static ReadOnlyCollection<VpnConnection> GetActiveConnections()
 		{
@@ -335,29 +362,123 @@ namespace DorlaTor.Service.RasApi
 				return new ReadOnlyCollection<VpnConnection>(new List<VpnConnection>(active));
 		}
 
-		public ConnectionStatus GetConnectionStatus() => throw NotActive();
+		public ConnectionStatus GetConnectionStatus()
+		{
+			lock (syncRoot)
+			{
+				if (!IsActive)
+					throw NotActive();
+				return new ConnectionStatus { State = state, RemoteIp = remoteIp };
+			}
+		}
 
-		public ConnectionStatistics GetConnectionStatistics() => throw NotActive();
+		public ConnectionStatistics GetConnectionStatistics()
+		{
+			lock (syncRoot)
+			{
+				if (!IsActive)
+					throw NotActive();
+				var duration = state == ConnectionState.Connected ? DateTime.UtcNow - connectedAt : TimeSpan.Zero;
+				return new ConnectionStatistics { ConnectionDuration = duration };
+			}
+		}
 
 		public void HangUp() => HangUp(true);
 
+		/// <summary>
+		/// Ends the session; the watchers report a session that was connected as disconnected.
+		/// Hanging up a session that is no longer active does nothing.
+		/// </summary>
 		public void HangUp(bool pollForDisconnect)
 		{
+			bool wasConnected;
+			lock (syncRoot)
+			{
+				lock (active)
+				{
+					if (!active.Remove(this))
+						return;
+				}
+				wasConnected = state == ConnectionState.Connected;
+				state = ConnectionState.Disconnected;
+			}
+			if (wasConnected)
+				ConnectionWatcher.Report(this, false);
+		}
+
+		private bool IsActive
+		{
+			get
+			{
+				lock (active)
+					return active.Contains(this);
+			}
+		}
+
+		internal void Open()
+		{
 			lock (active)
-				active.Remove(this);
+				active.Add(this);
+		}
+
+		/// <summary>Moves the session to a dial state; false once it has been hung up.</summary>
+		internal bool MoveTo(ConnectionState newState, IPAddress serverIp)
+		{
+			lock (syncRoot)
+			{
+				if (!IsActive)
+					return false;
+				state = newState;
+				remoteIp = serverIp;
+				if (newState == ConnectionState.Connected)
+					connectedAt = DateTime.UtcNow;
+				return true;
+			}
 		}
 
 		/// <summary>ERROR_INVALID_HANDLE: the session is not (or no longer) active.</summary>
 		private static RasException NotActive() => new RasException(6, "The connection is not active.");
 	}
 
+	/// <summary>Reports, while EnableEvents is set, each session that connects or disconnects.</summary>
 	public class ConnectionWatcher : IDisposable
 	{
-		public bool EnableEvents { get; set; }
+		private static readonly List<ConnectionWatcher> watching = new List<ConnectionWatcher>();
+
+		public bool EnableEvents
+		{
+			get
+			{
+				lock (watching)
+					return watching.Contains(this);
+			}
+			set
+			{
+				lock (watching)
+				{
+					watching.Remove(this);
+					if (value)
+						watching.Add(this);
+				}
+			}
+		}
 
 		public event EventHandler<ConnectionEventArgs> Connected;
 
 		public event EventHandler<ConnectionEventArgs> Disconnected;
+
+		/// <summary>Raises the event on the thread pool, as RAS signals its watchers.</summary>
+		internal static void Report(VpnConnection connection, bool connected)
+		{
+			List<ConnectionWatcher> watchers;
+			lock (watching)
+				watchers = new List<ConnectionWatcher>(watching);
+			foreach (var watcher in watchers)
+			{
+				ThreadPool.QueueUserWorkItem(_ =>
+					(connected ? watcher.Connected : watcher.Disconnected)?.Invoke(watcher, new ConnectionEventArgs(connection)));
+			}
+		}
 
 		public void Dispose()
 		{
@@ -365,8 +486,29 @@ namespace DorlaTor.Service.RasApi
 		}
 	}
 
+	/// <summary>
+	/// Dials a phone book entry on a thread of its own: the session goes through the dial states
+	/// (each raised as StateChanged) to Connected, then DialCompleted is raised.
+	/// </summary>
 	public class Dialer : IDisposable
 	{
+		/// <summary>ERROR_CANNOT_FIND_PHONEBOOK_ENTRY</summary>
+		private const int ErrorCannotFindPhonebookEntry = 623;
+		/// <summary>ERROR_USER_DISCONNECTION: the session was hung up while it was dialed.</summary>
+		private const int ErrorUserDisconnection = 631;
+		/// <summary>The name of the remote access server did not resolve.</summary>
+		private const int ErrorServerNameNotResolved = 868;
+
+		private static readonly ConnectionState[] DialStates =
+		{
+			ConnectionState.OpenPort, ConnectionState.PortOpened, ConnectionState.ConnectDevice,
+			ConnectionState.DeviceConnected, ConnectionState.AllDevicesConnected, ConnectionState.Authenticate,
+			ConnectionState.AuthNotify, ConnectionState.AuthAck, ConnectionState.Authenticated
+		};
+
+		private readonly object syncRoot = new object();
+		private bool cancelled;
+
 		public EapOpts EapOpts { get; set; }
 
 		public int HangUpPollingInterval { get; set; }
@@ -387,14 +529,108 @@ namespace DorlaTor.Service.RasApi
 
 		public event EventHandler<StateChangedEventArgs> StateChanged;
 
-		public ConnectionHandle DialAsync() => throw new NotSupportedException("This machine has no Remote Access Service to dial with.");
+		/// <summary>
+		/// Starts dialing the entry and returns the new session's handle; throws RasException when
+		/// the phone book has no such entry.
+		/// </summary>
+		public ConnectionHandle DialAsync()
+		{
+			Entry entry = PhoneBook.FindEntry(PhoneBookPath, EntryName);
+			if (entry == null)
+				throw new RasException(ErrorCannotFindPhonebookEntry, "The phone book entry " + EntryName + " does not exist.");
 
+			var connection = new VpnConnection(entry.Name);
+			lock (syncRoot)
+			{
+				if (IsBusy)
+					throw new InvalidOperationException("The dialer is already dialing.");
+				IsBusy = true;
+				cancelled = false;
+			}
+			connection.Open();
+			ThreadPool.QueueUserWorkItem(_ => Dial(connection, entry.IPAddress));
+			return connection.Handle;
+		}
+
+		/// <summary>Stops a dial in progress, which then completes as cancelled.</summary>
 		public void DialAsyncCancel()
 		{
+			lock (syncRoot)
+			{
+				if (IsBusy)
+					cancelled = true;
+			}
+		}
+
+		private void Dial(VpnConnection connection, string serverAddress)
+		{
+			Exception error = null;
+			IPAddress serverIp = null;
+			try
+			{
+				foreach (var state in DialStates)
+				{
+					if (state == ConnectionState.ConnectDevice)
+						serverIp = ResolveServer(serverAddress);
+					if (IsCancelled || !connection.MoveTo(state, serverIp))
+						break;
+					StateChanged?.Invoke(this, new StateChangedEventArgs(connection.Handle, state));
+				}
+			}
+			catch (Exception ex)
+			{
+				error = ex;
+			}
+
+			bool connected, wasCancelled;
+			lock (syncRoot)
+			{
+				wasCancelled = cancelled;
+				connected = error == null && !cancelled && connection.MoveTo(ConnectionState.Connected, serverIp);
+				IsBusy = false;
+			}
+			var completed = new DialCompletedEventArgs { Handle = connection.Handle, Connected = connected };
+			if (connected)
+			{
+				StateChanged?.Invoke(this, new StateChangedEventArgs(connection.Handle, ConnectionState.Connected));
+				ConnectionWatcher.Report(connection, true);
+			}
+			else
+			{
+				connection.HangUp();
+				completed.Cancelled = error == null && wasCancelled;
+				if (!completed.Cancelled)
+					completed.Error = error ?? new RasException(ErrorUserDisconnection, "The connection was hung up while it was dialed.");
+			}
+			DialCompleted?.Invoke(this, completed);
+		}
+
+		private bool IsCancelled
+		{
+			get
+			{
+				lock (syncRoot)
+					return cancelled;
+			}
+		}
+
+		private static IPAddress ResolveServer(string serverAddress)
+		{
+			if (IPAddress.TryParse(serverAddress, out var ip))
+				return ip;
+			try
+			{
+				return System.Net.Dns.GetHostAddresses(serverAddress)[0];
+			}
+			catch (Exception ex)
+			{
+				throw new RasException(ErrorServerNameNotResolved, "The name of the remote access server " + serverAddress + " did not resolve: " + ex.Message);
+			}
 		}
 
 		public void Dispose()
 		{
+			DialAsyncCancel();
 		}
 	}
 }
