@@ -1,4 +1,4 @@
-using DorlaTor.Core.Ipc.Service;
+using DorlaTor.Core.InterProcCommunication;
 using DorlaTor.Core.WebApiInterface;
 
 namespace DorlaTor.Core.Extensions
@@ -7,12 +7,13 @@ namespace DorlaTor.Core.Extensions
 	{
 		public static Task SetRuntimeSettings(this IServiceConfigSvc svc, IAppConfig cfg)
 		{
-			// Blank resolvers are dropped and the primary stays first, so the array can be empty.
 			var runtimeSettings = new ServiceRuntimeSettings
 			{
-				NetworkDomainNameResolvers = new[] { cfg.PrimaryNetworkIpResolver, cfg.SecondaryNetworkIpResolver }
-					.Where(str => !string.IsNullOrWhiteSpace(str)).ToArray(),
-				OpenVpnConfigTemplate = cfg.OpenVpnConfigTemplate
+				DnsServerIp = cfg.DnsServerIp,
+				KillSwitchEnabledDefault = cfg.NetworkKillSwitchEnabledDefault,
+				OpenVpnConfigTemplate = cfg.OpenVpnConfigTemplate,
+				J2OpenVpnConfigTemplate = cfg.J2OpenVpnConfigTemplate,
+				IKEv2NetworkOutageSeconds = cfg.IKEv2NetworkOutageSeconds
 			};
 			svc.SetRuntimeSettings(runtimeSettings);
 

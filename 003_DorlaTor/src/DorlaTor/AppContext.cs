@@ -9,7 +9,6 @@ using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DorlaTor.Configuration;
 using DorlaTor.Core;
 using DorlaTor.Core.Extensions;
 using DorlaTor.Core.WebApiForLorrevex;
@@ -245,7 +244,7 @@ namespace DorlaTor
 
         public void CreateMainPageVmAndItsContext(LorrevexWebApiUser user, LorrevexWebApiClient webApiClient) {
             this._user = user;
-            WebApi.CurrentUser = user ?? new UnauthenticatedUser();
+            WebApi.CurrentUser = (IWebApiUser)user ?? new UnauthenticatedUser();
             _apiClient = webApiClient;
             // Dereferences user, so a null user throws here despite the fallback on the line
             // above.

@@ -15,7 +15,7 @@ using DorlaTor.Misc;
 using DorlaTor.ViewModel;
 using DorlaTor.Views;
 using SimpleWifi;
-using DorlaTor.Model;
+using ConnectionStates = DorlaTor.Core.Ipc.Model.ConnectionStates;
 using NLog;
 using DorlaTor.Service;
 using DorlaTor.SkinManagement;

@@ -1,4 +1,4 @@
-using Guards;
+using DorlaTor.Misc;
 using System;
 using System.Runtime.CompilerServices;
 using Text;
@@ -48,7 +48,7 @@ namespace Endpoints
 		{
 			// The null check lets HasValue and IsCompositeAddress read Length and Contains without
 			// their own null checks.
-			Guard.ArgumentNotNull(address, Strings.Get(7394));
+			Guard.ThrowIfNullArg(address, Strings.Get(7394));
 			SetValue(address);
 		}
 	}

@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-namespace Messages
+namespace DorlaTor.Messages
 {
     /// <summary>
     /// Messenger payload carrying a title and a body of traceback text for an error display.

@@ -1,17 +1,17 @@
-using Connection;
 using GalaSoft.MvvmLight.Messaging;
 using System.Runtime.CompilerServices;
+using ConnectionStates = DorlaTor.Core.Ipc.Model.ConnectionStates;
 
-namespace Messaging
+namespace DorlaTor.Messages
 {
 	/// <summary>
 	/// Messenger payload that carries a ConnectionState.
 	/// </summary>
-	public class ConnectionStateMessage : MessageBase
+	public class VpnConnectionMessage : MessageBase
 	{
-		private ConnectionState connectionState;
+		private ConnectionStates connectionState;
 
-		public ConnectionState ConnectionState
+		public ConnectionStates ConnectionState
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get

@@ -1,11 +1,20 @@
-using iotCLUR0jHpbFhtDMBw;
-namespace Notifications
+namespace DorlaTor.Helpers
 {
     /// <summary>
     /// Implemented by balloon data contexts; higher priority may replace a shown balloon.
     /// </summary>
-    interface IPrioritizedNotification
+    interface IPriorityBaloon
     {
-        BalloonPriority BaloonPriority { get; }
+        BaloonPriorities BaloonPriority { get; }
+    }
+
+    /// <summary>
+    /// Balloon priorities, lowest first.
+    /// </summary>
+    public enum BaloonPriorities
+    {
+        Low,
+        Normal,
+        High
     }
 }

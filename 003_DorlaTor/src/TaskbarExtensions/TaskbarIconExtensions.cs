@@ -1,8 +1,7 @@
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using Hardcodet.Wpf.TaskbarNotification;
-using Notifications;
-namespace TaskbarExtensions
+namespace DorlaTor.Helpers
 {
     /// <summary>
     /// Shows at most one prioritized balloon at a time; a lower-priority one is dropped while
@@ -13,7 +12,7 @@ namespace TaskbarExtensions
         static readonly object sync = new object();
         static FrameworkElement currentElement;
 
-        public static void CloseBalloonIfIdle(this TaskbarIcon icon)
+        public static void CloseNonPriorityBaloons(this TaskbarIcon icon)
         {
             lock (sync)
             {
@@ -25,7 +24,7 @@ namespace TaskbarExtensions
         }
 
         internal static void ClosePopupOfType<TNotification>(this TaskbarIcon icon)
-            where TNotification : IPrioritizedNotification
+            where TNotification : IPriorityBaloon
         {
             lock (sync)
             {
@@ -37,16 +36,16 @@ namespace TaskbarExtensions
             }
         }
 
-        public static void ShowBalloonPopup(this TaskbarIcon icon, UIElement element, PopupAnimation animation,
+        public static void ShowCustomBaloonAtTopRightCorner(this TaskbarIcon icon, UIElement element, PopupAnimation animation,
             int? timeout = null, int topOffset = 20, int rightOffset = 20)
         {
             lock (sync)
             {
-                IPrioritizedNotification priority = null;
+                IPriorityBaloon priority = null;
                 var widget = element as FrameworkElement;
                 if (widget != null)
                 {
-                    priority = widget.DataContext as IPrioritizedNotification;
+                    priority = widget.DataContext as IPriorityBaloon;
                 }
                 var current = GetCurrentNotification();
                 if (current != null)
@@ -80,11 +79,11 @@ namespace TaskbarExtensions
             }
         }
 
-        static IPrioritizedNotification GetCurrentNotification()
+        static IPriorityBaloon GetCurrentNotification()
         {
             if (currentElement == null)
                 return null;
-            return currentElement.DataContext as IPrioritizedNotification;
+            return currentElement.DataContext as IPriorityBaloon;
         }
 
         static void w_Unloaded(object sender, RoutedEventArgs e)

@@ -4,7 +4,7 @@ using System.Net.Mail;
 using System.Windows.Controls;
 using System.Runtime.CompilerServices;
 
-namespace Validation
+namespace DorlaTor
 {
     /// <summary>
     /// Validates Email address

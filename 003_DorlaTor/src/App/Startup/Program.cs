@@ -1,6 +1,8 @@
 using Microsoft.VisualBasic.ApplicationServices;
 using NLog;
+using DorlaTor;
 using DorlaTor.SkinManagement;
+using Text;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -33,7 +35,7 @@ namespace App.Startup
         /// <returns></returns>
         public static bool ContainsQuitApplicationCommand(IEnumerable<string> commandLineArgs)
         {
-            return ContainsApplication(commandLineArgs, CommandLineArguments.Exit);
+            return ContainsApplication(commandLineArgs, CmdArgs.Exit);
         }
 
         /// <summary>
@@ -44,7 +46,7 @@ namespace App.Startup
         /// <returns></returns>
         public static bool ContainsResetArgument(IEnumerable<string> commandLineArgs)
         {
-            return ContainsApplication(commandLineArgs, CommandLineArguments.Reset);
+            return ContainsApplication(commandLineArgs, CmdArgs.Uninstall);
         }
 
         static bool ContainsApplication(IEnumerable<string> commandLineArgs, string application)
@@ -128,7 +130,7 @@ namespace App.Startup
 
             // Holding the mutex for the process lifetime marks the app as running; the field keeps
             // it from being collected.
-            mutex = new Mutex(initiallyOwned: true, name: SkinManager.Default.AppNameShort + Strings.Get(8414));
+            mutex = new Mutex(initiallyOwned: true, name: SkinManager.Default.AppDispNameShort + Strings.Get(8414));
 
             KillAllOtherInstances();
 
@@ -174,14 +176,14 @@ namespace App.Startup
                 return;
             }
 
-            if (ContainsApplication(eventArgs.CommandLine, CommandLineArguments.Signout))
+            if (ContainsApplication(eventArgs.CommandLine, CmdArgs.SignOut))
             {
-                AppCommands.SignOut.Execute(null);
+                AppCommands.SignOutCommand.Execute(null);
                 return;
             }
 
             // ShowApplication returns without the ShowWindowCommand call below.
-            if (ContainsApplication(eventArgs.CommandLine, CommandLineArguments.ShowApplication))
+            if (ContainsApplication(eventArgs.CommandLine, CmdArgs.StartReasonWifiConnected))
             {
                 return;
             }
@@ -205,7 +207,7 @@ namespace App.Startup
                 {
                     if (process.WaitForExit(2000))
                     {
-                        logger.Info(Strings.Get(7502), process.Id, SkinManager.Default.AppNameShort);
+                        logger.Info(Strings.Get(7502), process.Id, SkinManager.Default.AppDispNameShort);
                     }
                     else
                     {
@@ -213,11 +215,11 @@ namespace App.Startup
                         process.Kill();
                         if (process.WaitForExit(2000))
                         {
-                            logger.Info(Strings.Get(7872), process.Id, SkinManager.Default.AppNameShort);
+                            logger.Info(Strings.Get(7872), process.Id, SkinManager.Default.AppDispNameShort);
                         }
                         else
                         {
-                            logger.Error(Strings.Get(7978), process.Id, SkinManager.Default.AppNameShort);
+                            logger.Error(Strings.Get(7978), process.Id, SkinManager.Default.AppDispNameShort);
                         }
                     }
                 }
@@ -300,8 +302,9 @@ namespace App.Startup
             try
             {
                 var processList = Process.GetProcessesByName("DorlaTor");
+                var currentProcessId = Process.GetCurrentProcess().Id;
 
-                foreach (Process process in processList)
+                foreach (Process process in processList.Where(p => p.Id != currentProcessId))
                 {
                     process.Kill();
                 }

@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Data;
-using DorlaTor.Model;
+using ConnectionStates = DorlaTor.Core.Ipc.Model.ConnectionStates;
 
 namespace DorlaTor.Converters {
     public class ConnectionStateToTrayIconConverter : IValueConverter {

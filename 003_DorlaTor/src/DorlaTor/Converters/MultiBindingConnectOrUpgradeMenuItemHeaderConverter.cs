@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Windows.Data;
-using DorlaTor.Model;
+using ConnectionStates = DorlaTor.Core.Ipc.Model.ConnectionStates;
 
 namespace DorlaTor.Converters
 {

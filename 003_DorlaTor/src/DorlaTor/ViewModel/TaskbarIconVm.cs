@@ -18,7 +18,7 @@ using DorlaTor.Messages;
 using DorlaTor.Misc;
 using DorlaTor.SkinManagement;
 using NLog;
-using WebClient = DorlaTor.Misc.WebClient;
+using WebClient = DorlaTor.WebClient;
 
 namespace DorlaTor.ViewModel
 {

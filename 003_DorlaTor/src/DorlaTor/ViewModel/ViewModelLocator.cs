@@ -2,7 +2,7 @@ using System.Windows;
 
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace DorlaTor.ViewModel {
     /// <summary>
@@ -24,7 +24,7 @@ namespace DorlaTor.ViewModel {
             if (op == null)
                 op = new ServiceLocatorProvider(GetServiceLocator);
 
-            Microsoft.Practices.ServiceLocation.ServiceLocator.SetLocatorProvider(op);
+            CommonServiceLocator.ServiceLocator.SetLocatorProvider(op);
 
             // SimpleIoc resolves this as a singleton, so Main always returns the same
             // MainViewModel.

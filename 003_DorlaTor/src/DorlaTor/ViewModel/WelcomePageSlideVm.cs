@@ -1,6 +1,5 @@
 using System.Windows;
 using DorlaTor.Misc;
-using DorlaTor.Models;
 
 
 namespace DorlaTor.ViewModel

@@ -1,17 +1,11 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using FilterIp.Services;
 using GalaSoft.MvvmLight.Command;
 using Newtonsoft.Json;
 using NLog;
 using DorlaTor.Core;
-using DorlaTor.Core.ParseApiStub;
-using DorlaTor.Core.ServiceApi;
-using DorlaTor.Core.ServiceStub;
 using DorlaTor.Misc;
-using DorlaTor.ServiceStub;
-using DorlaTor.ViewModel.Base;
 
 namespace DorlaTor.ViewModel
 {

@@ -1,7 +1,4 @@
-using FilterIp.Services;
 using GalaSoft.MvvmLight.Command;
-using DorlaTor.Models;
-using DorlaTor.ViewModel.Base;
 
 namespace DorlaTor.ViewModel
 {

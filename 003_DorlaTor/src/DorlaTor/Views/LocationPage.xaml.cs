@@ -11,7 +11,7 @@ using System.Windows.Media.Effects;
 using GalaSoft.MvvmLight.Messaging;
 using NLog;
 using DorlaTor.Messages;
-using DorlaTor.Model;
+using ConnectionStates = DorlaTor.Core.Ipc.Model.ConnectionStates;
 using DorlaTor.ViewModel;
 
 namespace DorlaTor.Views

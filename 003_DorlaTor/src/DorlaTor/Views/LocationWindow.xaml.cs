@@ -11,7 +11,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using GalaSoft.MvvmLight.Messaging;
 using NLog;
+using DorlaTor.Messages;
 using DorlaTor.ViewModel;
+using ConnectionState = DorlaTor.Core.Ipc.Model.ConnectionStates;
 
 namespace DorlaTor.Views
 {

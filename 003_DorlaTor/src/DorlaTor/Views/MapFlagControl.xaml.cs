@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using DorlaTor.Model;
+using ConnectionStates = DorlaTor.Core.Ipc.Model.ConnectionStates;
 
 namespace DorlaTor.Views
 {

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DorlaTor.Helpers;
 using DorlaTor.Messages;
-using DorlaTor.Model;
+using ConnectionStates = DorlaTor.Core.Ipc.Model.ConnectionStates;
 using DorlaTor.ViewModel;
 using GalaSoft.MvvmLight.Messaging;
 using WpfApplication = DorlaTor.WpfApplication;
@@ -229,12 +229,12 @@ namespace DorlaTor.Views
 
         private void OnLicensesClick(object sender, RoutedEventArgs e)
         {
-            ProcessExtensions.LaunchUrl(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licenses.html"));
+            Misc.Browser.OpenUrl(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licenses.html"));
         }
 
         private void OnTermsClick(object sender, RoutedEventArgs e)
         {
-            ProcessExtensions.LaunchUrl("https://www.provider.example/legal/terms");
+            Misc.Browser.OpenUrl("https://www.provider.example/legal/terms");
         }
     }
 }

@@ -1,0 +1,80 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+using GalaSoft.MvvmLight.Threading;
+using Hardcodet.Wpf.TaskbarNotification;
+using DorlaTor.Misc;
+using DorlaTor.SkinManagement;
+using DorlaTor.ViewModel;
+using NLog;
+
+namespace DorlaTor
+{
+	/// <summary>
+	/// The client's WPF application: a tray icon and the main navigation window, with the app's
+	/// context and services. Main runs it inside the single-instance application.
+	/// </summary>
+	public partial class WpfApplication : Application
+	{
+		private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+		public WpfApplication()
+		{
+			InitializeComponent();
+		}
+
+		public static new WpfApplication Current => (WpfApplication)Application.Current;
+
+		public AppContext Context { get; private set; }
+
+		internal AppServices Services { get; private set; }
+
+		public TaskbarIcon Icon { get; private set; }
+
+		public NavigationService NavigationService => ((Views.NavigationWindow)MainWindow).NavigationService;
+
+		public AppContext MainVm() => Context;
+
+		[STAThread]
+		public static int Main(string[] args)
+		{
+			var singleInstanceApp = new App.Startup.SingleInstanceApp(new WpfApplication());
+			singleInstanceApp.StartApplication(args);
+			return singleInstanceApp.GetExitCode();
+		}
+
+		protected override void OnStartup(StartupEventArgs e)
+		{
+			base.OnStartup(e);
+			Logger.Info("Starting {0} {1}", SkinManager.Default.AppNameLong, Core.Utils.GetCurrentAppVersion);
+
+			DispatcherHelper.Initialize();
+			BackgroundStaThread.Init();
+			SkinManager.Init();
+
+			Context = new AppContext { CommandLineLogin = CommandLineLogin.CreateFromCmdArgs(e.Args) };
+			Context.FetchRemoteSettingsAsync();
+
+			Services = new AppServices();
+			Services.ServiceMonitor.StartMonitoring();
+
+			Icon = (TaskbarIcon)FindResource(ResKeys.NotifyIcon);
+			var iconVm = new TaskbarIconVm();
+			iconVm.Init(Icon);
+			Icon.DataContext = iconVm;
+			Icon.ForceCreate();
+
+			WifiListener.Init(Icon);
+			JumplistTasks.Init(SkinManager.Default.AppDispNameShort);
+
+			var window = new Views.NavigationWindow();
+			window.Navigated += (sender, args) => JumplistTasks.RecreateJumpList(args.Content as Page);
+			MainWindow = window;
+			if (window.Visibility == Visibility.Visible)
+			{
+				window.Show();
+			}
+		}
+	}
+}
