@@ -1,3 +1,6 @@
+extern alias client;
+
+using client::DorlaTor;
 using Xunit;
 
 namespace DorlaTor.Tests.Client
