@@ -212,7 +212,10 @@ namespace DorlaTor.Core
             return combinedPath;
         }
 
-        public static string OpenVpnExePath => GetAbsolutePath(@"bin\openvpn.exe");
+        /// <summary>
+        /// The app setting "OpenVpnExePath" wins when set.
+        /// </summary>
+        public static string OpenVpnExePath => AppSettings.Get("OpenVpnExePath", GetAbsolutePath(@"bin\openvpn.exe"));
 
         /// <summary>
         /// Gets data folder path

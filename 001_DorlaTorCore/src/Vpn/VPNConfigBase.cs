@@ -15,6 +15,14 @@ namespace DorlaTor.Core.Vpn
     /// </summary>
     public abstract class VPNConfigBase
     {
+        /// <summary>
+        /// For the data contract serializer, which takes a config over WCF only with a
+        /// parameterless constructor.
+        /// </summary>
+        protected VPNConfigBase()
+        {
+        }
+
         protected VPNConfigBase(VPNConfigFlags flags = VPNConfigFlags.None)
         {
             Flags = flags;

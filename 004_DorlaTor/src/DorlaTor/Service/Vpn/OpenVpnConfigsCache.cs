@@ -18,10 +18,12 @@ namespace DorlaTor.Service.Vpn
         {
             string filePath = GetCacheFilePath(username);
             string json;
-            // Only the file access is locked; the JSON conversion runs outside the lock. A missing
-            // cache file makes File.ReadAllText throw.
+            // Only the file access is locked; the JSON conversion runs outside the lock. A user
+            // without a cache file has no cached configs.
             lock (syncRoot)
             {
+                if (!File.Exists(filePath))
+                    return null;
                 json = File.ReadAllText(filePath);
             }
             return JsonConvert.DeserializeObject<CachedOpenVpnConfigs>(json);

@@ -219,6 +219,8 @@ namespace DorlaTor.Service.Vpn.OpenVPN
                 if (State.ConnectionState != VPNConnectionState.Stopping && State.ConnectionState != VPNConnectionState.Stopped)
                 {
                     Disconnect();
+                    // Error follows Stopped, which KillVpnExe or the management callback sets.
+                    SpinWait.SpinUntil(() => State.ConnectionState == VPNConnectionState.Stopped, TimeSpan.FromSeconds(30));
                     State.ChangeState(VPNConnectionState.Error);
                 }
             }
@@ -287,6 +289,8 @@ namespace DorlaTor.Service.Vpn.OpenVPN
             // If the process did not start, no management connection is attempted.
             if (!_openVpnProcess.isRunning)
             {
+                // Nothing was started, so the connection is stopped already; Error follows Stopped.
+                m_state.ConnectionState = VPNConnectionState.Stopped;
                 m_state.ChangeState(VPNConnectionState.Error);
                 return;
             }
