@@ -467,17 +467,17 @@ namespace DorlaTor.Service.RasApi
 
 		public event EventHandler<ConnectionEventArgs> Disconnected;
 
-		/// <summary>Raises the event on the thread pool, as RAS signals its watchers.</summary>
+		/// <summary>Raises the events on a thread of their own, as RAS signals its watchers.</summary>
 		internal static void Report(VpnConnection connection, bool connected)
 		{
 			List<ConnectionWatcher> watchers;
 			lock (watching)
 				watchers = new List<ConnectionWatcher>(watching);
-			foreach (var watcher in watchers)
+			new Thread(() =>
 			{
-				ThreadPool.QueueUserWorkItem(_ =>
-					(connected ? watcher.Connected : watcher.Disconnected)?.Invoke(watcher, new ConnectionEventArgs(connection)));
-			}
+				foreach (var watcher in watchers)
+					(connected ? watcher.Connected : watcher.Disconnected)?.Invoke(watcher, new ConnectionEventArgs(connection));
+			}) { IsBackground = true }.Start();
 		}
 
 		public void Dispose()
@@ -548,7 +548,7 @@ namespace DorlaTor.Service.RasApi
 				cancelled = false;
 			}
 			connection.Open();
-			ThreadPool.QueueUserWorkItem(_ => Dial(connection, entry.IPAddress));
+			new Thread(() => Dial(connection, entry.IPAddress)) { IsBackground = true }.Start();
 			return connection.Handle;
 		}
 

@@ -64,7 +64,7 @@ namespace DorlaTor.Tests.Service
         {
             var state = Connection("State moves").State;
             state.ConnectionState = VPNConnectionState.Connected;
-            Assert.Equal(0, states.Count);
+            Assert.Empty(states);
             Assert.Equal(VPNConnectionState.Connected, state.ChangeState(VPNConnectionState.Connected));
             Assert.Equal(VPNConnectionState.Connected, state.ChangeState(VPNConnectionState.Stopping));
             Assert.Equal(new[] { VPNConnectionState.Connected, VPNConnectionState.Stopping }, states.Select(s => s.State).ToArray());
