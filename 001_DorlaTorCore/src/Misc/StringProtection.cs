@@ -42,7 +42,7 @@ namespace DorlaTor.Core.Misc
         }
 
         // Returns a DPAPI-protected blob for the given plaintext, tagged with a version prefix.
-        public static string Protect(string rawData)
+        public static string Protect(this string rawData)
         {
             return DpapiPrefix + DpapiEncryptToBase64(rawData);
         }

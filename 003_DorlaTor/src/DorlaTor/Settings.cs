@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 using DorlaTor.Core;
+using DorlaTor.Core.Misc;
+using Microsoft.Win32;
 using NLog;
 
 namespace DorlaTor
@@ -103,7 +105,40 @@ namespace DorlaTor
 
 		public bool StartMinimized { get; set; }
 
+		/// <summary>
+		/// Start with Windows: the app's value under the current user's Run key, not kept in the file.
+		/// </summary>
+		[XmlIgnore]
+		public bool AutoStart
+		{
+			get
+			{
+				using (var key = Registry.CurrentUser.OpenSubKey(RunKeyName))
+					return key?.GetValue(DorlaTorProcess.UiExeName) != null;
+			}
+			set
+			{
+				using (var key = Registry.CurrentUser.CreateSubKey(RunKeyName))
+				{
+					if (value)
+						key.SetValue(DorlaTorProcess.UiExeName, $"\"{DorlaTorProcess.UiExePath}\" {CmdArgs.StartReasonAutoLaunchOnBoot}");
+					else
+						key.DeleteValue(DorlaTorProcess.UiExeName, false);
+				}
+			}
+		}
+
+		private const string RunKeyName = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+
+		public bool ConnectOnLaunch { get; set; }
+
 		public ProtocolType ProtocolType { get; set; }
+
+		public bool NotifyOnConAndDiscon { get; set; }
+
+		public bool NotifyOnReconnect { get; set; }
+
+		public bool SendCrashReports { get; set; }
 
 		/// <summary>
 		/// The last GeoIP answer (JSON), used when the lookup fails.
@@ -119,6 +154,9 @@ namespace DorlaTor
 
 		public string WebApiInstallationId { get; set; }
 
+		[XmlElement("UserName")]
+		public string userName { get; set; }
+
 		public bool QuickLoginEnabled { get; set; }
 
 		public string ProtectedSessionToken { get; set; }
@@ -126,6 +164,20 @@ namespace DorlaTor
 		public string ProtectedVpnAccessKey { get; set; }
 
 		public string ProtectedVpnSecretKey { get; set; }
+
+		[XmlIgnore]
+		public string SessionToken => Unprotect(ProtectedSessionToken);
+
+		[XmlIgnore]
+		public string VpnAccessKey => Unprotect(ProtectedVpnAccessKey);
+
+		[XmlIgnore]
+		public string VpnSecretKey => Unprotect(ProtectedVpnSecretKey);
+
+		private static string Unprotect(string protectedValue)
+		{
+			return protectedValue == null ? null : StringProtection.Unprotect(protectedValue);
+		}
 
 		/// <summary>
 		/// The URL probed to tell whether a Wi-Fi network reaches the internet.
