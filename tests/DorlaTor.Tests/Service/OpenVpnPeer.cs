@@ -13,7 +13,7 @@ namespace DorlaTor.Tests.Service
     /// with a self-signed certificate, that lets in user "user" with password "secret" and gives
     /// the client an address of 198.18.77.0/24; it pushes no routes and the client pulls none. It
     /// runs from a copy named ovpn-peer, since the service ends every process named openvpn before
-    /// it starts its own.
+    /// it starts its own. For the same reason, test runs on one machine take turns with it.
     /// </summary>
     public sealed class OpenVpnPeer : IDisposable
     {
@@ -24,10 +24,12 @@ namespace DorlaTor.Tests.Service
 
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
         private readonly string dir = Path.Combine(Path.GetTempPath(), "ovpn-peer-" + Guid.NewGuid().ToString("N"));
+        private static readonly string TurnFile = Path.Combine(Path.GetTempPath(), "dorlator-openvpn-tests.turn");
         private readonly Process process;
 
         public OpenVpnPeer()
         {
+            TakeTurn();
             Directory.CreateDirectory(dir);
             Run("openssl", $"req -x509 -newkey ec -pkeyopt ec_paramgen_curve:prime256v1 -nodes -days 1 -subj /CN=peer -keyout {dir}/key.pem -out {dir}/cert.pem");
             File.Copy(DorlaTorProcess.OpenVpnExePath, Path.Combine(dir, "ovpn-peer"));
@@ -63,6 +65,47 @@ namespace DorlaTor.Tests.Service
 
         private string Log => File.Exists(Path.Combine(dir, "server.log")) ? File.ReadAllText(Path.Combine(dir, "server.log")) : "";
 
+        /// <summary>
+        /// Waits (at most three minutes) until no other living test process holds the turn file,
+        /// then holds it.
+        /// </summary>
+        private static void TakeTurn()
+        {
+            var deadline = DateTime.UtcNow.AddMinutes(3);
+            while (true)
+            {
+                try
+                {
+                    using (var file = new FileStream(TurnFile, DateTime.UtcNow < deadline ? FileMode.CreateNew : FileMode.Create))
+                    using (var writer = new StreamWriter(file))
+                    {
+                        writer.Write(Process.GetCurrentProcess().Id);
+                    }
+
+                    return;
+                }
+                catch (IOException)
+                {
+                    string holder;
+                    try
+                    {
+                        holder = File.ReadAllText(TurnFile);
+                    }
+                    catch (IOException)
+                    {
+                        holder = "";
+                    }
+
+                    if (int.TryParse(holder, out var id) && !Directory.Exists("/proc/" + id))
+                    {
+                        File.Delete(TurnFile);
+                    }
+
+                    Thread.Sleep(500);
+                }
+            }
+        }
+
         private static void Run(string file, string arguments)
         {
             using (var p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true }))
@@ -85,6 +128,7 @@ namespace DorlaTor.Tests.Service
             }
 
             Directory.Delete(dir, true);
+            File.Delete(TurnFile);
         }
     }
 }
