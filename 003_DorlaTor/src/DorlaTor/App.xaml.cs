@@ -1,9 +1,11 @@
 using System;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using GalaSoft.MvvmLight.Threading;
 using Hardcodet.Wpf.TaskbarNotification;
+using DorlaTor.Core.InterProcCommunication;
 using DorlaTor.Misc;
 using DorlaTor.SkinManagement;
 using DorlaTor.ViewModel;
@@ -66,6 +68,22 @@ namespace DorlaTor
 			Icon.ForceCreate();
 
 			WifiListener.Init(Icon);
+			// With the service's Wi-Fi notifications on, the listener starts as it does when the
+			// setting is turned on (ServiceSettingsWriter.SetAutoWifiSecurity).
+			ThreadPool.QueueUserWorkItem(st =>
+			{
+				try
+				{
+					if (!Wcf.InvokeWcfThenClose<IWifiSvc, bool>(svc => svc.CheckWifiNotificationsEnabled()))
+						return;
+					WifiListener.Instance.StartListeningToWifiEvents();
+					WifiListener.Instance.CheckCurrentConnection();
+				}
+				catch (Exception ex)
+				{
+					Logger.Error(ex, "Failed to start listening to Wi-Fi events.");
+				}
+			});
 			JumplistTasks.Init(SkinManager.Default.AppDispNameShort);
 
 			var window = new Views.NavigationWindow();

@@ -4,12 +4,14 @@ using System.Drawing;
 using System.IO;
 using System.Net.Cache;
 using System.Windows;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Windows.Resources;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
+using GalaSoft.MvvmLight.Threading;
 using Hardcodet.Wpf.TaskbarNotification;
 using DorlaTor.Converters;
 using DorlaTor.Core;
@@ -17,17 +19,43 @@ using DorlaTor.Helpers;
 using DorlaTor.Messages;
 using DorlaTor.Misc;
 using DorlaTor.SkinManagement;
+using SettingsWindow = DorlaTor.Views.SettingsWindow;
 using NLog;
+using ConnectionStates = DorlaTor.Core.Ipc.Model.ConnectionStates;
 using WebClient = DorlaTor.WebClient;
 
 namespace DorlaTor.ViewModel
 {
-    public class TaskbarIconVm
+    public class TaskbarIconVm : ViewModelBase
     {
         private static Logger Logger = LogManager.GetCurrentClassLogger();
 
         private TaskbarIcon taskbarIcon;
         private readonly Icon welcomeBaloonIcon;
+        private ConnectionStates connectionState = ConnectionStates.Disconnected;
+
+        /// <summary>
+        /// The state of the VPN connection, as the last VpnConnectionMessage told it.
+        /// </summary>
+        public ConnectionStates ConnectionState
+        {
+            get { return connectionState; }
+            private set { Set(ref connectionState, value); }
+        }
+
+        /// <summary>
+        /// A signed-in user has the main page's view model.
+        /// </summary>
+        public bool IsSignedIn => WpfApplication.Current.Context?.MainPageVm != null;
+
+        /// <summary>
+        /// The settings window is owned by the main window, so that is shown first.
+        /// </summary>
+        public ICommand OpenSettingsCommand => new RelayCommand(() =>
+        {
+            AppCommands.ShowWindow();
+            new SettingsWindow { Owner = Application.Current.MainWindow }.ShowDialog();
+        }, () => IsSignedIn);
 
         /// <summary>
         /// The command is rebuilt on every read, and it can only run while the main window is
@@ -53,6 +81,7 @@ namespace DorlaTor.ViewModel
         {
             Messenger.Default.Register<ShowWelcomeBaloonMessage>(this, OnShowWelcomeBaloonMessage);
             Messenger.Default.Register<ShowStandardBaloonMessage>(this, OnShowStandardBaloonMessage);
+            Messenger.Default.Register<VpnConnectionMessage>(this, OnVpnConnectionMessage);
 
             //NOTE: resources from assembly - "pack://application:,,,/[Namespace;component/]Resources/[subfolder/]resourceName"
             //source:https://stackoverflow.com/questions/11579389/loading-an-embedded-icon-resource-dll-to-a-form
@@ -86,6 +115,57 @@ namespace DorlaTor.ViewModel
             {
                 Logger.Warn(ex, "Failed to show standard baloon message.");
             }
+        }
+
+        /// <summary>
+        /// The notifications the profile asks for: a standard balloon when connected or
+        /// disconnected, the dropped-connection warning while reconnecting.
+        /// </summary>
+        private void OnVpnConnectionMessage(VpnConnectionMessage msg)
+        {
+            var previousState = ConnectionState;
+            ConnectionState = msg.ConnectionState;
+            var profile = Settings.current.GetAppProfile();
+
+            if (profile.NotifyOnConAndDiscon && msg.ConnectionState != previousState
+                && (msg.ConnectionState == ConnectionStates.Connected || msg.ConnectionState == ConnectionStates.Disconnected))
+            {
+                Messenger.Default.Send(new ShowStandardBaloonMessage
+                {
+                    Title = msg.ConnectionState == ConnectionStates.Connected ? "Connected" : "Disconnected",
+                    Message = $"{SkinManager.Default.AppDispNameShort} is {(msg.ConnectionState == ConnectionStates.Connected ? "connected" : "disconnected")}.",
+                    IconUri = ConnectionStateToTrayIconConverter.GetRelativeImgResourcePath(msg.ConnectionState)
+                });
+            }
+
+            DispatcherHelper.CheckBeginInvokeOnUI(() =>
+            {
+                try
+                {
+                    if (msg.ConnectionState != ConnectionStates.Reconnecting)
+                    {
+                        taskbarIcon.ClosePopupOfType<ConnectionDroppedWarnVm>();
+                        return;
+                    }
+
+                    if (!profile.NotifyOnReconnect || !Utils.TryGetBaloonView(Utils.UseWin7NotificationStyle()
+                            ? ResKeys.ConnectionDroppedWarnWin7
+                            : ResKeys.ConnectionDroppedWarnWin8, out var baloonView))
+                        return;
+
+                    baloonView.DataContext = new ConnectionDroppedWarnVm
+                    {
+                        Title = "Connection dropped",
+                        Text = $"{SkinManager.Default.AppDispNameShort} is reconnecting.",
+                        BaloonPriority = BaloonPriorities.High
+                    };
+                    taskbarIcon.ShowCustomBaloonAtTopRightCorner(baloonView, PopupAnimation.Slide);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warn(ex, "Failed to show or close the connection dropped baloon.");
+                }
+            });
         }
 
         private static System.Drawing.Icon LoadIconFromResources(string iconPath)
@@ -158,6 +238,8 @@ namespace DorlaTor.ViewModel
         public void Init(TaskbarIcon taskbarIcon)
         {
             this.taskbarIcon = taskbarIcon;
+            // The menu's items are worked out anew each time it opens.
+            taskbarIcon.TrayContextMenuOpen += (sender, args) => RaisePropertyChanged(string.Empty);
         }
     }
 }
