@@ -5,13 +5,14 @@ namespace DorlaTor.Helpers
 {
 	/// <summary>
 	/// Makes a PasswordBox's password bindable: BoundPassword is set into the box, and the box's
-	/// changes are written back to BoundPassword.
+	/// changes are written back to BoundPassword. The default is empty, so that a bound null
+	/// (no password yet) is a change that hooks the box.
 	/// </summary>
 	public static class PasswordHelper
 	{
 		public static readonly DependencyProperty BoundPassword = DependencyProperty.RegisterAttached(
 			"BoundPassword", typeof(string), typeof(PasswordHelper),
-			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
+			new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
 
 		public static string GetBoundPassword(DependencyObject d) => (string)d.GetValue(BoundPassword);
 

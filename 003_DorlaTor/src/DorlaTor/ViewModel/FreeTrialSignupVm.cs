@@ -7,6 +7,8 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using NLog;
 using DorlaTor.Core.WebApiForLorrevex;
+using DorlaTor.Core.Misc;
+using DorlaTor.Core.ParseApi;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Helpers;
 using DorlaTor.Misc;
@@ -221,9 +223,9 @@ namespace DorlaTor.ViewModel
             // SignUp needs the installation id, so it is resolved with the same client first.
             var installationId = ctx.GetOrCreateInstallationId(apiClient);
 
-            var ares = apiClient.SignUp(auth, installationId, Hardware.Current.Id);
+            var ares = apiClient.SignUp(auth, installationId, Hardware.Current.LegacyId);
 
-            if (ares.Status == LorrevexLoginStatus.Success)
+            if (ares.Status == AuthenticationStatus.Success)
             {
                 // after a successful signup either login or signup,
                 // we store a full set of user profile info & session's auth params,

@@ -10,6 +10,8 @@ using NLog;
 using DorlaTor.Helpers;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Core.WebApiForLorrevex;
+using DorlaTor.Core.Misc;
+using DorlaTor.Core.ParseApi;
 using DorlaTor.Misc;
 using DorlaTor.Views;
 using Application = System.Windows.Application;
@@ -325,7 +327,7 @@ namespace DorlaTor.ViewModel
 
                 // Since we want to remain logged in on failure (caused by firewalled api access e.g.) we save the
                 // login data if the login is successful and if the subscription is just expired.
-                if (loginResult.Status == AuthenticationStatus.Ok || loginResult.Status == AuthenticationStatus.Expierd)
+                if (loginResult.Status == AuthenticationStatus.Success || loginResult.Status == AuthenticationStatus.Expierd)
                 {
                     // Remembering the supplied password and credentials
                     settings.ProtectedVpnAccessKey = loginResult.User.VpnUsername.Protect();
@@ -341,7 +343,7 @@ namespace DorlaTor.ViewModel
             // A null result or any status other than Ok or expired counts as failure. Saved auth
             // data is cleared so the next attempt does not retry the same session, and Cancel
             // makes the completion handler re-enable the UI.
-            if (loginResult == null || (loginResult.Status != AuthenticationStatus.Ok && loginResult.Status != AuthenticationStatus.Expierd))
+            if (loginResult == null || (loginResult.Status != AuthenticationStatus.Success && loginResult.Status != AuthenticationStatus.Expierd))
             {
                 e.Cancel = true;
 
