@@ -187,7 +187,7 @@ namespace DorlaTor.ViewModel
 
             // When starting minimized, the first page only sends the welcome balloon and returns,
             // so no automatic login happens on that first showing.
-            if (settings.StartMinimized && firstLoginShowAttempt)
+            if (Settings.current.GetAppProfile().StartMinimized && firstLoginShowAttempt)
             {
                 ThreadPool.QueueUserWorkItem(obj =>{
                     MessengerInstance.Send( new ShowWelcomeBaloonMessage() );
