@@ -4,7 +4,7 @@ using System;
 using System.Linq;
 using System.Runtime.Serialization;
 using DorlaTor.Core.WebApiInterface;
-using DorlaTor.Core.WebApiInterface.AbTests;
+using DorlaTor.Core.ParseApi.AbTests;
 
 namespace DorlaTor.Core.WebApiForLorrevex
 {

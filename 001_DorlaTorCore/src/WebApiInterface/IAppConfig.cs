@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using DorlaTor.Core.WebApiInterface.AbTests;
+using DorlaTor.Core.ParseApi.AbTests;
 
 namespace DorlaTor.Core.WebApiInterface
 {

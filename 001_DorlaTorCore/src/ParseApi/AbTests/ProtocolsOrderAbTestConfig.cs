@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DorlaTor.OpenVPN;
-using DorlaTor.RasVPN;
+using DorlaTor.Core.Vpn;
 
 namespace DorlaTor.Core.ParseApi.AbTests
 {
