@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Data;
 using DorlaTor;
 using DorlaTor.ViewModel;
+using LocationGroups = DorlaTor.ViewModel.Groups.LocationGroups;
 
 /// <summary>
 /// Hides list groups whose name parses to the default LocationGroups value and shows every other

@@ -20,6 +20,8 @@ namespace DorlaTor
 	{
         private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
 
+		private static LocationWindow locationWindow;
+
 		static AppCommands()
 		{
 			// Windows are hidden first because shutting down services can be slow; Quit then
@@ -60,6 +62,27 @@ namespace DorlaTor
 			OpenLocationsWindowCommand = new RelayCommand<MouseButtonEventArgs>(
 				/*Action<MouseButtonEventArgs>*/ args =>
 				{
+					// Handled, so the element underneath does not take the click as well.
+					if (args != null) args.Handled = true;
+
+					var newWin = new LocationWindow
+					{
+						Owner = WpfApplication.Current.MainWindow,
+						DataContext = WpfApplication.Current.Context.MainPageVm
+					};
+
+					// Only one floating window: a second call shows or hides the one already open.
+					var existingWin = Interlocked.CompareExchange(ref locationWindow, newWin, null);
+					if (existingWin != null)
+					{
+						if (existingWin.IsVisible) existingWin.Hide();
+						else existingWin.Show();
+					}
+					else
+					{
+						newWin.Closed += OnLocationsWindowClosed;
+						newWin.Show();
+					}
 				},
 				args => WpfApplication.Current.Context.MainPageVm != null);
 		}
@@ -85,6 +108,10 @@ namespace DorlaTor
 
 		private static void OnLocationsWindowClosed(object sender, EventArgs e)
 		{
+			var win = (LocationWindow)sender;
+			win.Closed -= OnLocationsWindowClosed;
+			// Cleared only if it still holds this window, so one opened meanwhile is kept.
+			Interlocked.CompareExchange(ref locationWindow, null, win);
 		}
 
 		public static void ShowWindow()

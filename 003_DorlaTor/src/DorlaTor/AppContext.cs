@@ -257,7 +257,7 @@ namespace DorlaTor
             Logger.Info("App context ready. Ip:{0}, Country Code: {1}, Region: {2}, Domain name: {3}", GeoIpInfo.Ip, GeoIpInfo.CountryCode, GeoIpInfo.GetRegion(), accessibleDomain);
             // Sent on a background task so message handlers do not run inside context setup.
             System.Threading.Tasks.Task.Run(() => Messenger.Default.Send(new AppContextReadyMessage()));
-            MainPageVm = new MainPageVm() { SmartWidgetData = smartWidgetData };
+            MainPageVm = new MainPageVm(VpnLocations, WebApi.CurrentUser) { SmartWidgetData = smartWidgetData };
         }
         
         public void UpdateVpnLocations()
@@ -270,6 +270,8 @@ namespace DorlaTor
 			configsCache.UpdateCachedConfigs(vpnConfigs, true);
 
 			VpnLocations = new VpnLocations(WebApi.AppConfig, vpnConfigs, GeoIpInfo);
+			// The service builds the locations' OpenVPN config files from their own configs.
+			Wcf.InvokeWcfThenClose<IServiceConfigSvc>(svc => svc.CacheOpenVpnConfigs(VpnLocations.GetOpenVpnConfigsToCache(_user.Username, GetConfigsUpdateTime())));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DorlaTor.Core.Vpn;
+using DorlaTor.Core.WebApiInterface;
 
 namespace DorlaTor
 {
@@ -32,6 +33,22 @@ namespace DorlaTor
 		public static ProtocolType GetProtocolTypeByConnectionType(Type connectionType)
 		{
 			return ProtocolTypesByConnectionType[connectionType];
+		}
+	}
+
+	/// <summary>
+	/// The order in which the best available protocol is looked for: the one the app config's A/B
+	/// test gives.
+	/// </summary>
+	public static class ProtocolsFailoverOrder
+	{
+		/// <summary>
+		/// The connection types in failover order; empty when the app config has none, and then
+		/// LocationVm keeps its own order.
+		/// </summary>
+		public static Type[] GetConnectionTypesInFailoverOrder()
+		{
+			return WebApi.AppConfig?.ProtocolsFailoverOrder?.Order ?? new Type[0];
 		}
 	}
 }

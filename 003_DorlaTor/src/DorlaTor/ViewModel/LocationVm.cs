@@ -365,6 +365,11 @@ namespace DorlaTor.ViewModel
             }
         }
 
+        /// <summary>
+        /// The name the location lists group by.
+        /// </summary>
+        public string GroupName => Group.HeaderText;
+
         public string LocationId => Location.Id;
         public string FlagObjId => Location.FlagObjId;
 

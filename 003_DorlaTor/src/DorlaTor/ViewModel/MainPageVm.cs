@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Command;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Messages;
@@ -21,7 +23,47 @@ namespace DorlaTor.ViewModel
 		private readonly object stateLock = new object();
 		private ConnectionStates connectionState = ConnectionStates.Disconnected;
 
+		/// <summary>
+		/// One view model a location, with its servers for each protocol and its connections made
+		/// in the service; protocols are tried in the app config's failover order.
+		/// </summary>
+		public MainPageVm(VpnLocations vpnLocations, IWebApiUser user)
+		{
+			LocationVm.FailoverOrder = ProtocolsFailoverOrder.GetConnectionTypesInFailoverOrder();
+			foreach (var location in vpnLocations.All)
+			{
+				var flagPosition = vpnLocations.GetFlagPosition(location);
+				var locationVm = new LocationVm(this, location)
+				{
+					IsRecommended = vpnLocations.IsRecommended(location),
+					IsPrivateLocation = vpnLocations.IsPrivate(location),
+					IsFavorite = user.IsFavoriteLocation(location.Id),
+					FlagPx = flagPosition?.X ?? 0,
+					FlagPy = flagPosition?.Y ?? 0
+				};
+				locationVm.SetOpenVPNConfig(vpnLocations.GetOpenVpnConfig(location, user));
+				locationVm.SetIKEv2VPNConfig(vpnLocations.GetRasVpnConfig(location, ProtocolType.IKEv2, user));
+				locationVm.SetL2TPVPNConfig(vpnLocations.GetRasVpnConfig(location, ProtocolType.L2TP, user));
+				locationVm.SetPPTPVPNConfig(vpnLocations.GetRasVpnConfig(location, ProtocolType.PPTP, user));
+				locationVm.Init();
+				locationVm.ConnectionError += (sender, args) => ShowConnectionError(args.ErrorType);
+				Locations.Add(locationVm);
+			}
+
+			ConnectCommand = new RelayCommand<LocationVm>(
+				location => Task.Run(() => location.Connect(Settings.current.GetAppProfile().ProtocolType)),
+				location => location != null);
+			DisconnectCommand = new RelayCommand(() => Task.Run(() => DisconnectAllActiveConnections()));
+		}
+
 		public LocationsVm Locations { get; } = new LocationsVm();
+
+		/// <summary>
+		/// Connects the location given with the protocol the user chose in the settings.
+		/// </summary>
+		public RelayCommand<LocationVm> ConnectCommand { get; }
+
+		public RelayCommand DisconnectCommand { get; }
 
 		public SmartWidgetData SmartWidgetData { get; set; }
 
