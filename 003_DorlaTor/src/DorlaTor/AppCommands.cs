@@ -179,6 +179,7 @@ namespace DorlaTor
 				WindowIcon.SetDefaultIcon();
 				mainViewModel?.OnSignOut();
 				(WpfApplication.Current.Windows.OfType<SettingsWindow>()).FirstOrDefault()?.Close();
+				locationWindow?.Close();
 				// Blocks new logins until the server logout below finishes; the finally block
 				// always reopens them, even if Logout throws.
 				WpfApplication.Current.Context.LoginAllowedEvent.Reset();
