@@ -90,6 +90,8 @@ namespace DorlaTor.Core
 
         public static string ExeDir => Path.GetDirectoryName(ExePath);
 
+        public static string CurrentVersion => Utils.GetCurrentAppVersion.ToString();
+
         /// <summary>
         /// Suffixes are checked from most to least specific, because the UI suffix ".exe" matches
         /// every name. Every companion except the service maps to the service path, not to the UI

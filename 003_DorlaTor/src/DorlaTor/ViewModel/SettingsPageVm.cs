@@ -17,7 +17,7 @@ using DorlaTor.Messages;
 using DorlaTor.Misc;
 using DorlaTor.SkinManagement;
 using DorlaTor.Views;
-using Settings = DorlaTor.Core.Settings;
+using Settings = DorlaTor.Settings;
 
 namespace DorlaTor.ViewModel
 {
@@ -773,7 +773,7 @@ namespace DorlaTor.ViewModel
             this.svcSettingsWriter.SetDnsLeakFix(this.EnableDnsLeakFix);
 
             // The profile is saved once, after all of its fields are assigned.
-            Core.Settings.current.Save();
+            Settings.current.Save();
             this.IsChanged = false;
             this.CloseRequested = true;
 

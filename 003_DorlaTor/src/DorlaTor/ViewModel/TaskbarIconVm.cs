@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net.Cache;
 using System.Windows;
 using System.Windows.Controls.Primitives;
@@ -15,6 +16,7 @@ using GalaSoft.MvvmLight.Threading;
 using Hardcodet.Wpf.TaskbarNotification;
 using DorlaTor.Converters;
 using DorlaTor.Core;
+using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Helpers;
 using DorlaTor.Messages;
 using DorlaTor.Misc;
@@ -47,6 +49,40 @@ namespace DorlaTor.ViewModel
         /// A signed-in user has the main page's view model.
         /// </summary>
         public bool IsSignedIn => WpfApplication.Current.Context?.MainPageVm != null;
+
+        /// <summary>
+        /// An account that is no longer active can only upgrade; the connect item offers that.
+        /// </summary>
+        public bool IsUpgradeRequired => IsSignedIn && !WebApi.CurrentUser.IsAccountActive();
+
+        /// <summary>
+        /// The location the connect item connects to: the selected one, else the first.
+        /// </summary>
+        private LocationVm ConnectLocation
+        {
+            get
+            {
+                var locations = WpfApplication.Current.Context?.MainPageVm?.Locations.ToArray() ?? new LocationVm[0];
+                return locations.FirstOrDefault(l => l.IsSelected) ?? locations.FirstOrDefault();
+            }
+        }
+
+        public string ConnectLocationName => ConnectLocation?.Name ?? string.Empty;
+
+        /// <summary>
+        /// Upgrade opens the upgrade page; otherwise the main page connects when disconnected and
+        /// disconnects in every other state.
+        /// </summary>
+        public ICommand ConnectOrUpgradeCommand => new RelayCommand(() =>
+        {
+            var mainPageVm = WpfApplication.Current.Context.MainPageVm;
+            if (IsUpgradeRequired)
+                Browser.OpenUrl(WebApi.AppConfig.UpgradeUrl);
+            else if (ConnectionState == ConnectionStates.Disconnected)
+                mainPageVm.ConnectCommand.Execute(ConnectLocation);
+            else
+                mainPageVm.DisconnectCommand.Execute(null);
+        }, () => IsSignedIn);
 
         /// <summary>
         /// The settings window is owned by the main window, so that is shown first.

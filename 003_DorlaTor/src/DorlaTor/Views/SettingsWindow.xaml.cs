@@ -68,6 +68,16 @@ namespace DorlaTor.Views
             DevOptsVisibility = Visibility.Collapsed;
             this.InitializeComponent();
 
+            var settingsVm = new SettingsPageVm();
+            DataContext = settingsVm;
+            Protocols = settingsVm.ProtocolDescriptions;
+            // Apply and Cancel ask for the window to close.
+            settingsVm.PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == nameof(SettingsPageVm.CloseRequested) && settingsVm.CloseRequested)
+                    Close();
+            };
+
             MouseLeftButtonUp += SettingsWnd_OnMouseLeftButtonUp;
 
             // Due time and period are both Infinite, so the timer is created disarmed and fires
