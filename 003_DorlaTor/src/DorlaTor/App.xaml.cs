@@ -68,6 +68,8 @@ namespace DorlaTor
 			Icon.ForceCreate();
 
 			WifiListener.Init(Icon);
+			// Protect, on the unsecured Wi-Fi warning, connects as the tray's connect item does.
+			WifiListener.Instance.ProtectionRequested += () => iconVm.ConnectOrUpgradeCommand.Execute(null);
 			// With the service's Wi-Fi notifications on, the listener starts as it does when the
 			// setting is turned on (ServiceSettingsWriter.SetAutoWifiSecurity).
 			ThreadPool.QueueUserWorkItem(st =>
