@@ -1,7 +1,9 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Text;
 using NLog;
@@ -242,12 +244,20 @@ namespace DorlaTor.Core.Extensions
         #region method: StartProcessAsCurrentUser
         /// <summary>
         /// Starts a program for the user, e.g. the client from the service; returns false when it
-        /// could not be started.
+        /// could not be started. On Windows the service runs as LocalSystem in session 0, so the
+        /// program gets the token, environment and desktop of the user logged on at the console;
+        /// elsewhere it runs as this process's user.
         /// </summary>
         public static bool StartProcessAsCurrentUser(string appPath, string cmdLine, string workDir, bool visible)
         {
             try
             {
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    StartProcessInConsoleSession(appPath, cmdLine, workDir, visible);
+                    return true;
+                }
+
                 using (Process.Start(new ProcessStartInfo(appPath, cmdLine)
                 {
                     WorkingDirectory = workDir,
@@ -264,6 +274,81 @@ namespace DorlaTor.Core.Extensions
                 return false;
             }
         }
+
+        private static void StartProcessInConsoleSession(string appPath, string cmdLine, string workDir, bool visible)
+        {
+            if (!WTSQueryUserToken(WTSGetActiveConsoleSessionId(), out var userToken))
+                throw new Win32Exception();
+
+            var environment = IntPtr.Zero;
+            try
+            {
+                if (!CreateEnvironmentBlock(out environment, userToken, false))
+                    throw new Win32Exception();
+
+                var startupInfo = new STARTUPINFO
+                {
+                    cb = Marshal.SizeOf(typeof(STARTUPINFO)),
+                    lpDesktop = @"winsta0\default",
+                    dwFlags = STARTF_USESHOWWINDOW,
+                    wShowWindow = (short)(visible ? SW_SHOW : SW_HIDE)
+                };
+                if (!CreateProcessAsUser(userToken, appPath, $"\"{appPath}\" {cmdLine}", IntPtr.Zero, IntPtr.Zero, false,
+                        CREATE_UNICODE_ENVIRONMENT | (visible ? 0 : CREATE_NO_WINDOW), environment, workDir,
+                        ref startupInfo, out var processInfo))
+                    throw new Win32Exception();
+
+                CloseHandle(processInfo.hThread);
+                CloseHandle(processInfo.hProcess);
+            }
+            finally
+            {
+                if (environment != IntPtr.Zero)
+                    DestroyEnvironmentBlock(environment);
+                CloseHandle(userToken);
+            }
+        }
+
+        private const int STARTF_USESHOWWINDOW = 0x1, SW_HIDE = 0, SW_SHOW = 5;
+        private const int CREATE_UNICODE_ENVIRONMENT = 0x400, CREATE_NO_WINDOW = 0x8000000;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct STARTUPINFO
+        {
+            public int cb;
+            public string lpReserved, lpDesktop, lpTitle;
+            public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
+            public short wShowWindow, cbReserved2;
+            public IntPtr lpReserved2, hStdInput, hStdOutput, hStdError;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct PROCESS_INFORMATION
+        {
+            public IntPtr hProcess, hThread;
+            public int dwProcessId, dwThreadId;
+        }
+
+        [DllImport("kernel32")]
+        private static extern uint WTSGetActiveConsoleSessionId();
+
+        [DllImport("wtsapi32", SetLastError = true)]
+        private static extern bool WTSQueryUserToken(uint sessionId, out IntPtr token);
+
+        [DllImport("userenv", SetLastError = true)]
+        private static extern bool CreateEnvironmentBlock(out IntPtr environment, IntPtr token, bool inherit);
+
+        [DllImport("userenv")]
+        private static extern bool DestroyEnvironmentBlock(IntPtr environment);
+
+        [DllImport("advapi32", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool CreateProcessAsUser(IntPtr token, string applicationName, string commandLine,
+            IntPtr processAttributes, IntPtr threadAttributes, bool inheritHandles, int creationFlags,
+            IntPtr environment, string currentDirectory, ref STARTUPINFO startupInfo,
+            out PROCESS_INFORMATION processInformation);
+
+        [DllImport("kernel32")]
+        private static extern bool CloseHandle(IntPtr handle);
         #endregion
 
         #region method: KillProcess
