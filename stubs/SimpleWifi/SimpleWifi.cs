@@ -1,6 +1,7 @@
 // Stand-in for the SimpleWifi library (a wrapper of Windows' Native Wifi API, wlanapi; not served
-// by any registry). Only the members the service and the client call. This machine has no
-// Wi-Fi adapter: the status stays Disconnected and no access points are seen.
+// by any registry). Only the members the service and the client call. Every Wifi object reports
+// the machine's one adapter; this machine has none, so it is Disconnected and sees no access
+// points until a test sets what it sees (Wifi.SetAdapter).
 using System;
 using System.Collections.Generic;
 using SimpleWifi.Win32.Interop;
@@ -38,11 +39,31 @@ namespace SimpleWifi
 
 	public class Wifi
 	{
-		public WifiStatus ConnectionStatus { get; private set; } = WifiStatus.Disconnected;
+		private static WifiStatus adapterStatus = WifiStatus.Disconnected;
+		private static AccessPoint[] adapterAccessPoints = new AccessPoint[0];
+		private static event EventHandler<WifiStatusEventArgs> AdapterStatusChanged;
+
+		public Wifi()
+		{
+			AdapterStatusChanged += (s, e) => ConnectionStatusChanged?.Invoke(this, e);
+		}
+
+		public WifiStatus ConnectionStatus => adapterStatus;
 
 		public event EventHandler<WifiStatusEventArgs> ConnectionStatusChanged;
 
-		public List<AccessPoint> GetAccessPoints() => new List<AccessPoint>();
+		public List<AccessPoint> GetAccessPoints() => new List<AccessPoint>(adapterAccessPoints);
+
+		/// <summary>
+		/// Sets the adapter's status and the access points it sees, and notifies every Wifi object
+		/// of the status, as Windows notifies each client of a connection or disconnection.
+		/// </summary>
+		public static void SetAdapter(WifiStatus status, params AccessPoint[] accessPoints)
+		{
+			adapterAccessPoints = accessPoints;
+			adapterStatus = status;
+			AdapterStatusChanged?.Invoke(null, new WifiStatusEventArgs(status));
+		}
 	}
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,24 +18,52 @@ namespace DorlaTor.Tests.Service
     /// The whole service, started and (on Dispose) stopped through its Service class; its jobs are
     /// reached in process.
     /// </summary>
-    internal sealed class RunningService : IDisposable
+    public sealed class RunningService : IDisposable
     {
         private readonly DorlaTor.Service.Service service = new DorlaTor.Service.Service();
+        private readonly List<ServiceHost> hosts;
 
         public RunningService()
         {
-            var hosts = Field<List<ServiceHost>>("runningSvcHosts");
+            hosts = Field<List<ServiceHost>>("runningSvcHosts");
             service.Start();
             Assert.True(SpinWait.SpinUntil(() => hosts.Count == 5, TimeSpan.FromSeconds(30)));
-            ConfigSvc = (IServiceConfigSvc)hosts.Single(h => h.SingletonInstance is IServiceConfigSvc).SingletonInstance;
+            ConfigSvc = Get<IServiceConfigSvc>();
         }
 
         public IServiceConfigSvc ConfigSvc { get; }
+
+        public DorlaTor.Service.Service Service => service;
+
+        /// <summary>The service object of the WCF host that serves T.</summary>
+        public T Get<T>() => hosts.Select(h => h.SingletonInstance).OfType<T>().Single();
 
         public T Field<T>(string name) =>
             (T)typeof(DorlaTor.Service.Service).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
 
         public void Dispose() => service.Stop();
+
+        /// <summary>
+        /// Runs code in a new application domain whose base directory, the service's folder, is
+        /// serviceFolder (its "bin" links to the tests' assemblies). There the service's static
+        /// state (its settings, the stand-ins' state) starts afresh as in a new process. Returns
+        /// what the code left in AppDomain.CurrentDomain.SetData("result", ...). The domain stays
+        /// loaded: after unloading such domains, Mono 6.8 aborted in the next one that started the
+        /// service.
+        /// </summary>
+        public static object InNewDomain(string serviceFolder, CrossAppDomainDelegate code)
+        {
+            var bin = Path.Combine(serviceFolder, "bin");
+            if (!Directory.Exists(bin))
+                Process.Start("ln", $"-s \"{AppDomain.CurrentDomain.BaseDirectory}\" \"{bin}\"").WaitForExit();
+
+            var setup = AppDomain.CurrentDomain.SetupInformation;
+            setup.ApplicationBase = serviceFolder;
+            setup.PrivateBinPath = "bin";
+            var domain = AppDomain.CreateDomain("service", null, setup);
+            domain.DoCallBack(code);
+            return domain.GetData("result");
+        }
     }
 
     /// <summary>
