@@ -42,7 +42,7 @@ namespace DorlaTor.Tests.Service
                 using (new RunningService())
                 {
                     Wifi.SetAdapter(WifiStatus.Connected, OpenNetwork("Cafe", true));
-                    WaitForAStart();
+                    WaitForStarts(1);
                 }
             });
 
@@ -57,13 +57,15 @@ namespace DorlaTor.Tests.Service
         {
             RunningService.InNewDomain(serviceFolder, () =>
             {
+                // The service checks the connection once at its start: the first start.
+                Wifi.SetAdapter(WifiStatus.Connected, OpenNetwork("Cafe", true));
                 using (var service = new RunningService())
                 {
+                    WaitForStarts(1);
                     var wifi = service.Get<WifiSvc>();
                     wifi.EnableWifiNotifications(false);
 
-                    // Trusted names are compared ignoring case. (A trusted network first: the
-                    // service's own check at its start, which may run only now, starts nothing.)
+                    // Trusted names are compared ignoring case.
                     wifi.EnableTrustedSsids(true);
                     wifi.SetTrustedSsids(new[] { "Home" });
                     Wifi.SetAdapter(WifiStatus.Connected, OpenNetwork("HOME", true));
@@ -82,11 +84,11 @@ namespace DorlaTor.Tests.Service
                     // Connected, but none of the access points seen is: taken as insecure.
                     Wifi.SetAdapter(WifiStatus.Connected, OpenNetwork("Cafe", false));
                     wifi.CheckCurrentWifiConnectionSecurityAsync().Wait();
-                    WaitForAStart();
+                    WaitForStarts(2);
                 }
             });
 
-            Assert.Equal(new[] { "-startReason:wifiConnected" }, Starts);
+            Assert.Equal(new[] { "-startReason:wifiConnected", "-startReason:wifiConnected" }, Starts);
         }
 
         [Fact]
@@ -125,11 +127,12 @@ namespace DorlaTor.Tests.Service
             Network = new WlanAvailableNetwork { dot11DefaultAuthAlgorithm = Dot11AuthAlgorithm.IEEE80211_Open }
         };
 
-        /// <summary>Waits in the service's domain until the client has noted a start.</summary>
-        private static void WaitForAStart()
+        /// <summary>Waits in the service's domain until the client has noted so many starts.</summary>
+        private static void WaitForStarts(int count)
         {
             var starts = DorlaTor.Service.Utils.GetUiExePath() + ".args";
-            SpinWait.SpinUntil(() => File.Exists(starts) && File.ReadAllText(starts).EndsWith("\n"), TimeSpan.FromSeconds(10));
+            SpinWait.SpinUntil(() => File.Exists(starts) && File.ReadAllText(starts).Count(c => c == '\n') >= count,
+                TimeSpan.FromSeconds(10));
         }
     }
 }
