@@ -28,7 +28,7 @@ namespace DorlaTor.Tests.Service
     [Collection("Service")]
     public class RasVpnJobTests
     {
-        private const string DnsServer = "127.0.6.53";
+        internal const string DnsServer = "127.0.6.53";
         private static readonly IPAddress VpnServer = IPAddress.Parse("127.0.6.9");
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
 
@@ -37,7 +37,7 @@ namespace DorlaTor.Tests.Service
         /// Mono's duplex TCP a callback made outside an operation, as the dialer's are, waits for a
         /// reply that the service's own receive loop takes.)
         /// </summary>
-        private sealed class CallbackChannel : RealProxy, IRemotingTypeInfo
+        internal sealed class CallbackChannel : RealProxy, IRemotingTypeInfo
         {
             private readonly Callback callback;
 
@@ -84,7 +84,7 @@ namespace DorlaTor.Tests.Service
             }
         }
 
-        private static Process StartDnsmasq()
+        internal static Process StartDnsmasq()
         {
             var dnsmasq = Process.Start(new ProcessStartInfo("/usr/sbin/dnsmasq",
                 $"--no-daemon --conf-file=/dev/null --pid-file= --listen-address={DnsServer} --bind-interfaces " +

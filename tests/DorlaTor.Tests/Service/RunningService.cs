@@ -9,7 +9,11 @@ using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using DorlaTor.Core.InterProcCommunication;
+using DorlaTor.Core.Vpn;
+using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Service;
+using DorlaTor.Service.WcfServices;
+using RasVPNConnection = DorlaTor.Service.Vpn.RasVPN.RasVPNConnection;
 using Xunit;
 
 namespace DorlaTor.Tests.Service
@@ -37,6 +41,35 @@ namespace DorlaTor.Tests.Service
 
         /// <summary>The service object of the WCF host that serves T.</summary>
         public T Get<T>() => hosts.Select(h => h.SingletonInstance).OfType<T>().Single();
+
+        /// <summary>
+        /// Adds an L2TP connection to the service's RAS service and connects it as the client does,
+        /// in an operation whose callback channel hands the callbacks to the returned object; its
+        /// server name is resolved by the DNS server RasVpnJobTests starts.
+        /// </summary>
+        public RasVpnJobTests.Callback ConnectRas(string name)
+        {
+            ConfigSvc.SetRuntimeSettings(new ServiceRuntimeSettings { DnsServerIp = RasVpnJobTests.DnsServer });
+            var ras = Get<RasVpnConnectionSvc>();
+            ras.AddL2tpConnection(new RasVPNConfig { Name = name, Address = "l2tp.vpn.test", VpnUsername = "user", Password = "secret", L2tpSec = "psk" });
+            var callback = new RasVpnJobTests.Callback();
+            using (new OperationContextScope((IContextChannel)new RasVpnJobTests.CallbackChannel(callback).GetTransparentProxy()))
+                Assert.True(ras.Connect(name));
+            Assert.Equal(VPNConnectionState.Initializing, callback.Next());
+            Assert.Equal(VPNConnectionState.Connected, callback.Next());
+            WaitUntilCurrentRas(name);
+            return callback;
+        }
+
+        /// <summary>
+        /// Waits until the RAS service counts the connection as its connected one: its own handlers
+        /// do so after the client is told.
+        /// </summary>
+        public void WaitUntilCurrentRas(string name)
+        {
+            var current = typeof(VpnConnectionSvc<RasVPNConnection>).GetField("currentConnectionName", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(SpinWait.SpinUntil(() => (string)current.GetValue(Get<RasVpnConnectionSvc>()) == name, TimeSpan.FromSeconds(10)));
+        }
 
         public T Field<T>(string name) =>
             (T)typeof(DorlaTor.Service.Service).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
