@@ -17,11 +17,15 @@ namespace DorlaTor.Tests.Service
 
         public void Dispose() => settings.Dispose();
 
-        private static bool Tcp(string remote) => NFAPI.TcpConnect(new IPEndPoint(IPAddress.Parse("192.168.1.20"), 50000),
-            new IPEndPoint(IPAddress.Parse(remote), 443), (uint)Process.GetCurrentProcess().Id);
+        private static readonly IPEndPoint Lan = new IPEndPoint(IPAddress.Parse("192.168.1.20"), 50000);
+        private static readonly uint Pid = (uint)Process.GetCurrentProcess().Id;
+
+        private static bool Tcp(string remote) => NFAPI.TcpConnect(Lan, new IPEndPoint(IPAddress.Parse(remote), 443), Pid);
+
+        private static bool Dns(string server) => NFAPI.UdpSend(Lan, new IPEndPoint(IPAddress.Parse(server), 53), Pid);
 
         [Fact]
-        public void WhenTheClientStopsCallingTheServiceDisconnectsTheVpnAndUnblocksTheNetwork()
+        public void WhenTheClientStopsCallingTheServiceDisconnectsTheVpnAndLiftsTheKillSwitchAndDnsLeakFix()
         {
             using (var dnsmasq = RasVpnJobTests.StartDnsmasq())
             using (var service = new RunningService())
@@ -29,6 +33,7 @@ namespace DorlaTor.Tests.Service
                 try
                 {
                     service.ConfigSvc.SetKillSwitchSettings(new KillSwitchSettings { IsKillSwitchEnabled = true });
+                    service.ConfigSvc.EnableDnsLeakFix(true);
                     service.ConnectRas("Monitored");
                     var ras = service.Get<RasVpnConnectionSvc>();
                     Assert.Contains("Monitored", ras.GetActiveRasConnections());
@@ -41,8 +46,8 @@ namespace DorlaTor.Tests.Service
 
                     Assert.True(SpinWait.SpinUntil(() => !ras.GetActiveRasConnections().Contains("Monitored"), TimeSpan.FromSeconds(40)));
                     Assert.True(lastCall.Elapsed >= TimeSpan.FromSeconds(30));
-                    // Then the kill switch is lifted.
-                    Assert.True(SpinWait.SpinUntil(() => Tcp("203.0.113.5"), TimeSpan.FromSeconds(5)));
+                    // Then the kill switch and the DNS leak fix are lifted.
+                    Assert.True(SpinWait.SpinUntil(() => Tcp("203.0.113.5") && Dns("203.0.113.53"), TimeSpan.FromSeconds(5)));
                 }
                 finally
                 {
