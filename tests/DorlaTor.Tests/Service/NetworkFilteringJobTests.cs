@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -95,24 +96,19 @@ namespace DorlaTor.Tests.Service
         [Fact]
         public void SettingsSetThroughTheConfigServiceSurviveARestart()
         {
-            RunInNewAppDomain(SetSettings);
-            Assert.Equal("True True False", RunInNewAppDomain(ReadSettings));
-        }
-
-        /// <summary>
-        /// A new application domain loads the service's settings anew, as a restarted service does.
-        /// </summary>
-        private static string RunInNewAppDomain(CrossAppDomainDelegate run)
-        {
-            var domain = AppDomain.CreateDomain("restarted service", null, AppDomain.CurrentDomain.SetupInformation);
+            // A new application domain with the service's folder loads the settings anew, as a
+            // restarted service does.
+            var serviceFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "filtering-tests-service");
+            Directory.CreateDirectory(serviceFolder);
             try
             {
-                domain.DoCallBack(run);
-                return (string)domain.GetData("result");
+                RunningService.InNewDomain(serviceFolder, SetSettings);
+                Assert.Equal("True True False", RunningService.InNewDomain(serviceFolder, ReadSettings));
             }
             finally
             {
-                AppDomain.Unload(domain);
+                // rm leaves the tests' assemblies that "bin" links to alone.
+                Process.Start("rm", $"-rf \"{serviceFolder}\"").WaitForExit();
             }
         }
 

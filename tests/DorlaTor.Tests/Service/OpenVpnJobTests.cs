@@ -8,9 +8,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.Remoting;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.Threading;
 using DorlaTor.Core.InterProcCommunication;
@@ -224,30 +221,6 @@ namespace DorlaTor.Tests.Service
             public void OnConnectionError(ConnectionErrorType connErrorType) => Errors.Add(connErrorType);
 
             public bool CanReconnect() => false;
-        }
-
-        /// <summary>
-        /// The callback as an open context channel.
-        /// </summary>
-        private class CallbackChannel : RealProxy, IRemotingTypeInfo
-        {
-            private readonly Callback target;
-
-            public CallbackChannel(Callback target) : base(typeof(IContextChannel))
-            {
-                this.target = target;
-            }
-
-            public string TypeName { get; set; }
-
-            public bool CanCastTo(Type type, object o) => type.IsInstanceOfType(target) || type.IsAssignableFrom(typeof(IContextChannel));
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage) msg;
-                var result = call.MethodBase.Name == "get_State" ? CommunicationState.Opened : call.MethodBase.Invoke(target, call.Args);
-                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
-            }
         }
     }
 }

@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Remoting;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.Threading;
 using DorlaTor.Core;
@@ -31,34 +28,6 @@ namespace DorlaTor.Tests.Service
         internal const string DnsServer = "127.0.6.53";
         private static readonly IPAddress VpnServer = IPAddress.Parse("127.0.6.9");
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
-
-        /// <summary>
-        /// The client's callback channel, open, handing the callbacks to the callback object. (Over
-        /// Mono's duplex TCP a callback made outside an operation, as the dialer's are, waits for a
-        /// reply that the service's own receive loop takes.)
-        /// </summary>
-        internal sealed class CallbackChannel : RealProxy, IRemotingTypeInfo
-        {
-            private readonly Callback callback;
-
-            public CallbackChannel(Callback callback) : base(typeof(IContextChannel))
-            {
-                this.callback = callback;
-            }
-
-            public string TypeName { get; set; }
-
-            public bool CanCastTo(Type type, object o) => type.IsInstanceOfType(callback) || type.IsAssignableFrom(typeof(IContextChannel));
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                var result = call.MethodBase.DeclaringType == typeof(IVpnConnectionCallback)
-                    ? call.MethodBase.Invoke(callback, call.Args)
-                    : call.MethodName == "get_State" ? CommunicationState.Opened : (object)null;
-                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
-            }
-        }
 
         public sealed class Callback : IVpnConnectionCallback
         {

@@ -6,6 +6,9 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.Threading;
 using DorlaTor.Core.InterProcCommunication;
@@ -53,7 +56,7 @@ namespace DorlaTor.Tests.Service
             var ras = Get<RasVpnConnectionSvc>();
             ras.AddL2tpConnection(new RasVPNConfig { Name = name, Address = "l2tp.vpn.test", VpnUsername = "user", Password = "secret", L2tpSec = "psk" });
             var callback = new RasVpnJobTests.Callback();
-            using (new OperationContextScope((IContextChannel)new RasVpnJobTests.CallbackChannel(callback).GetTransparentProxy()))
+            using (new OperationContextScope((IContextChannel)new CallbackChannel(callback).GetTransparentProxy()))
                 Assert.True(ras.Connect(name));
             Assert.Equal(VPNConnectionState.Initializing, callback.Next());
             Assert.Equal(VPNConnectionState.Connected, callback.Next());
@@ -150,6 +153,35 @@ namespace DorlaTor.Tests.Service
             }
             else
                 File.WriteAllText(FilePath, fileText);
+        }
+    }
+
+    /// <summary>
+    /// The client's callback channel, open, handing the callbacks to the callback object: put in
+    /// an operation context, it is what the service's GetCallbackChannel gives (Mono hands out the
+    /// context's channel). Over Mono's duplex TCP a callback made outside an operation, as the
+    /// dialer's and openvpn's are, waits for a reply that the service's own receive loop takes.
+    /// </summary>
+    internal sealed class CallbackChannel : RealProxy, IRemotingTypeInfo
+    {
+        private readonly object callback;
+
+        public CallbackChannel(object callback) : base(typeof(IContextChannel))
+        {
+            this.callback = callback;
+        }
+
+        public string TypeName { get; set; }
+
+        public bool CanCastTo(Type type, object o) => type.IsInstanceOfType(callback) || type.IsAssignableFrom(typeof(IContextChannel));
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            var call = (IMethodCallMessage)msg;
+            var result = call.MethodBase.DeclaringType.IsInstanceOfType(callback)
+                ? call.MethodBase.Invoke(callback, call.Args)
+                : call.MethodName == "get_State" ? CommunicationState.Opened : (object)null;
+            return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
         }
     }
 }
