@@ -22,6 +22,25 @@ using Xunit;
 namespace DorlaTor.Tests.Service
 {
     /// <summary>
+    /// The tests that start the whole service, one at a time. Under Mono a stopped service still
+    /// holds pool threads, where its own process would end: each net.pipe listener's accept (five
+    /// in each application domain that opened them) and the wait on the stop event (one a start),
+    /// some 50 by the end of a run. Mono adds pool threads beyond its minimum (the number of cores)
+    /// slowly, the more slowly the more are busy and the busier the CPU: work the services queued
+    /// later (the OpenVPN management connect, KillVpnExe, closing the hosts) waited up to 30 s and
+    /// the tests timed out. The collection, made before its first test, raises the minimum.
+    /// </summary>
+    [CollectionDefinition("Service")]
+    public sealed class ServiceCollection : ICollectionFixture<ServiceCollection>
+    {
+        public ServiceCollection()
+        {
+            ThreadPool.GetMinThreads(out _, out var io);
+            ThreadPool.SetMinThreads(100, io);
+        }
+    }
+
+    /// <summary>
     /// The whole service, started and (on Dispose) stopped through its Service class; its jobs are
     /// reached in process.
     /// </summary>
