@@ -18,6 +18,7 @@ namespace DorlaTor.Service.Vpn
 
 		private readonly Connection connection;
 		private readonly object syncRoot = new object();
+		private readonly object changeLock = new object();
 		private VPNConnectionState connectionState;
 
 		public State(Connection connection)
@@ -51,29 +52,34 @@ namespace DorlaTor.Service.Vpn
 		/// </summary>
 		public VPNConnectionState ChangeState(VPNConnectionState newState)
 		{
-			VPNConnectionState prevState;
-			lock (syncRoot)
+			// One change at a time, its event included, so the events come in the order the
+			// state took.
+			lock (changeLock)
 			{
-				prevState = connectionState;
-				if (newState == VPNConnectionState.Error &&
-					prevState != VPNConnectionState.Stopped && prevState != VPNConnectionState.Error)
+				VPNConnectionState prevState;
+				lock (syncRoot)
 				{
-					Logger.Trace("{0}: Error is not entered from {1}", connection.Name, prevState);
-					return prevState;
+					prevState = connectionState;
+					if (newState == VPNConnectionState.Error &&
+						prevState != VPNConnectionState.Stopped && prevState != VPNConnectionState.Error)
+					{
+						Logger.Trace("{0}: Error is not entered from {1}", connection.Name, prevState);
+						return prevState;
+					}
+
+					connectionState = newState;
 				}
 
-				connectionState = newState;
+				Logger.Info("{0} state changed: {1} -> {2}", connection.Name, prevState, newState);
+
+				// A connection being finalized raises nothing.
+				if (!connection.NoEvents)
+				{
+					StateChanged?.Invoke(this, new StateChangedEventArgs(newState));
+				}
+
+				return prevState;
 			}
-
-			Logger.Info("{0} state changed: {1} -> {2}", connection.Name, prevState, newState);
-
-			// A connection being finalized raises nothing.
-			if (!connection.NoEvents)
-			{
-				StateChanged?.Invoke(this, new StateChangedEventArgs(newState));
-			}
-
-			return prevState;
 		}
 	}
 }
