@@ -73,12 +73,7 @@ namespace SimpleWifi.Win32.Interop
 	public enum Dot11AuthAlgorithm : uint
 	{
 		IEEE80211_Open = 1,
-		IEEE80211_SharedKey = 2,
-		WPA = 3,
-		WPA_PSK = 4,
-		WPA_None = 5,
-		RSNA = 6,
-		RSNA_PSK = 7
+		IEEE80211_SharedKey = 2
 	}
 
 	public struct WlanAvailableNetwork
