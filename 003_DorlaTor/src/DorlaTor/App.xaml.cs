@@ -91,7 +91,8 @@ namespace DorlaTor
 			var window = new Views.NavigationWindow();
 			window.Navigated += (sender, args) => JumplistTasks.RecreateJumpList(args.Content as Page);
 			MainWindow = window;
-			if (window.Visibility == Visibility.Visible)
+			// A new window is Collapsed until shown; its constructor sets Hidden to stay in the tray.
+			if (window.Visibility != Visibility.Hidden)
 			{
 				window.Show();
 			}
