@@ -161,8 +161,6 @@ namespace DorlaTor.Stubs.WebApi
                     return Ok(geoIp);
                 case "GET api/app/config":
                     return Ok(new JObject {["data"] = new JObject {["config"] = data["config"]}});
-                case "GET api/app/probe":
-                    return Ok(new JObject());
                 case "POST api/app/installations":
                     var installationId = (string) body["installationId"];
                     if (string.IsNullOrEmpty(installationId))
@@ -196,6 +194,11 @@ namespace DorlaTor.Stubs.WebApi
                 var expired = Error(401, -1, "Account expired");
                 expired.Account = account;
                 return expired;
+            }
+
+            if (call == "GET api/app/probe")
+            {
+                return Ok(new JObject(), 200, account);
             }
 
             if (call == "GET api/app/auth")

@@ -34,7 +34,7 @@ namespace DorlaTor.Core.Misc
         /// <summary>Converts a (possibly Windows) time zone to its IANA id.</summary>
         public static string ToIana(TimeZoneInfo zone)
         {
-            // TryConvertWindowsIdToIanaId is the built-in fallback.
+            // TimeZoneConverter maps the Windows id to its IANA id.
             if (TZConvert.TryWindowsToIana(zone.Id, out var iana))
             {
                 return iana;

@@ -32,6 +32,8 @@ namespace DorlaTor.Tests.Client
         public void LoginKeepsTheSessionInTheProfileForAQuickLoginUntilSignOut() => standIn.Run(() =>
         {
             var file = Path.Combine(DorlaTorProcess.GetAppDataDirectory(), DorlaTorProcess.GetSettingsXmlFileName());
+            // The user's own settings file is kept aside and put back afterwards.
+            var userFile = File.Exists(file) ? File.ReadAllBytes(file) : null;
             File.Delete(file);
             try
             {
@@ -75,6 +77,8 @@ namespace DorlaTor.Tests.Client
             finally
             {
                 File.Delete(file);
+                if (userFile != null)
+                    File.WriteAllBytes(file, userFile);
             }
         });
 

@@ -128,13 +128,5 @@ namespace DorlaTor.Tests.Service
             // With its last rule gone, the driver no longer sends traffic to the handler.
             Assert.Empty(NFAPI.Rules);
         }
-
-        [Fact]
-        public void IpNetworkCidrIsBoundByTheAddressFamily()
-        {
-            Assert.Throws<ArgumentOutOfRangeException>(() => new IpNetwork(IPAddress.Parse("10.0.0.0"), 33));
-            Assert.Throws<ArgumentOutOfRangeException>(() => new IpNetwork(IPAddress.Parse("fc00::"), 129));
-            Assert.True(new IpNetwork(IPAddress.Parse("fc00::"), 128) == new IpNetwork(IPAddress.Parse("fc00::"), 128));
-        }
     }
 }

@@ -182,7 +182,7 @@ namespace App.Startup
                 return;
             }
 
-            // ShowApplication returns without the ShowWindowCommand call below.
+            // A launch for an unsecured Wi-Fi connection returns without the ShowWindowCommand call below.
             if (ContainsApplication(eventArgs.CommandLine, CmdArgs.StartReasonWifiConnected))
             {
                 return;
@@ -295,7 +295,7 @@ namespace App.Startup
         #endregion
 
         /// <summary>
-        /// Kills all running processes with the given name.
+        /// Kills every other running process named DorlaTor; this process is spared.
         /// </summary>
         private static void KillAllOtherInstances()
         {
