@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Service.RasApi;
@@ -107,6 +108,8 @@ namespace DorlaTor.Tests.Service
             // The session drops (hung up outside the connection): the watcher reports it.
             Session(c.Name).HangUp();
             Assert.Equal(VPNConnectionState.Reconnecting, Next().State);
+            // The reconnect thread rebuilds the entry first, then waits out the delay.
+            Thread.Sleep(TimeSpan.FromSeconds(2));
 
             var disconnected = Stopwatch.StartNew();
             c.Disconnect();
