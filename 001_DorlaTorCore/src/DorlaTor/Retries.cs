@@ -11,18 +11,14 @@ namespace DorlaTor
         /// </summary>
         public static void InvokeWithRetries(Action action, int retries, TimeSpan delay)
         {
-            for (int attempt = 0; ; attempt++)
+            WithRetries(attempt =>
             {
-                try
-                {
-                    action();
-                    return;
-                }
-                catch (Exception) when (attempt < retries)
+                if (attempt > 0)
                 {
                     Thread.Sleep(delay);
                 }
-            }
+                action();
+            }, retries)();
         }
 
         /// <summary>
