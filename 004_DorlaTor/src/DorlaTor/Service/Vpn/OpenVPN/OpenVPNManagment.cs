@@ -25,9 +25,8 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 		private readonly bool releaseHold;
 		private readonly object syncRoot = new object();
 
-		private TcpClient client;
+		private volatile TcpClient client;
 		private StreamWriter writer;
-		private volatile bool connected;
 		private bool authFailed;
 		private IPAddress assignedIp;
 
@@ -63,7 +62,6 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 			{
 				client = tcpClient;
 				writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
-				connected = true;
 			}
 
 			new Thread(() => ReadLines(tcpClient, reader)) { IsBackground = true, Name = "OpenVPN management" }.Start();
@@ -72,7 +70,7 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 			send("state on");
 		}
 
-		public bool isConnected() => connected;
+		public bool isConnected() => client != null;
 
 		/// <summary>
 		/// Asks the process to exit (a SIGTERM through the management interface).
@@ -93,7 +91,6 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 				tcpClient = client;
 				client = null;
 				writer = null;
-				connected = false;
 			}
 
 			tcpClient?.Close();
@@ -175,8 +172,7 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 					{
 						client = null;
 						writer = null;
-						connected = false;
-					}
+							}
 				}
 				tcpClient.Close();
 				Logger.Info("OpenVPN management connection closed");
