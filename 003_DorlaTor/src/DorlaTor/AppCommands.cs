@@ -65,24 +65,21 @@ namespace DorlaTor
 					// Handled, so the element underneath does not take the click as well.
 					if (args != null) args.Handled = true;
 
-					var newWin = new LocationWindow
+					// Only one floating window: a second call shows or hides the one already open.
+					if (locationWindow != null)
+					{
+						if (locationWindow.IsVisible) locationWindow.Hide();
+						else locationWindow.Show();
+						return;
+					}
+
+					locationWindow = new LocationWindow
 					{
 						Owner = WpfApplication.Current.MainWindow,
 						DataContext = WpfApplication.Current.Context.MainPageVm
 					};
-
-					// Only one floating window: a second call shows or hides the one already open.
-					var existingWin = Interlocked.CompareExchange(ref locationWindow, newWin, null);
-					if (existingWin != null)
-					{
-						if (existingWin.IsVisible) existingWin.Hide();
-						else existingWin.Show();
-					}
-					else
-					{
-						newWin.Closed += OnLocationsWindowClosed;
-						newWin.Show();
-					}
+					locationWindow.Closed += OnLocationsWindowClosed;
+					locationWindow.Show();
 				},
 				args => WpfApplication.Current.Context.MainPageVm != null);
 		}
@@ -111,7 +108,7 @@ namespace DorlaTor
 			var win = (LocationWindow)sender;
 			win.Closed -= OnLocationsWindowClosed;
 			// Cleared only if it still holds this window, so one opened meanwhile is kept.
-			Interlocked.CompareExchange(ref locationWindow, null, win);
+			if (locationWindow == win) locationWindow = null;
 		}
 
 		public static void ShowWindow()
