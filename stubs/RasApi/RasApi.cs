@@ -31,6 +31,9 @@ namespace DorlaTor.Service.RasApi
 
 	public class RasException : Exception
 	{
+		/// <summary>ERROR_CANNOT_FIND_PHONEBOOK_ENTRY</summary>
+		internal const int ErrorCannotFindPhonebookEntry = 623;
+
 		public RasException(int errorCode, string message) : base(message)
 		{
 			ErrorCode = errorCode;
@@ -231,8 +234,6 @@ namespace DorlaTor.Service.RasApi
 
 	public class EntryCollection : IEnumerable<Entry>
 	{
-		/// <summary>ERROR_CANNOT_FIND_PHONEBOOK_ENTRY</summary>
-		private const int ErrorCannotFindPhonebookEntry = 623;
 		private readonly PhoneBook owner;
 		private readonly Dictionary<string, Entry> entries;
 
@@ -267,7 +268,7 @@ namespace DorlaTor.Service.RasApi
 			lock (entries)
 			{
 				if (!entries.Remove(name))
-					throw new RasException(ErrorCannotFindPhonebookEntry, "The phone book entry " + name + " does not exist.");
+					throw new RasException(RasException.ErrorCannotFindPhonebookEntry, "The phone book entry " + name + " does not exist.");
 			}
 			return true;
 		}
@@ -492,8 +493,6 @@ namespace DorlaTor.Service.RasApi
 	/// </summary>
 	public class Dialer : IDisposable
 	{
-		/// <summary>ERROR_CANNOT_FIND_PHONEBOOK_ENTRY</summary>
-		private const int ErrorCannotFindPhonebookEntry = 623;
 		/// <summary>ERROR_USER_DISCONNECTION: the session was hung up while it was dialed.</summary>
 		private const int ErrorUserDisconnection = 631;
 		/// <summary>The name of the remote access server did not resolve.</summary>
@@ -537,7 +536,7 @@ namespace DorlaTor.Service.RasApi
 		{
 			Entry entry = PhoneBook.FindEntry(PhoneBookPath, EntryName);
 			if (entry == null)
-				throw new RasException(ErrorCannotFindPhonebookEntry, "The phone book entry " + EntryName + " does not exist.");
+				throw new RasException(RasException.ErrorCannotFindPhonebookEntry, "The phone book entry " + EntryName + " does not exist.");
 
 			var connection = new VpnConnection(entry.Name);
 			lock (syncRoot)

@@ -1,8 +1,7 @@
 // Stand-in for the Topshelf service host (not served by any registry). Only the members the
 // service's start calls. It hosts the service as a console program: start, wait until Ctrl+C,
-// SIGTERM (under Mono) or the end of standard input, then stop. The power, session and shutdown
-// hooks are handed to the service when the host is told of such an event (PowerEvent,
-// SessionChanged, Shutdown), as the service control manager would tell Topshelf.
+// SIGTERM (under Mono) or the end of standard input, then stop. A console has no service control
+// manager to tell of power, session or shutdown events, so their hooks are taken and not called.
 using System;
 using System.Threading;
 
@@ -89,10 +88,7 @@ namespace Topshelf
 	public class HostConfigurator
 	{
 		internal Func<HostControl, object> Create;
-		internal Action<object, HostControl> Start, Stop, Shutdown;
-		internal Func<object, HostControl, PowerEventArguments, bool> Power;
-		internal Action<object, HostControl, SessionChangedArguments> Session;
-		internal bool PowerEvents, SessionChanged, ShutdownEvent;
+		internal Action<object, HostControl> Start, Stop;
 
 		public string ServiceName { get; private set; }
 
@@ -103,16 +99,19 @@ namespace Topshelf
 			Create = hc => s.Factory();
 			Start = (o, hc) => s.Started?.Invoke((T)o);
 			Stop = (o, hc) => s.Stopped?.Invoke((T)o);
-			Power = (o, hc, e) => s.Power?.Invoke((T)o, hc, e) ?? true;
-			Session = (o, hc, e) => s.Session?.Invoke((T)o, hc, e);
-			Shutdown = (o, hc) => s.Shutdown?.Invoke((T)o, hc);
 		}
 
-		public void EnablePowerEvents() => PowerEvents = true;
+		public void EnablePowerEvents()
+		{
+		}
 
-		public void EnableSessionChanged() => SessionChanged = true;
+		public void EnableSessionChanged()
+		{
+		}
 
-		public void EnableShutdown() => ShutdownEvent = true;
+		public void EnableShutdown()
+		{
+		}
 
 		public void RunAsLocalSystem()
 		{
@@ -129,9 +128,6 @@ namespace Topshelf
 	{
 		internal Func<T> Factory;
 		internal Action<T> Started, Stopped;
-		internal Func<T, HostControl, PowerEventArguments, bool> Power;
-		internal Action<T, HostControl, SessionChangedArguments> Session;
-		internal Action<T, HostControl> Shutdown;
 
 		public void ConstructUsing(Func<T> factory) => Factory = factory;
 
@@ -139,11 +135,17 @@ namespace Topshelf
 
 		public void WhenStopped(Action<T> stop) => Stopped = stop;
 
-		public void WhenPowerEvent(Func<T, HostControl, PowerEventArguments, bool> power) => Power = power;
+		public void WhenPowerEvent(Func<T, HostControl, PowerEventArguments, bool> power)
+		{
+		}
 
-		public void WhenSessionChanged(Action<T, HostControl, SessionChangedArguments> session) => Session = session;
+		public void WhenSessionChanged(Action<T, HostControl, SessionChangedArguments> session)
+		{
+		}
 
-		public void WhenShutdown(Action<T, HostControl> shutdown) => Shutdown = shutdown;
+		public void WhenShutdown(Action<T, HostControl> shutdown)
+		{
+		}
 	}
 
 	/// <summary>
@@ -153,7 +155,6 @@ namespace Topshelf
 	{
 		private readonly HostConfigurator config;
 		private readonly ManualResetEvent stopRequested = new ManualResetEvent(false);
-		private object service;
 
 		internal Host(HostConfigurator config)
 		{
@@ -176,6 +177,7 @@ namespace Topshelf
 			});
 			WatchTerminateSignal();
 
+			object service;
 			try
 			{
 				service = config.Create(this);
@@ -199,25 +201,6 @@ namespace Topshelf
 				return TopshelfExitCode.StopServiceFailed;
 			}
 			return TopshelfExitCode.Ok;
-		}
-
-		/// <summary>Hands a power event to the service, if it asked for them.</summary>
-		public bool PowerEvent(PowerEventCode code) =>
-			!config.PowerEvents || service == null || config.Power(service, this, new PowerEventArguments(code));
-
-		/// <summary>Hands a session change to the service, if it asked for them.</summary>
-		public void SessionChanged(SessionChangeReasonCode reason, int sessionId)
-		{
-			if (config.SessionChanged && service != null)
-				config.Session(service, this, new SessionChangedArguments(reason, sessionId));
-		}
-
-		/// <summary>Hands the system shutdown to the service, if it asked for it; then stops.</summary>
-		public void Shutdown()
-		{
-			if (config.ShutdownEvent && service != null)
-				config.Shutdown(service, this);
-			Stop();
 		}
 
 		public void RequestAdditionalTime(TimeSpan timeRemaining)

@@ -219,14 +219,15 @@ namespace DorlaTor.Stubs.WebApi
 
             if (parts.Length == 5 && parts[2] == "vpnlocations" && parts[4] == "favorite")
             {
-                if (Location(parts[3]) == null)
+                var location = Location(parts[3]);
+                if (location == null)
                 {
                     return Error(404, -1, "No such location");
                 }
 
                 if (request.HttpMethod == "POST")
                 {
-                    return Ok(Location(parts[3]), account.Favorites.Add(parts[3]) ? 201 : 200, account);
+                    return Ok(location, account.Favorites.Add(parts[3]) ? 201 : 200, account);
                 }
 
                 if (request.HttpMethod == "DELETE")
