@@ -17,7 +17,7 @@ namespace DorlaTor.Tests.Service
     [Collection("Service")]
     public class NetfilterRulesTests : IDisposable
     {
-        private static readonly uint Pid = (uint)Process.GetCurrentProcess().Id;
+        internal static readonly uint Pid = (uint)Process.GetCurrentProcess().Id;
 
         public NetfilterRulesTests() => Assert.True(Netfilter.Init());
 
@@ -30,13 +30,13 @@ namespace DorlaTor.Tests.Service
         private static IPEndPoint Local(IPAddress remote, string v4 = "192.168.1.20") =>
             new IPEndPoint(IPAddress.Parse(remote.AddressFamily == AddressFamily.InterNetwork ? v4 : "fd00::20"), 50000);
 
-        private static bool Tcp(string remote, int port = 80, uint pid = 0)
+        internal static bool Tcp(string remote, int port = 80, uint pid = 0)
         {
             var address = IPAddress.Parse(remote);
             return NFAPI.TcpConnect(Local(address), new IPEndPoint(address, port), pid == 0 ? Pid : pid);
         }
 
-        private static bool Udp(string remote, int port = 80, string local = "192.168.1.20")
+        internal static bool Udp(string remote, int port = 80, string local = "192.168.1.20")
         {
             var address = IPAddress.Parse(remote);
             return NFAPI.UdpSend(Local(address, local), new IPEndPoint(address, port), Pid);

@@ -9,6 +9,7 @@ using DorlaTor.Core.Vpn;
 using DorlaTor.Service.WcfServices;
 using nfapinet;
 using Xunit;
+using static DorlaTor.Tests.Service.NetfilterRulesTests;
 
 namespace DorlaTor.Tests.Service
 {
@@ -19,16 +20,10 @@ namespace DorlaTor.Tests.Service
     [Collection("Service")]
     public class NetworkFilteringJobTests : IDisposable
     {
-        private static readonly IPEndPoint Lan = new IPEndPoint(IPAddress.Parse("192.168.1.20"), 50000);
         private static readonly IPAddress VpnServer = IPAddress.Parse("198.51.100.7");
-        private static readonly uint Pid = (uint)Process.GetCurrentProcess().Id;
         private readonly SettingsRestorer settings = new SettingsRestorer();
 
         public void Dispose() => settings.Dispose();
-
-        private static bool Tcp(string remote, int port) => NFAPI.TcpConnect(Lan, new IPEndPoint(IPAddress.Parse(remote), port), Pid);
-
-        private static bool Udp(string remote, int port) => NFAPI.UdpSend(Lan, new IPEndPoint(IPAddress.Parse(remote), port), Pid);
 
         [Fact]
         public void KillSwitchBlocksAllButTheVpnServerAndLoopbackWhenTheConnectionDrops()

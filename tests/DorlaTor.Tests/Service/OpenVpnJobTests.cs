@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
@@ -57,10 +56,7 @@ namespace DorlaTor.Tests.Service
                 OpenVpnConfigTemplate = peer.ClientTemplate
             };
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var address = $"net.tcp://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/IOpenVpnConnectionSvc";
-            probe.Stop();
+            var address = $"net.tcp://127.0.0.1:{RunningService.FreePort()}/IOpenVpnConnectionSvc";
             host = new ServiceHost(svc);
             host.AddServiceEndpoint(typeof(IOpenVpnConnectionSvc), new NetTcpBinding(SecurityMode.None), address);
             host.Open();
@@ -165,16 +161,8 @@ namespace DorlaTor.Tests.Service
 
         private T InProcess<T>(Func<IOpenVpnConnectionSvc, T> call)
         {
-            var previous = OperationContext.Current;
-            OperationContext.Current = new OperationContext((IContextChannel) new CallbackChannel(callback).GetTransparentProxy());
-            try
-            {
+            using (new OperationContextScope((IContextChannel) new CallbackChannel(callback).GetTransparentProxy()))
                 return call(svc);
-            }
-            finally
-            {
-                OperationContext.Current = previous;
-            }
         }
 
         private VPNConnectionState Next()

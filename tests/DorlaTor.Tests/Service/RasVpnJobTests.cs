@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using DorlaTor.Core;
@@ -71,15 +70,6 @@ namespace DorlaTor.Tests.Service
             return dnsmasq;
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public void Ikev2L2tpAndPptpConnectionsAreAddedConnectedQueriedAndDisconnected()
         {
@@ -87,10 +77,10 @@ namespace DorlaTor.Tests.Service
             using (var service = new RunningService())
             {
                 service.ConfigSvc.SetRuntimeSettings(new ServiceRuntimeSettings { DnsServerIp = DnsServer });
-                var svc = service.Field<RasVpnConnectionSvc>("rasVpnConnectionSvc");
+                var svc = service.Get<RasVpnConnectionSvc>();
                 var callback = new Callback();
                 var channel = (IContextChannel)new CallbackChannel(callback).GetTransparentProxy();
-                var address = $"net.tcp://127.0.0.1:{FreePort()}/{nameof(IRasVpnConnectionSvc)}";
+                var address = $"net.tcp://127.0.0.1:{RunningService.FreePort()}/{nameof(IRasVpnConnectionSvc)}";
                 var binding = new NetTcpBinding(SecurityMode.None);
                 var host = new ServiceHost(svc);
                 host.AddServiceEndpoint(typeof(IRasVpnConnectionSvc), binding, address);

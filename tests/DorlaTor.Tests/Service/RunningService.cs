@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
@@ -91,6 +92,16 @@ namespace DorlaTor.Tests.Service
         {
             var current = typeof(VpnConnectionSvc<RasVPNConnection>).GetField("currentConnectionName", BindingFlags.NonPublic | BindingFlags.Instance);
             Assert.True(SpinWait.SpinUntil(() => (string)current.GetValue(Get<RasVpnConnectionSvc>()) == name, TimeSpan.FromSeconds(10)));
+        }
+
+        /// <summary>A loopback port that no one listens on.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public T Field<T>(string name) =>

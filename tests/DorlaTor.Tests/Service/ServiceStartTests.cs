@@ -1,9 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.ServiceModel;
-using System.Threading;
 using nfapinet;
 using Xunit;
 
@@ -15,13 +12,10 @@ namespace DorlaTor.Tests.Service
         [Fact]
         public void StartOpensTheFiveWcfHostsAndStopClosesThem()
         {
-            var service = new DorlaTor.Service.Service();
-            var hosts = (List<ServiceHost>)typeof(DorlaTor.Service.Service)
-                .GetField("runningSvcHosts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
-
-            service.Start();
-            // The hosts are opened on the thread pool, after Start returns.
-            Assert.True(SpinWait.SpinUntil(() => hosts.Count == 5, TimeSpan.FromSeconds(30)));
+            // Started as RunningService does: the five hosts are opened on the thread pool, after
+            // Start returns.
+            var service = new RunningService();
+            var hosts = service.Field<List<ServiceHost>>("runningSvcHosts");
             Assert.NotNull(NFAPI.EventHandler);
 
             var contracts = new[] { "IWifiSvc", "IRasVpnConnectionSvc", "IOpenVpnConnectionSvc", "IServiceConfigSvc", "IServiceMonitorSvc" };
@@ -30,7 +24,7 @@ namespace DorlaTor.Tests.Service
             Assert.Equal(contracts.Select(c => $"net.pipe://localhost/DorlaTor/{c}/{c}"),
                 hosts.Select(h => h.Description.Endpoints.Single().Address.Uri.ToString()));
 
-            service.Stop();
+            service.Dispose();
             Assert.All(hosts, h => Assert.Equal(CommunicationState.Closed, h.State));
             Assert.Null(NFAPI.EventHandler);
         }

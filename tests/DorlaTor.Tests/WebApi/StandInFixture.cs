@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Xml.Linq;
 using DorlaTor.Stubs.WebApi;
 using Xunit;
@@ -47,11 +45,7 @@ namespace DorlaTor.Tests.WebApi
 
         public static Uri FreeLoopbackHost()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
-            return new Uri($"http://127.0.0.1:{port}/");
+            return new Uri($"http://127.0.0.1:{Service.RunningService.FreePort()}/");
         }
 
         public void Run(CrossAppDomainDelegate test)
