@@ -1,7 +1,8 @@
 // Stand-in for the Topshelf service host (not served by any registry). Only the members the
 // service's start calls. It hosts the service as a console program: start, wait until Ctrl+C,
 // SIGTERM (under Mono) or the end of standard input, then stop. A console has no service control
-// manager to tell of power, session or shutdown events, so their hooks are taken and not called.
+// manager: Host's PowerEvent, SessionChanged and Shutdown are where one would tell the host of such
+// an event, which it hands to the service's hooks, each only when the matching Enable... was called.
 using System;
 using System.Threading;
 
@@ -88,7 +89,10 @@ namespace Topshelf
 	public class HostConfigurator
 	{
 		internal Func<HostControl, object> Create;
-		internal Action<object, HostControl> Start, Stop;
+		internal Action<object, HostControl> Start, Stop, Shutdown;
+		internal Func<object, HostControl, PowerEventArguments, bool> Power;
+		internal Action<object, HostControl, SessionChangedArguments> Session;
+		internal bool PowerEvents, SessionChanged, ShutdownEvent;
 
 		public string ServiceName { get; private set; }
 
@@ -99,19 +103,16 @@ namespace Topshelf
 			Create = hc => s.Factory();
 			Start = (o, hc) => s.Started?.Invoke((T)o);
 			Stop = (o, hc) => s.Stopped?.Invoke((T)o);
+			Power = (o, hc, e) => s.Power?.Invoke((T)o, hc, e) ?? true;
+			Session = (o, hc, e) => s.Session?.Invoke((T)o, hc, e);
+			Shutdown = (o, hc) => s.Shutdown?.Invoke((T)o, hc);
 		}
 
-		public void EnablePowerEvents()
-		{
-		}
+		public void EnablePowerEvents() => PowerEvents = true;
 
-		public void EnableSessionChanged()
-		{
-		}
+		public void EnableSessionChanged() => SessionChanged = true;
 
-		public void EnableShutdown()
-		{
-		}
+		public void EnableShutdown() => ShutdownEvent = true;
 
 		public void RunAsLocalSystem()
 		{
@@ -128,6 +129,9 @@ namespace Topshelf
 	{
 		internal Func<T> Factory;
 		internal Action<T> Started, Stopped;
+		internal Func<T, HostControl, PowerEventArguments, bool> Power;
+		internal Action<T, HostControl, SessionChangedArguments> Session;
+		internal Action<T, HostControl> Shutdown;
 
 		public void ConstructUsing(Func<T> factory) => Factory = factory;
 
@@ -135,17 +139,11 @@ namespace Topshelf
 
 		public void WhenStopped(Action<T> stop) => Stopped = stop;
 
-		public void WhenPowerEvent(Func<T, HostControl, PowerEventArguments, bool> power)
-		{
-		}
+		public void WhenPowerEvent(Func<T, HostControl, PowerEventArguments, bool> power) => Power = power;
 
-		public void WhenSessionChanged(Action<T, HostControl, SessionChangedArguments> session)
-		{
-		}
+		public void WhenSessionChanged(Action<T, HostControl, SessionChangedArguments> session) => Session = session;
 
-		public void WhenShutdown(Action<T, HostControl> shutdown)
-		{
-		}
+		public void WhenShutdown(Action<T, HostControl> shutdown) => Shutdown = shutdown;
 	}
 
 	/// <summary>
@@ -155,6 +153,7 @@ namespace Topshelf
 	{
 		private readonly HostConfigurator config;
 		private readonly ManualResetEvent stopRequested = new ManualResetEvent(false);
+		private object service;
 
 		internal Host(HostConfigurator config)
 		{
@@ -177,7 +176,6 @@ namespace Topshelf
 			});
 			WatchTerminateSignal();
 
-			object service;
 			try
 			{
 				service = config.Create(this);
@@ -208,6 +206,24 @@ namespace Topshelf
 		}
 
 		public void Stop() => stopRequested.Set();
+
+		/// <summary>Hands a power event to the service, if it asked for them.</summary>
+		public bool PowerEvent(PowerEventCode code) =>
+			!config.PowerEvents || service == null || config.Power(service, this, new PowerEventArguments(code));
+
+		/// <summary>Hands a session change to the service, if it asked for them.</summary>
+		public void SessionChanged(SessionChangeReasonCode reason, int sessionId)
+		{
+			if (config.SessionChanged && service != null)
+				config.Session(service, this, new SessionChangedArguments(reason, sessionId));
+		}
+
+		/// <summary>Hands the system's shutdown to the service, if it asked for it.</summary>
+		public void Shutdown()
+		{
+			if (config.ShutdownEvent && service != null)
+				config.Shutdown(service, this);
+		}
 
 		/// <summary>
 		/// Under Mono, SIGTERM ends the process unless a handler is installed; Mono.Posix's

@@ -11,13 +11,11 @@ using Xunit;
 namespace DorlaTor.Tests.Service
 {
     /// <summary>
-    /// The service's power, session and shutdown hooks, called as Topshelf calls them.
+    /// Power, session and shutdown events handed to the service through the host its start builds.
     /// </summary>
     [Collection("Service")]
     public class PowerAndSessionTests
     {
-        private static readonly HostControl Host = HostFactory.New(Program.Configure);
-
         private static bool Monitoring(RunningService service)
         {
             var monitor = service.Get<IServiceMonitorSvc>();
@@ -27,8 +25,9 @@ namespace DorlaTor.Tests.Service
         [Fact]
         public void SuspendEndsTheVpnConnectionAndResumeOrAFailedSuspendQueryReconnectsItAndShutdownEndsIt()
         {
+            var host = HostFactory.New(Program.Configure);
             using (var dnsmasq = RasVpnJobTests.StartDnsmasq())
-            using (var service = new RunningService())
+            using (var service = new RunningService(host))
             {
                 try
                 {
@@ -42,13 +41,13 @@ namespace DorlaTor.Tests.Service
                         (PowerEventCode.QuerySuspend, PowerEventCode.QuerySuspendFailed)
                     })
                     {
-                        Assert.True(service.Service.OnPowerEvent(Host, new PowerEventArguments(suspend)));
+                        Assert.True(host.PowerEvent(suspend));
                         Assert.Equal(VPNConnectionState.Stopping, callback.Next());
                         Assert.Equal(VPNConnectionState.Stopped, callback.Next());
                         Assert.False(Monitoring(service));
                         Assert.DoesNotContain("Suspended", ras.GetActiveRasConnections());
 
-                        Assert.True(service.Service.OnPowerEvent(Host, new PowerEventArguments(resume)));
+                        Assert.True(host.PowerEvent(resume));
                         Assert.Equal(VPNConnectionState.Reconnecting, callback.Next());
                         Assert.Equal(VPNConnectionState.Connected, callback.Next());
                         service.WaitUntilCurrentRas("Suspended");
@@ -56,7 +55,7 @@ namespace DorlaTor.Tests.Service
                         Assert.Contains("Suspended", ras.GetActiveRasConnections());
                     }
 
-                    service.Service.OnShutdown(Host);
+                    host.Shutdown();
                     Assert.False(Monitoring(service));
                     Assert.DoesNotContain("Suspended", ras.GetActiveRasConnections());
                 }
@@ -70,7 +69,8 @@ namespace DorlaTor.Tests.Service
         [Fact]
         public void LockAndLogoffStopMonitoringTheClientAndUnlockAndLogonStartIt()
         {
-            using (var service = new RunningService())
+            var host = HostFactory.New(Program.Configure);
+            using (var service = new RunningService(host))
             {
                 // Started at the end of the service's start.
                 Assert.True(SpinWait.SpinUntil(() => Monitoring(service), TimeSpan.FromSeconds(10)));
@@ -81,7 +81,7 @@ namespace DorlaTor.Tests.Service
                     (SessionChangeReasonCode.SessionLogoff, false), (SessionChangeReasonCode.SessionLogon, true)
                 })
                 {
-                    service.Service.OnSessionChanged(new SessionChangedArguments(reason, 1));
+                    host.SessionChanged(reason, 1);
                     Assert.Equal(monitoring, Monitoring(service));
                 }
             }

@@ -12,12 +12,14 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using DorlaTor.Core.InterProcCommunication;
 using DorlaTor.Core.Vpn;
 using DorlaTor.Core.WebApiInterface;
 using DorlaTor.Service;
 using DorlaTor.Service.WcfServices;
 using RasVPNConnection = DorlaTor.Service.Vpn.RasVPN.RasVPNConnection;
+using Topshelf;
 using Xunit;
 
 namespace DorlaTor.Tests.Service
@@ -42,25 +44,46 @@ namespace DorlaTor.Tests.Service
     }
 
     /// <summary>
-    /// The whole service, started and (on Dispose) stopped through its Service class; its jobs are
-    /// reached in process.
+    /// The whole service, started and (on Dispose) stopped through its Service class, or run by the
+    /// host its start builds (HostFactory.New(Program.Configure)); its jobs are reached in process.
     /// </summary>
     public sealed class RunningService : IDisposable
     {
-        private readonly DorlaTor.Service.Service service = new DorlaTor.Service.Service();
+        private readonly DorlaTor.Service.Service service;
         private readonly List<ServiceHost> hosts;
+        private readonly Host host;
+        private readonly Task<TopshelfExitCode> run;
 
-        public RunningService()
+        public RunningService() : this(null)
         {
+        }
+
+        /// <summary>
+        /// With a host, the host runs the service on a thread of its own, with a standard input
+        /// that stays open (the host stops at its end), until Dispose stops it.
+        /// </summary>
+        public RunningService(Host host)
+        {
+            this.host = host;
+            if (host == null)
+            {
+                service = new DorlaTor.Service.Service();
+                service.Start();
+            }
+            else
+            {
+                Console.SetIn(new OpenInput());
+                run = Task.Factory.StartNew(host.Run, TaskCreationOptions.LongRunning);
+                var hosted = typeof(Host).GetField("service", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True(SpinWait.SpinUntil(() => hosted.GetValue(host) != null, TimeSpan.FromSeconds(30)));
+                service = (DorlaTor.Service.Service)hosted.GetValue(host);
+            }
             hosts = Field<List<ServiceHost>>("runningSvcHosts");
-            service.Start();
             Assert.True(SpinWait.SpinUntil(() => hosts.Count == 5, TimeSpan.FromSeconds(30)));
             ConfigSvc = Get<IServiceConfigSvc>();
         }
 
         public IServiceConfigSvc ConfigSvc { get; }
-
-        public DorlaTor.Service.Service Service => service;
 
         /// <summary>The service object of the WCF host that serves T.</summary>
         public T Get<T>() => hosts.Select(h => h.SingletonInstance).OfType<T>().Single();
@@ -107,7 +130,16 @@ namespace DorlaTor.Tests.Service
         public T Field<T>(string name) =>
             (T)typeof(DorlaTor.Service.Service).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
 
-        public void Dispose() => service.Stop();
+        public void Dispose()
+        {
+            if (host == null)
+                service.Stop();
+            else
+            {
+                host.Stop();
+                Assert.Equal(TopshelfExitCode.Ok, run.Result);
+            }
+        }
 
         /// <summary>
         /// Runs code in a new application domain whose base directory, the service's folder, is
@@ -129,6 +161,16 @@ namespace DorlaTor.Tests.Service
             var domain = AppDomain.CreateDomain("service", null, setup);
             domain.DoCallBack(code);
             return domain.GetData("result");
+        }
+    }
+
+    /// <summary>A standard input that is never at its end.</summary>
+    internal sealed class OpenInput : TextReader
+    {
+        public override int Read()
+        {
+            Thread.Sleep(Timeout.Infinite);
+            return -1;
         }
     }
 

@@ -172,7 +172,7 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 					{
 						client = null;
 						writer = null;
-							}
+					}
 				}
 				tcpClient.Close();
 				Logger.Info("OpenVPN management connection closed");
