@@ -62,7 +62,7 @@ namespace DorlaTor.Tests.Service
         /// With a host, the host runs the service on a thread of its own, with a standard input
         /// that stays open (the host stops at its end), until Dispose stops it.
         /// </summary>
-        public RunningService(Host host)
+        internal RunningService(Host host)
         {
             this.host = host;
             if (host == null)
