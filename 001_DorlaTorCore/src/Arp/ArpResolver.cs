@@ -125,10 +125,12 @@ public class ArpResolver
             case AddressFamily.InterNetwork:
                 // GetAddressBytes is in network order, and ToUInt32 reads it in host order,
                 // keeping the bytes as sin_addr expects them in memory.
+                target.Address.Ipv4.sin_family = (ushort)AddressFamily.InterNetwork;
                 target.Address.Ipv4.sin_addr = BitConverter.ToUInt32(ipAddress.GetAddressBytes());
                 addressType = System.Net.NetworkInformation.NetworkInterfaceComponent.IPv4;
                 break;
             case AddressFamily.InterNetworkV6:
+                target.Address.Ipv6.sin_family = (ushort)AddressFamily.InterNetworkV6;
                 ipAddress.GetAddressBytes().CopyTo(target.Address.Ipv6.sin6_addr.Byte, 0);
                 addressType = System.Net.NetworkInformation.NetworkInterfaceComponent.IPv6;
                 break;
