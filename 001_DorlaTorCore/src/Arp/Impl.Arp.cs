@@ -87,6 +87,8 @@ internal struct MIB_IPNET_ROW2
     public uint PhysicalAddressLength;
     [MarshalAs(UnmanagedType.U1)]
     public byte State;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+    private byte[] StatePadding;
     [MarshalAs(UnmanagedType.U1)]
     public byte Flags;
     [MarshalAs(UnmanagedType.U4)]
