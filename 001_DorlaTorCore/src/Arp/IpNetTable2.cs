@@ -44,8 +44,8 @@ public class IpNetTable2
 
     public IpNetRow2? GetRowByIp(IPAddress address, bool nonZeroPhysicalAddress = true)
     {
-        // Every row with a matching address passes the filter whatever the flag, as each inner
-        // path returns true.
+        // Every row with a matching address passes the filter, unless the flag is set and the row
+        // has no non-zero hardware address.
         var rows = _items.FindAll((row) =>
         {
             if (row != null && row.Address != null && row.Address.Equals(address))
@@ -60,7 +60,7 @@ public class IpNetTable2
                         }
                     }
                 }
-                return true;
+                return !nonZeroPhysicalAddress;
             }
             return false;
         });
