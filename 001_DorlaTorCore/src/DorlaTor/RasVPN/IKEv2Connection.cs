@@ -62,7 +62,7 @@ namespace DorlaTor.RasVPN
                     // Nothing is raised if the IP projection is missing.
                     if (ipInfo != null)
                     {
-                        RaiseVpnServerAddressResolved(ipInfo.IPAddress);
+                        RaiseVpnServerAddressResolved(ipInfo.ServerIPAddress);
                     }
                 }
             }
