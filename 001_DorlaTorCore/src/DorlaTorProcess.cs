@@ -94,8 +94,7 @@ namespace DorlaTor.Core
 
         /// <summary>
         /// Suffixes are checked from most to least specific, because the UI suffix ".exe" matches
-        /// every name. Every companion except the service maps to the service path, not to the UI
-        /// path.
+        /// every name. Every companion maps to the UI path.
         /// </summary>
         public static string UiExePath
         {
@@ -109,17 +108,17 @@ namespace DorlaTor.Core
 
                 if (ExePath.EndsWith(CliSuffixWithExtension, StringComparison.OrdinalIgnoreCase))
                 {
-                    return ExePath.Replace(CliSuffixWithExtension, ServiceSuffixWithExtension, StringComparison.OrdinalIgnoreCase);
+                    return ExePath.Replace(CliSuffixWithExtension, UiSuffixWithExtension, StringComparison.OrdinalIgnoreCase);
                 }
 
                 if (ExePath.EndsWith(HelperServiceSuffixWithExtension, StringComparison.OrdinalIgnoreCase))
                 {
-                    return ExePath.Replace(HelperServiceSuffixWithExtension, ServiceSuffixWithExtension, StringComparison.OrdinalIgnoreCase);
+                    return ExePath.Replace(HelperServiceSuffixWithExtension, UiSuffixWithExtension, StringComparison.OrdinalIgnoreCase);
                 }
 
                 if (ExePath.EndsWith(WgHostSuffixWithExtension, StringComparison.OrdinalIgnoreCase))
                 {
-                    return ExePath.Replace(WgHostSuffixWithExtension, ServiceSuffixWithExtension, StringComparison.OrdinalIgnoreCase);
+                    return ExePath.Replace(WgHostSuffixWithExtension, UiSuffixWithExtension, StringComparison.OrdinalIgnoreCase);
                 }
 
                 // In case we were unable to get actual UI path, return actual path and hope the best...
