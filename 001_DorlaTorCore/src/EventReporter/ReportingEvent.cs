@@ -341,7 +341,7 @@ namespace DorlaTor.Core.EventReporter
                             Namespace = "DorlaTor.Core.Snowplow",
                             AppId = $"{DorlaTorProcess.ProductName.ToLower()}-win",
                             Platform = PLATFORM,
-                            Dtm = ((int)((EventTime).Subtract(new DateTime(1970, 1, 1))).TotalSeconds).ToString(),
+                            Dtm = new DateTimeOffset(EventTime).ToUnixTimeMilliseconds().ToString(),
                             TimeZone = TimeZoneIds.LocalIana,
                             Event = UNSTRUCTURED_EVENT,
                             Eid = Guid.NewGuid().ToString().ToLower(),
