@@ -101,7 +101,7 @@ public static class SnowplowEventExtensions
             string actualStr = lpMsgBufActual.ToString().TrimEnd(' ', '.', '\r', '\n');
             string englishStr = lpMsgBufEn.ToString().TrimEnd(' ', '.', '\r', '\n');
 
-            if (actualStr == englishStr)
+            if (actualStr == englishStr || englishStr.Length == 0)
             {
                 return originalException.Message;
             }
