@@ -21,7 +21,7 @@ namespace DorlaTor.Core.Extensions
         {
             // A 32-bit process on 64-bit Windows is redirected from System32 to SysWOW64, so
             // "sysnative" is used to reach the 64-bit PowerShell and its networking cmdlets.
-            string powershellPath = $"%SystemRoot%\\{(Environment.Is64BitProcess ? "System32" : "sysnative")}\\WindowsPowerShell\\v1.0\\powershell.exe";
+            string powershellPath = $"%SystemRoot%\\{(!Environment.Is64BitProcess && Environment.Is64BitOperatingSystem ? "sysnative" : "System32")}\\WindowsPowerShell\\v1.0\\powershell.exe";
 
             // The cmdlet name goes first so PowerShell treats the remaining arguments as its
             // parameters; a null parameter list runs the cmdlet with none.
