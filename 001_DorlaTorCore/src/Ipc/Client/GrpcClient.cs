@@ -49,7 +49,7 @@ namespace DorlaTor.Core.Ipc.Client
                 // The lock makes sure concurrent first callers create only one channel.
                 lock (_lock)
                 {
-                    if (_channel == null)
+                    if (_channel == null || _connected == false)
                     {
                         bool tcpPortChanged = false;
                         if (_connected == false)
@@ -166,8 +166,14 @@ namespace DorlaTor.Core.Ipc.Client
             Func<TStreamingHub, Task> rpcCall) where TStreamingHub : IStreamingHub<TStreamingHub, TReceiver>
         {
             var hub = await StreamingHubClient.ConnectAsync<TStreamingHub, TReceiver>(Channel, receiver);
-            await rpcCall(hub);
-            await Task.WhenAll(hub.DisposeAsync(), hub.WaitForDisconnect());
+            try
+            {
+                await rpcCall(hub);
+            }
+            finally
+            {
+                await Task.WhenAll(hub.DisposeAsync(), hub.WaitForDisconnect());
+            }
         }
 
         public static async Task<TResult> InvokeHubAsync<TStreamingHub, TReceiver, TResult>(
@@ -281,7 +287,7 @@ namespace DorlaTor.Core.Ipc.Client
             TClient client = MagicOnionClient.Create<TClient>(Channel);
             if (timeout.HasValue)
             {
-                client.WithDeadline(DateTime.UtcNow.Add(timeout.Value));
+                client = client.WithDeadline(DateTime.UtcNow.Add(timeout.Value));
             }
 
             if (typeof(TClient).IsInterface)
