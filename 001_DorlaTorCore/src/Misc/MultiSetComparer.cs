@@ -92,8 +92,8 @@ namespace DorlaTor.Core.Misc
         }
 
         /// <summary>
-        /// Sorting makes the hash independent of order, so equal multisets hash equally; OrderBy
-        /// throws when T has no default ordering.
+        /// Sorting the element hashes makes the hash independent of order, so equal multisets hash
+        /// equally.
         /// </summary>
         public int GetHashCode(IEnumerable<T> enumerable)
         {
@@ -102,9 +102,9 @@ namespace DorlaTor.Core.Misc
 
             // Not the greatest hash algorithm, but should be sufficient for this...
             int hash = 17;
-            foreach (var item in enumerable.OrderBy(x => x))
+            foreach (var itemHash in enumerable.Select(x => x == null ? 42 : m_comparer.GetHashCode(x)).OrderBy(h => h))
             {
-                hash = hash * 23 + (item == null ? 42 : item.GetHashCode());
+                hash = hash * 23 + itemHash;
             }
             return hash;
         }
