@@ -92,41 +92,41 @@ namespace DorlaTor.Core.Native.Power
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct SYSTEM_POWER_CAPABILITIES
         {
-            public bool PowerButtonPresent;
-            public bool SleepButtonPresent;
-            public bool LidPresent;
-            public bool SystemS1;
-            public bool SystemS2;
-            public bool SystemS3;
-            public bool SystemS4;
-            public bool SystemS5;
-            public bool HiberFilePresent;
-            public bool FullWake;
-            public bool VideoDimPresent;
-            public bool ApmPresent;
-            public bool UpsPresent;
-            public bool ThermalControl;
-            public bool ProcessorThrottle;
+            [MarshalAs(UnmanagedType.U1)] public bool PowerButtonPresent;
+            [MarshalAs(UnmanagedType.U1)] public bool SleepButtonPresent;
+            [MarshalAs(UnmanagedType.U1)] public bool LidPresent;
+            [MarshalAs(UnmanagedType.U1)] public bool SystemS1;
+            [MarshalAs(UnmanagedType.U1)] public bool SystemS2;
+            [MarshalAs(UnmanagedType.U1)] public bool SystemS3;
+            [MarshalAs(UnmanagedType.U1)] public bool SystemS4;
+            [MarshalAs(UnmanagedType.U1)] public bool SystemS5;
+            [MarshalAs(UnmanagedType.U1)] public bool HiberFilePresent;
+            [MarshalAs(UnmanagedType.U1)] public bool FullWake;
+            [MarshalAs(UnmanagedType.U1)] public bool VideoDimPresent;
+            [MarshalAs(UnmanagedType.U1)] public bool ApmPresent;
+            [MarshalAs(UnmanagedType.U1)] public bool UpsPresent;
+            [MarshalAs(UnmanagedType.U1)] public bool ThermalControl;
+            [MarshalAs(UnmanagedType.U1)] public bool ProcessorThrottle;
 
             public byte ProcessorMinThrottle;
             public byte ProcessorMaxThrottle;
 
-            public bool FastSystemS4;
-            public bool Hiberboot;
-            public bool WakeAlarmPresent;
-            public bool AoAc;
-            public bool DiskSpinDown;
+            [MarshalAs(UnmanagedType.U1)] public bool FastSystemS4;
+            [MarshalAs(UnmanagedType.U1)] public bool Hiberboot;
+            [MarshalAs(UnmanagedType.U1)] public bool WakeAlarmPresent;
+            [MarshalAs(UnmanagedType.U1)] public bool AoAc;
+            [MarshalAs(UnmanagedType.U1)] public bool DiskSpinDown;
 
             public byte HiberFileType;
 
-            public bool AoAcConnectivitySupported;
+            [MarshalAs(UnmanagedType.U1)] public bool AoAcConnectivitySupported;
 
             public uint spare3_1;
             public byte spare3_2;
             public byte spare3_3;
 
-            public bool SystemBatteriesPresent;
-            public bool BatteriesAreShortTerm;
+            [MarshalAs(UnmanagedType.U1)] public bool SystemBatteriesPresent;
+            [MarshalAs(UnmanagedType.U1)] public bool BatteriesAreShortTerm;
 
             public BATTERY_REPORTING_SCALE BatteryScale1;
 
