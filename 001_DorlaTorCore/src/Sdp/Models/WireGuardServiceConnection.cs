@@ -68,6 +68,10 @@ namespace DorlaTor.Core.Sdp.Models
                 uint mask = uint.MaxValue << (32 - suffix);
 
                 var bytesOfIp = IPAddress.Parse(ipParts[0].Trim()).GetAddressBytes();
+                if (bytesOfIp.Length != 4)
+                {
+                    return originalAllowedIP;
+                }
 
                 // Packs the bytes big-endian into an int, masks it, then converts it so the
                 // IPAddress constructor gets network order.
