@@ -161,6 +161,10 @@ namespace DorlaTor.Core.StateMachine
                     catch (OperationCanceledException e)
                     {
                     }
+                    catch (Exception e)
+                    {
+                        this._logger.Error(e, $"Error in state handler of {prevState}");
+                    }
                 }
 
                 var executingHandler = OnStateChanged(this.CurrentState);
