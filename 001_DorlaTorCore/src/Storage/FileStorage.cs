@@ -152,7 +152,7 @@ namespace DorlaTor.Core.Storage
         {
             string backupFilePath = Path.ChangeExtension(_settingsJsonFilePath, backupFileExtension);
             SaveToFile(data, backupFilePath, allowAnyoneReadAccess);
-            var backupFileData = LoadInternal<T>(encrypted: true, path: backupFilePath);
+            var backupFileData = LoadInternal<T>(encrypted: data is string, path: backupFilePath);
             // Both values are serialized the same way, so the comparison is by content rather than
             // by reference.
             if (System.Text.Json.JsonSerializer.Serialize(data) == System.Text.Json.JsonSerializer.Serialize(backupFileData))
