@@ -26,6 +26,7 @@ public class GlobalConfigManager : ConfigManagerBase
     /// </summary>
     private readonly ConcurrentDictionary<string, Action<bool>> _featureFlagSubscribers;
     private readonly ConcurrentDictionary<string, Action<GlobalConfig, GlobalConfig>> _propertySubscribers;
+    private readonly ConcurrentDictionary<(string, Delegate), Action<GlobalConfig, GlobalConfig>> _propertyWrappers = new();
     private readonly ConfigurationManager _configurationManager;
     private readonly IGlobalConfigMachineSnapshotStore _machineSnapshotStore;
     private GlobalConfig _currentGlobalConfig;
@@ -269,6 +270,11 @@ public class GlobalConfigManager : ConfigManagerBase
         bool coherent;
         lock (_configLock)
         {
+            if (!isLivePush && _hasLivePolicy)
+            {
+                _logger.Info("Live policy in memory; not replaced from disk or fallback");
+                return;
+            }
             oldConfig = _currentGlobalConfig;
             // A republish of the same object (live-policy re-register) keeps the coherent flag;
             // everything else is a backend apply unless it is a fallback seed.
@@ -490,6 +496,8 @@ public class GlobalConfigManager : ConfigManagerBase
             // whatever their type T.
             _propertySubscribers.AddOrUpdate(propertyName, wrapper,
                                              (_, existingHandler) => existingHandler += wrapper);
+            _propertyWrappers.AddOrUpdate((propertyName, onChanged), wrapper,
+                                          (_, existingWrappers) => existingWrappers + wrapper);
             initialized = _isInitialized;
             current = _currentGlobalConfig;
         }
@@ -532,8 +540,28 @@ public class GlobalConfigManager : ConfigManagerBase
 
         var propertyName = GetPropertyName(selector);
 
-        // Remove all subscriptions for this property
-        _propertySubscribers.TryRemove(propertyName, out _);
+        // Remove one subscription of this handler for this property
+        lock (_configLock)
+        {
+            var key = (propertyName, (Delegate)onChanged);
+            if (_propertyWrappers.TryGetValue(key, out var wrappers) && wrappers != null)
+            {
+                var last = (Action<GlobalConfig, GlobalConfig>)wrappers.GetInvocationList().Last();
+                var remaining = wrappers - last;
+                if (remaining == null)
+                {
+                    _propertyWrappers.TryRemove(key, out _);
+                }
+                else
+                {
+                    _propertyWrappers[key] = remaining;
+                }
+                if (_propertySubscribers.ContainsKey(propertyName))
+                {
+                    _propertySubscribers[propertyName] -= last;
+                }
+            }
+        }
     }
 
     protected virtual void InvokePropertySubscriber<T>(Action<T> handler, T newValue)
