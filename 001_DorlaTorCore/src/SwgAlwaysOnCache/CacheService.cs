@@ -262,6 +262,7 @@ namespace DorlaTor.Core.SwgAlwaysOnCache
             _globalConfigCache.IsBackupEnabled = true;
             var globalConfigEncrypted = new GlobalConfigEncrypted(globalConfig);
             _globalConfigCache.Save(globalConfigEncrypted);
+            _globalConfigCacheValue = globalConfig;
         }
         
         /// <summary>
@@ -280,6 +281,8 @@ namespace DorlaTor.Core.SwgAlwaysOnCache
             _swgConfigCache.IsBackupEnabled = true;
             var dataCacheEncrypted = new SwgConfigCacheEncrypted(data);
             _swgConfigCache.Save(dataCacheEncrypted);
+            _swgEnabled = enabled;
+            _swgPolicy = data.Rules;
         }
         
         private static UserConfig createUserConfig(string deviceId, UserProfile userProfile)
@@ -303,8 +306,13 @@ namespace DorlaTor.Core.SwgAlwaysOnCache
             _userConfigCache = FileStorage<UserConfig>.ForFile(Path.Combine(DorlaTorProcess.GetAppDataDirectory(),
                 sid, UserConfig));
             _userConfigCache.IsBackupEnabled = true;
-            var userConfigEncrypted = new UserConfigEncrypted(createUserConfig(deviceId, userProfile));
+            var userConfig = createUserConfig(deviceId, userProfile);
+            var userConfigEncrypted = new UserConfigEncrypted(userConfig);
             _userConfigCache.Save(userConfigEncrypted);
+            _userId = userConfig.UserId;
+            _tenantId = userConfig.TenantId;
+            _deviceId = userConfig.DeviceId;
+            _isWifiSecurityEnabled = userConfig.IsWifiSecurityEnabled;
         }
         #endregion
     }
