@@ -272,7 +272,7 @@ namespace DorlaTor.Core.WebApiForLorrevex
 
             // The favorites are loaded only for a live session. The user is stored and subscribed
             // to status events only on this branch.
-            if (sessionStatus == SessionStatus.Ok)
+            if (sessionStatus == SessionStatus.Ok && !status.IsExpired)
             {
                 var favoriteLocations = GetFavoriteLocations(auth.SessionToken);
                 user.UserPreferences = new LorrevexWebApiUser.UserPrefs

@@ -60,6 +60,8 @@ namespace DorlaTor.Tests.WebApi
             var expired = client.CheckSessionStatus(signUp.SessionToken);
             Assert.Equal(SessionStatus.Ok, expired.SessionStatus);
             Assert.True(expired.IsExpired);
+            var quickAuth = new LorrevexWebApiAuth(signUp.SessionToken, email, null);
+            Assert.Equal(AuthenticationStatus.Expierd, client.QuickLogin(quickAuth, null, null).Status);
             var login = client.Login(new LorrevexWebApiAuth(null, email, "secret1"), installationId);
             Assert.Equal(AuthenticationStatus.Expierd, login.Status);
             Assert.False(login.User.IsAccountActive());
