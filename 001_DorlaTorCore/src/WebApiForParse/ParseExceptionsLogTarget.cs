@@ -59,6 +59,9 @@ namespace DorlaTor.Core.WebApiForParse
         {
             // Until Init has run and CanSend is set, events are dropped rather than queued.
             if (apiClient == null || usr == null || !CanSend) {
+                foreach (var skipped in logEvents) {
+                    skipped.Continuation(null);
+                }
                 return;
             }
 
@@ -81,6 +84,10 @@ namespace DorlaTor.Core.WebApiForParse
                 // Pushes the single upload back to 3000 ms from now instead of adding a second
                 // one.
                 logArchiveSenderThrottle.Change(3000, Timeout.Infinite);
+            }
+
+            foreach (var done in logEvents) {
+                done.Continuation(null);
             }
         }
 
