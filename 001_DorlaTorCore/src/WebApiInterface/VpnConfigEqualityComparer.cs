@@ -24,7 +24,7 @@ public class VpnConfigEqualityComparer : IEqualityComparer<IVpnConfig>
     public int GetHashCode(IVpnConfig obj)
     {
         // A null Id gets a random hash, in line with Equals never matching it. The Id hash is
-        // case-sensitive, so Ids differing only in case can hash apart.
-        return obj?.Id?.GetHashCode() ?? Guid.NewGuid().GetHashCode();
+        // case-insensitive, so Ids differing only in case hash alike, as Equals treats them.
+        return obj?.Id == null ? Guid.NewGuid().GetHashCode() : StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Id);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -75,6 +76,7 @@ namespace DorlaTor.Tests.WebApi
             Assert.False(comparer.Equals(Config("{objectId: 'loc-a'}"), Config("{objectId: 'loc-b'}")));
             Assert.False(comparer.Equals(Config("{name: 'A'}"), Config("{name: 'A'}")));
             Assert.False(comparer.Equals(Config("{objectId: 'loc-a'}"), null));
+            Assert.Single(new[] { Config("{objectId: 'loc-a'}"), Config("{objectId: 'LOC-A'}") }.Distinct(comparer));
 
             var configs = (IVpnConfigs) JsonConvert.DeserializeObject(
                 "{recommended: [{objectId: 'loc-a'}, {objectId: 'loc-a'}, {name: 'A'}, {name: 'A'}]}",
