@@ -133,7 +133,14 @@ namespace DorlaTor
 			if (disconnectAll) {
 				var wndCtx = WpfApplication.Current.Context;
 				if (wndCtx != null)	{
-                    DisconnectAllActiveConnections(wndCtx.MainPageVm, "Unexpected exception while disconnecting VPN triggered by app quit.");
+                    try
+                    {
+                        wndCtx.MainPageVm?.DisconnectAllActiveConnections();
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Error(e, "Unexpected exception while disconnecting VPN triggered by app quit.");
+                    }
 				}
 			}
 
