@@ -83,9 +83,21 @@ namespace DorlaTor.Misc
                             // The response is copied into a MemoryStream so it can be rewound,
                             // once for the cache write and once for decoding.
                             imgStream = new MemoryStream();
-                            t.Result.CopyTo(imgStream);
-                            t.Result.Dispose();
-                            httpClient.Dispose();
+                            try
+                            {
+                                t.Result.CopyTo(imgStream);
+                            }
+                            catch (Exception e)
+                            {
+                                Logger.Error(e, $"Failed to download image from: {uri?.ToString()}");
+                                onComplete(CreateDefaultImage());
+                                return;
+                            }
+                            finally
+                            {
+                                t.Result.Dispose();
+                                httpClient.Dispose();
+                            }
 
                             // Cache the image
                             if (!noCache)
