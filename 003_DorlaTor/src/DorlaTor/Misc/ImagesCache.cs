@@ -20,10 +20,10 @@ namespace DorlaTor.Misc
                 Directory.CreateDirectory(cacheDir);
                 // The full image path is used as the image name
                 var imageName = Path.GetFileName(uri.OriginalString);
-                // OpenOrCreate does not truncate, so a shorter image written over an existing file
-                // leaves trailing bytes from the old one.
+                // Create truncates an existing file, so a shorter image written over it
+                // leaves no trailing bytes from the old one.
                 using (var f = File.Open(Path.Combine(cacheDir, imageName),
-                    FileMode.OpenOrCreate, FileAccess.Write))
+                    FileMode.Create, FileAccess.Write))
                 {
                     s.CopyTo(f);
                 }
