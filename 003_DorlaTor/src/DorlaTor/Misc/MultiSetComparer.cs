@@ -90,8 +90,8 @@ namespace DorlaTor.Misc
         }
 
         /// <summary>
-        /// Sorting makes the hash independent of order, but it uses the default ordering rather
-        /// than m_comparer and throws if T is not comparable. Nulls contribute 42.
+        /// Sorting by the hash codes of m_comparer makes the hash independent of order.
+        /// Nulls contribute 42.
         /// </summary>
         public int GetHashCode(IEnumerable<T> enumerable)
         {
@@ -100,10 +100,10 @@ namespace DorlaTor.Misc
 
             int hash = 17;
 
-            foreach (T val in enumerable.OrderBy(x => x))
+            foreach (int valHash in enumerable.Select(x => (x != null) ? m_comparer.GetHashCode(x) : 42).OrderBy(h => h))
                 unchecked
                 {
-                    hash = hash * 23 + ((val != null) ? val.GetHashCode() : 42);
+                    hash = hash * 23 + valHash;
                 }
             
             return hash;
