@@ -672,9 +672,9 @@ namespace DorlaTor.ViewModel
                         break;
                     //Get best available vpn implementation
                     case ProtocolType.BEST_AVAILABLE:
-                        // First entry in failover order; with no FailoverOrder and no OpenVPN
-                        // connection this is null and nothing connects.
-                        c = GetConnectionsInFailoverOrder().FirstOrDefault();
+                        // First existing connection in failover order; null only when none
+                        // exists.
+                        c = GetConnectionsInFailoverOrder().FirstOrDefault(x => x != null);
                         break;
                 }
 
