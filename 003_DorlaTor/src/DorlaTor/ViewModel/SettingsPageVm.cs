@@ -636,6 +636,7 @@ namespace DorlaTor.ViewModel
             var ssid = (Ssid) sender;
             if (string.IsNullOrWhiteSpace(ssid.Value)) return;
             this.AddReadonlySsid(ssid.Value);
+            this.IsChanged = true;
             // Clearing the value raises PropertyChanged again and re-enters this handler. The
             // whitespace check above returns at once on that pass, so it doesn't loop and doesn't
             // add an empty entry.
