@@ -127,6 +127,11 @@ namespace DorlaTor.Views
             PageRoot.Unloaded -= PageRootUnloaded;
 
             Messenger.Default.Unregister(this);
+
+            if (DataContext is INotifyPropertyChanged context)
+            {
+                context.PropertyChanged -= OnDataContextPropertyChanged;
+            }
         }
 
         /// <summary>
