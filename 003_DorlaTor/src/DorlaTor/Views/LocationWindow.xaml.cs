@@ -33,6 +33,11 @@ namespace DorlaTor.Views
         /// </summary>
         private Point dragOffset;
 
+        /// <summary>
+        /// Set once the window has been placed beside the main window for the first time.
+        /// </summary>
+        private bool initialLocationSet;
+
         public LocationWindow()
         {
             InitializeComponent();
@@ -148,10 +153,14 @@ namespace DorlaTor.Views
         /// <param name="drawingContext"></param>
         protected override void OnRender(DrawingContext drawingContext)
         {
-            // Runs on every render, so each redraw moves the window back beside the main window
-            // with fixed offsets before the drag offset is captured again.
-            SetLocation(WpfApplication.Current.MainWindow, -20, 10);
-            SetDragOffset();
+            // Only the first render places the window beside the main window with fixed offsets
+            // and captures the drag offset; later redraws keep the current position.
+            if (!initialLocationSet)
+            {
+                SetLocation(WpfApplication.Current.MainWindow, -20, 10);
+                SetDragOffset();
+                initialLocationSet = true;
+            }
             base.OnRender(drawingContext);
         }
 
