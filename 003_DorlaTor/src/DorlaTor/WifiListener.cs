@@ -370,13 +370,13 @@ namespace DorlaTor
 		}
 
 		/// <summary>
-		/// The user is dereferenced directly, so it must not be null. A pending handler waits for
+		/// A null user counts as signed out. A pending handler waits for
 		/// the first AppContextReadyMessage after the sign-in prompt and then offers activation or
 		/// protection.
 		/// </summary>
 		public bool ShowWarningIfSignedOut(IWebApiUser user)
 		{
-			if (user.IsLoggedIn())
+			if (user != null && user.IsLoggedIn())
 				return false;
 
 			var unsecuredWifiMsgViewModel = new UnsecuredWifiWarnVm
@@ -423,7 +423,7 @@ namespace DorlaTor
 				{
 					// A malformed probe URL counts as no internet access, which leads to a retry
 					// or the activate prompt.
-					logger.Warn("Can't probe wifi - incorrect probe url: " + (probeUrl ?? "null"));
+					logger.Warn("Can't probe wifi - incorrect probe url: " + profile.WifiProbeUrl);
 					return false;
 				}
 			}
