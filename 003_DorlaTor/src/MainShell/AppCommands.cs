@@ -121,7 +121,16 @@ namespace MainShell {
 		    if (disconnectAll)
 		    {
 			    var appState = WpfApplication.GetInstance().GetAppState();
-			    if (appState != null) DisconnectVpnInProcNoCheck(appState.MainPageVm, "Unexpected exception while disconnecting VPN triggered by app quit.");
+			    var vm = appState?.MainPageVm;
+			    if (vm != null)
+			    {
+				    try {
+					    vm.DisconnectAllActiveConnections();
+				    }
+				    catch (Exception e) {
+					    log.Error(e, "Unexpected exception while disconnecting VPN triggered by app quit.");
+				    }
+			    }
 		    }
 
 		    // Logout and clearing the service user run synchronously here, unlike in SignOut, so
