@@ -211,6 +211,7 @@ namespace ServiceMonitoring
                 logger.Info("Service monitoring stopping");
                 monitorTimer.Change(-1, -1);
                 Wcf.InvokeWcfThenClose(localService, x => x.StopMonitoring());
+                lastReportedValue = 0;
                 logger.Info("Service monitoring stopped");
             }
         }
