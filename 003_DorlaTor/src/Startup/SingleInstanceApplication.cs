@@ -225,7 +225,7 @@ public class SingleInstanceApplication : WindowsFormsApplicationBase {
     [MethodImpl(MethodImplOptions.NoInlining)]
     static bool IsMainModule(ProcessModule module) {
         try {
-            return "DorlaTorWinUIWinUINew_GUI".Equals(module.ModuleName, StringComparison.OrdinalIgnoreCase);
+            return "DorlaTorWinUIWinUINew_GUI".Equals(Path.GetFileNameWithoutExtension(module.ModuleName), StringComparison.OrdinalIgnoreCase);
         } catch { return false; }
     }
 
@@ -365,8 +365,9 @@ public class SingleInstanceApplication : WindowsFormsApplicationBase {
     [MethodImpl(MethodImplOptions.NoInlining)]
     static void KillAllPreviousInstances() {
         try {
-            // Every process with this name is targeted, which can include the current process.
-            foreach (Process process in Process.GetProcessesByName("DorlaTorWinUIWinUINew_GUI"))
+            // Every process with this name is targeted, except the current process.
+            int currentId = Process.GetCurrentProcess().Id;
+            foreach (Process process in Process.GetProcessesByName("DorlaTorWinUIWinUINew_GUI").Where(p => p.Id != currentId))
                 process.Kill();
         }
         catch (Exception) {
