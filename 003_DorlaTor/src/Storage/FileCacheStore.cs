@@ -18,7 +18,7 @@ namespace Storage
 			Directory.CreateDirectory(cacheDirectory);
 			// URIs that share a final file name share one cache entry, and the later save replaces
 			// the earlier.
-			string fileName = Path.GetFileName(uri.OriginalString);
+			string fileName = GetCacheFileName(uri);
 			string filePath = Path.Combine(cacheDirectory, fileName);
 			// FileMode.Create truncates an existing entry; content is copied from its current
 			// position.
@@ -37,7 +37,7 @@ namespace Storage
 			{
 				return null;
 			}
-			string fileName = Path.GetFileName(uri.OriginalString);
+			string fileName = GetCacheFileName(uri);
 			string filePath = Path.Combine(cacheDirectory, fileName);
 			if (!File.Exists(filePath))
 			{
@@ -63,6 +63,16 @@ namespace Storage
 			{
 				Directory.Delete(cacheDirectory, recursive: true);
 			}
+		}
+
+		private static string GetCacheFileName(Uri uri)
+		{
+			string fileName = Path.GetFileName(uri.OriginalString);
+			if (fileName.Length == 0 || fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+			{
+				fileName = string.Join("_", uri.OriginalString.Split(Path.GetInvalidFileNameChars()));
+			}
+			return fileName;
 		}
 	}
 }
