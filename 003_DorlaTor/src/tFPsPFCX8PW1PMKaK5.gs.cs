@@ -69,11 +69,11 @@ public class ValidationErrorBehavior : Behavior<UIElement>
 			break;
 
 		case ValidationErrorEventAction.Removed:
-			// Removes every stored error from the same rule, so duplicates added by one rule are
+			// Removes every stored copy of this error, so duplicates of the same error are
 			// cleared together.
 			validationErrors.RemoveAll(delegate(ValidationError err)
 			{
-				return object.ReferenceEquals(err.RuleInError, e.Error.RuleInError);
+				return object.ReferenceEquals(err, e.Error);
 			});
 			break;
 		}
