@@ -40,14 +40,26 @@ namespace DorlaTor.Service.NetworkFiltering
                 // Multiplying by 397 before each XOR mixes fields so reordered values rarely
                 // collide.
                 var hashCode = (int)obj.Action * 397 ^ (int)obj.AddressFamily;
-                hashCode = (hashCode * 397) ^ (obj.LocalIpAddress != null ? obj.LocalIpAddress.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (obj.RemoteIpAddress != null ? obj.RemoteIpAddress.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (obj.RemoteIpMask != null ? obj.RemoteIpMask.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ ArrayHashCode(obj.LocalIpAddress);
+                hashCode = (hashCode * 397) ^ ArrayHashCode(obj.RemoteIpAddress);
+                hashCode = (hashCode * 397) ^ ArrayHashCode(obj.RemoteIpMask);
                 hashCode = ((hashCode * 397 ^ (int)obj.Protocol) * 397 ^ obj.LocalPort.GetHashCode()) * 397 ^ obj.RemotePort.GetHashCode();
                 hashCode = (hashCode * 397) ^ (obj.ExePath != null ? obj.ExePath.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (obj.RulesGroup != null ? obj.RulesGroup.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (obj.RemoteIpSubnets != null ? obj.RemoteIpSubnets.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ ArrayHashCode(obj.RemoteIpSubnets);
                 return hashCode;
+            }
+        }
+
+        private static int ArrayHashCode<T>(T[] array)
+        {
+            if (array == null) return 0;
+            unchecked
+            {
+                var hash = 17;
+                foreach (var item in array)
+                    hash = hash * 31 + EqualityComparer<T>.Default.GetHashCode(item);
+                return hash;
             }
         }
 
