@@ -102,6 +102,7 @@ namespace DorlaTor.Tests.Service
                     wifi.EnableWifiNotifications(false);
                     wifi.EnableTrustedSsids(true);
                     wifi.SetTrustedSsids(new[] { "Home", "Office" });
+                    wifi.SetEnforcedTrustedSsids(new[] { "Corp" });
                 }
             });
 
@@ -110,6 +111,8 @@ namespace DorlaTor.Tests.Service
                 using (var service = new RunningService())
                 {
                     var wifi = service.Get<IWifiSvc>();
+                    // The user's own names come back once the enforced ones are lifted.
+                    wifi.SetEnforcedTrustedSsids(null);
                     AppDomain.CurrentDomain.SetData("result", new object[]
                     {
                         wifi.CheckWifiNotificationsEnabled(), wifi.CheckTrustedSsidsEnabled(), wifi.GetTrustedSsids()

@@ -27,8 +27,10 @@ namespace DorlaTor.Service
         private bool initialized;
         private bool _autoWifiSecEnabled = true;
         private string[] _addedRoutes;
+        [JsonProperty("TrustedSsids")]
         private string[] _trustedSsids;
         private string[] _enforcedTrustedSsids;
+        [JsonProperty("TrustedSsidsEnabled")]
         private bool _trustedSsidsEnabled;
         private JToken defaultRouteBackup;
         private bool isChanged;
@@ -94,6 +96,7 @@ namespace DorlaTor.Service
         }
 
         //Enable/Disable Trusted Network Management.
+        [JsonIgnore]
         public bool TrustedSsidsEnabled
         {
             get => _enforcedTrustedSsids != null || _trustedSsidsEnabled;
@@ -111,6 +114,7 @@ namespace DorlaTor.Service
         }
 
         //List of Ssids for Trusted Networks.
+        [JsonIgnore]
         public string[] TrustedSsids
         {
             get => _enforcedTrustedSsids ?? _trustedSsids;
@@ -264,8 +268,16 @@ namespace DorlaTor.Service
 
             var settings = File.ReadAllText(ConfigurationFilePath);
             Logger.Info(settings);
-            var jsonSettings = JsonConvert.DeserializeObject<ServiceSettings>(settings, JsonSerializerSettings);
-            return jsonSettings ?? new ServiceSettings();
+            try
+            {
+                var jsonSettings = JsonConvert.DeserializeObject<ServiceSettings>(settings, JsonSerializerSettings);
+                return jsonSettings ?? new ServiceSettings();
+            }
+            catch (JsonException ex)
+            {
+                Logger.Error(ex, "Failed to read service settings");
+                return new ServiceSettings();
+            }
         }
 
         public void OnIsChangedChanged()
@@ -288,7 +300,8 @@ namespace DorlaTor.Service
                 var properties = type.GetProperties(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
                     .Select(p => CreateProperty(p, memberSerialization))
                     .Union(type.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
-                    .Select(f => CreateProperty(f, memberSerialization))).ToList();
+                    .Select(f => CreateProperty(f, memberSerialization)))
+                    .Where(p => !p.Ignored).ToList();
 
                 properties.ForEach(p =>
                 {
