@@ -73,11 +73,12 @@ namespace DorlaTor.Service
                 string cmdOut;
                 using (var process = Process.Start(startInfo))
                 {
+                    var outTask = process.StandardOutput.ReadToEndAsync();
                     cmdOut = process.StandardError.ReadToEnd();
                     if (!string.IsNullOrWhiteSpace(cmdOut))
                         logger.Error("RunCmd error output: " + cmdOut);
 
-                    cmdOut = process.StandardOutput.ReadToEnd();
+                    cmdOut = outTask.Result;
                     if (!string.IsNullOrWhiteSpace(cmdOut))
                         logger.Info("RunCmd output: " + cmdOut);
 
