@@ -48,7 +48,7 @@ namespace DorlaTor.Tests.Service
                 $"log {dir}/server.log", "verb 3",
             });
             ClientTemplate = string.Join("\n", "client", "dev tun", "proto udp4", "nobind", $"remote {{$DNS}} {port}",
-                $"ca {dir}/cert.pem", "verify-x509-name peer name", "auth-user-pass", "route-nopull", "verb 3");
+                "remote-random", $"ca {dir}/cert.pem", "verify-x509-name peer name", "auth-user-pass", "route-nopull", "verb 3");
 
             process = Process.Start(new ProcessStartInfo(Path.Combine(dir, "ovpn-peer"), $"--config {dir}/server.conf") { UseShellExecute = false });
             if (!SpinWait.SpinUntil(() => Log.Contains("Initialization Sequence Completed"), Timeout))

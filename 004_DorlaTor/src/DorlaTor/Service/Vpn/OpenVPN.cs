@@ -172,7 +172,7 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 			for (int i = 0; i < cfgContent.Length; i++)
 			{
 				string line = cfgContent[i];
-				if (line.StartsWith("remote", StringComparison.OrdinalIgnoreCase))
+				if (line.StartsWith("remote", StringComparison.OrdinalIgnoreCase) && (line.Length == 6 || char.IsWhiteSpace(line[6])))
 				{
 					string[] parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 					// A line with fewer than two tokens throws, which aborts Start before launch.
@@ -191,8 +191,8 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 
 					if (serverIpAddress != null)
 					{
-						// The host is replaced and the third token, if any, is kept as the port.
-						cfgContent[i] = string.Format(" remote {0} {1}", serverIpAddress, parts.Length > 2 ? parts[2] : string.Empty);
+						// The host is replaced and any further tokens, such as port and protocol, are kept.
+						cfgContent[i] = string.Format(" remote {0} {1}", serverIpAddress, string.Join(" ", parts.Skip(2).ToArray()));
 					}
 				}
 			}
