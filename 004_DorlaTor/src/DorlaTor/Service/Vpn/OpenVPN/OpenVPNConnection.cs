@@ -147,7 +147,6 @@ namespace DorlaTor.Service.Vpn.OpenVPN
 
             // The exchange lets at most one timeout-driven reconnect happen per Connect call.
             bool reconnect = CanReconnect != null && CanReconnect() && Interlocked.Exchange(ref _reconnectOnTimeout, 0L) == 1L;
-            reconnect = false;
 
             Logger.Warn("OpenVPN connection timeout. " + (reconnect ? "Reconnecting" : "Disconnecting."));
             if (reconnect)//reconnect=>disconnect then connect
