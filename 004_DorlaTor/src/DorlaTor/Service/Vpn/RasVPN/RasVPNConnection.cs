@@ -146,7 +146,7 @@ namespace DorlaTor.Service.Vpn.RasVPN
 			Retries.InvokeWithRetries(() =>
 			{
 				device = VpnDevice.GetDevices()
-				.FirstOrDefault(d => string.Compare(d.Name, name, StringComparison.CurrentCultureIgnoreCase) >= 0);
+				.FirstOrDefault(d => string.Compare(d.Name, name, StringComparison.CurrentCultureIgnoreCase) == 0);
 			}, 2, TimeSpan.FromSeconds(1));
 			return device;
 		}
