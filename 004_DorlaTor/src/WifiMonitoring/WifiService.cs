@@ -32,9 +32,12 @@ namespace WifiMonitoring
             _isEnabled = ServiceSettings.Instance.AutoWifiSecEnabled;
             _connectionStatus = _wifi.ConnectionStatus;
             _wifi.ConnectionStatusChanged += ReconnectToVPN;
-            // One check runs at startup even when the feature is disabled, because the enabled
-            // flag is tested only on later status changes.
-            StartWifiCheck();
+            // One check runs at startup when the feature is enabled; the enabled flag is also
+            // tested on later status changes.
+            if (_isEnabled)
+            {
+                StartWifiCheck();
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
