@@ -108,8 +108,11 @@ namespace DorlaTor.Tests.Service
 
             var afterRestart = (object[])RunningService.InNewDomain(serviceFolder, () =>
             {
+                // With notifications off, the check at the start leaves an open network alone.
+                Wifi.SetAdapter(WifiStatus.Connected, OpenNetwork("Cafe", true));
                 using (var service = new RunningService())
                 {
+                    SpinWait.SpinUntil(() => File.Exists(DorlaTor.Service.Utils.GetUiExePath() + ".args"), TimeSpan.FromSeconds(3));
                     var wifi = service.Get<IWifiSvc>();
                     // The user's own names come back once the enforced ones are lifted.
                     wifi.SetEnforcedTrustedSsids(null);
@@ -121,6 +124,7 @@ namespace DorlaTor.Tests.Service
             });
 
             Assert.Equal(new object[] { false, true, new[] { "Home", "Office" } }, afterRestart);
+            Assert.False(File.Exists(Path.Combine(serviceFolder, "DorlaTor.exe.args")));
         }
 
         private static AccessPoint OpenNetwork(string name, bool connected) => new AccessPoint

@@ -29,8 +29,9 @@ namespace DorlaTor.Service.WcfServices
 		{
 			currentWifiStatus = wifi.ConnectionStatus;
 			wifi.ConnectionStatusChanged += OnWifiConnectionStatusChanged;
-			// Checks once at startup, even when notifications are disabled.
-			CheckCurrentWifiConnectionSecurityAsync();
+			// Checks once at startup when notifications are enabled.
+			if (enabled)
+				CheckCurrentWifiConnectionSecurityAsync();
 		}
 
 		private void OnWifiConnectionStatusChanged(object sender, WifiStatusEventArgs args)
