@@ -1,6 +1,7 @@
 extern alias client;
 
 using System;
+using System.IO;
 using System.Linq;
 using client::DorlaTor;
 using DorlaTor.Core.WebApiForLorrevex;
@@ -54,6 +55,20 @@ namespace DorlaTor.Tests.Client
             Assert.Equal(new[] { "Location A", "Location B", "Location C" },
                 locations.GetOpenVpnConfigsToCache(user.Username, DateTime.UtcNow).Configs.Keys.OrderBy(k => k));
         });
+
+        [Fact]
+        public void AFlagCachedAgainReplacesTheOldOneWholeAndAFolderAddressIsCachedToo()
+        {
+            var cache = new client::DorlaTor.Misc.ImagesCache();
+            var flag = new Uri("http://flags.test/zz.png");
+            cache.Cache(flag, new MemoryStream(new byte[] { 1, 2, 3 }));
+            cache.Cache(flag, new MemoryStream(new byte[] { 4 }));
+            Assert.Equal(new byte[] { 4 }, ((MemoryStream) cache.Get(flag)).ToArray());
+            var folder = new Uri("http://flags.test/zz/");
+            cache.Cache(folder, new MemoryStream(new byte[] { 5 }));
+            Assert.Equal(new byte[] { 5 }, ((MemoryStream) cache.Get(folder)).ToArray());
+            cache.Clear();
+        }
 
         [Fact]
         public void CachedConfigsServeUntilTheServerHasNewerOnesOrAnotherUserSignsIn() => standIn.Run(() =>

@@ -19,7 +19,7 @@ namespace DorlaTor.Misc
                 var cacheDir = DorlaTorApp.GetAppDataDirectory("ImagesCache");
                 Directory.CreateDirectory(cacheDir);
                 // The full image path is used as the image name
-                var imageName = Path.GetFileName(uri.OriginalString);
+                var imageName = GetCacheFileName(uri);
                 // Create truncates an existing file, so a shorter image written over it
                 // leaves no trailing bytes from the old one.
                 using (var f = File.Open(Path.Combine(cacheDir, imageName),
@@ -43,7 +43,7 @@ namespace DorlaTor.Misc
             var cacheDir = DorlaTorApp.GetAppDataDirectory("ImagesCache");
             if (!Directory.Exists(cacheDir)) return null;
             // The full image path is used as the image name
-            var imageName = Path.GetFileName(uri.OriginalString);
+            var imageName = GetCacheFileName(uri);
             string fileName = Path.Combine(cacheDir, imageName);
             if (!File.Exists(fileName))
             {
@@ -72,6 +72,16 @@ namespace DorlaTor.Misc
                 return;
             }
             Directory.Delete(cacheDir, true);
+        }
+
+        private static string GetCacheFileName(Uri uri)
+        {
+            string fileName = Path.GetFileName(uri.OriginalString);
+            if (fileName.Length == 0 || fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            {
+                fileName = string.Join("_", uri.OriginalString.Split(Path.GetInvalidFileNameChars()));
+            }
+            return fileName;
         }
     }
 }
