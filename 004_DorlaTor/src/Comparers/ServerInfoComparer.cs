@@ -49,6 +49,15 @@ namespace Comparers
             return System.Linq.Enumerable.SequenceEqual(array1, array2);
         }
 
+        private static int ByteArrayHashCode(byte[] array)
+        {
+            int hash = 0;
+            if (array != null)
+                foreach (byte b in array)
+                    hash = hash * 31 + b;
+            return hash;
+        }
+
         public int GetHashCode(FirewallRule obj)
         {
             // Each step multiplies by 397 and XORs in the next field. Overflow wraps around in the
@@ -56,10 +65,10 @@ namespace Comparers
             // 399.
             int nRet = (int)obj.ProcessId;
             nRet = (nRet * 397) ^ (int)obj.SessionId;
-            // GetHashCode on an array reads the array reference, not its contents.
-            nRet = (nRet * 397) ^ (obj.UserSidBytes != null ? obj.UserSidBytes.GetHashCode() : 0);
-            nRet = (nRet * 397) ^ (obj.UserSidSecret != null ? obj.UserSidSecret.GetHashCode() : 0);
-            nRet = (nRet * 397) ^ (obj.FileHash != null ? obj.FileHash.GetHashCode() : 0);
+            // Arrays hash by their contents, as ByteArrayEquals compares them.
+            nRet = (nRet * 397) ^ ByteArrayHashCode(obj.UserSidBytes);
+            nRet = (nRet * 397) ^ ByteArrayHashCode(obj.UserSidSecret);
+            nRet = (nRet * 397) ^ ByteArrayHashCode(obj.FileHash);
             nRet = (nRet * 397) ^ (int)obj.UserSid;
             nRet = (nRet * 397) ^ obj.WebPort.GetHashCode();
             nRet = (nRet * 397) ^ obj.ServicePort.GetHashCode();
