@@ -295,12 +295,12 @@ namespace DorlaTor.Views
 
         private void SetDragOffset()
         {
-            // Despite the names, this is the horizontal gap: main window left minus this window's
-            // right edge.
-            var updatedVerticalOffset = WpfApplication.Current.MainWindow.Left - this.Left - this.ActualWidth;
-            var updatedSideOffset = WpfApplication.Current.MainWindow.Top - this.Top;
+            // The side offset is the horizontal gap: main window left minus this window's right
+            // edge.
+            var updatedSideOffset = WpfApplication.Current.MainWindow.Left - this.Left - this.ActualWidth;
+            var updatedTopOffset = WpfApplication.Current.MainWindow.Top - this.Top;
 
-            dragOffset = new Point(updatedVerticalOffset, updatedSideOffset);
+            dragOffset = new Point(updatedSideOffset, updatedTopOffset);
         }
 
         private void LocationsExpander_OnExpanded(object sender, RoutedEventArgs e)
