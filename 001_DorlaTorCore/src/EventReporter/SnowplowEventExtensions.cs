@@ -15,7 +15,7 @@ namespace DorlaTor.Core.EventReporter;
 /// </summary>
 public static class SnowplowEventExtensions
 {
-    // LOGS-3016: FormatMessage from kernel32.dll for error code translation
+    // FormatMessage from kernel32.dll for error code translation
     [DllImport("kernel32.dll")]
     public static extern uint FormatMessage(
         uint dwFlags,
@@ -70,7 +70,7 @@ public static class SnowplowEventExtensions
     /// </summary>
     public static string ExceptionInEnglish(Exception originalException)
     {
-        // LOGS-3016: Translate Win32Exception from non-English Windows to English
+        // Translate Win32Exception from non-English Windows to English
         // Walk the exception chain to find a Win32Exception (it may be wrapped by .NET/GIT library)
         StringBuilder lpMsgBufEn = new StringBuilder(820);
         // Both buffers hold 820 characters, and the same size is passed to FormatMessage, so
