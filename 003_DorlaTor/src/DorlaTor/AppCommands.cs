@@ -133,14 +133,7 @@ namespace DorlaTor
 			if (disconnectAll) {
 				var wndCtx = WpfApplication.Current.Context;
 				if (wndCtx != null)	{
-                    try
-                    {
-                        wndCtx.MainPageVm?.DisconnectAllActiveConnections();
-                    }
-                    catch (Exception e)
-                    {
-                        Logger.Error(e, "Unexpected exception while disconnecting VPN triggered by app quit.");
-                    }
+                    DisconnectAllActiveConnections(wndCtx.MainPageVm, "Unexpected exception while disconnecting VPN triggered by app quit.");
 				}
 			}
 
@@ -218,8 +211,9 @@ namespace DorlaTor
 				// the window only after the login page has been loaded
 				appWnd.Navigated += OnSignedOut;
 				appWnd.NavigationService.Navigate<LoginPage>();
-				// Uses the view model captured before MainPageVm is set to null on the next line.
-				DisconnectAllActiveConnections(mainViewModel, "Unexpected exception while disconnecting VPN triggered by sign out.");
+				// Uses the view model captured before MainPageVm is set to null on the next line, on
+				// a background task so a slow disconnect does not block the UI.
+				System.Threading.Tasks.Task.Run(() => DisconnectAllActiveConnections(mainViewModel, "Unexpected exception while disconnecting VPN triggered by sign out."));
 				WpfApplication.Current.Context.MainPageVm = null;
 			});
 		}
@@ -228,19 +222,15 @@ namespace DorlaTor
         {
             if (mainVm != null)
             {
-                // Runs on a background task so a slow disconnect does not block the UI; errors are
-                // only logged.
-                System.Threading.Tasks.Task.Run(() =>
+                // Errors are only logged.
+                try
                 {
-                    try
-                    {
-                        mainVm.DisconnectAllActiveConnections();
-                    }
-                    catch (Exception e)
-                    {
-                        Logger.Error(e, errMsg);
-                    }
-                });
+                    mainVm.DisconnectAllActiveConnections();
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(e, errMsg);
+                }
             }
         }
 

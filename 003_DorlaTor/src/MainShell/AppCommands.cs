@@ -121,16 +121,7 @@ namespace MainShell {
 		    if (disconnectAll)
 		    {
 			    var appState = WpfApplication.GetInstance().GetAppState();
-			    var vm = appState?.MainPageVm;
-			    if (vm != null)
-			    {
-				    try {
-					    vm.DisconnectAllActiveConnections();
-				    }
-				    catch (Exception e) {
-					    log.Error(e, "Unexpected exception while disconnecting VPN triggered by app quit.");
-				    }
-			    }
+			    if (appState != null) DisconnectVpnInProcNoCheck(appState.MainPageVm, "Unexpected exception while disconnecting VPN triggered by app quit.");
 		    }
 
 		    // Logout and clearing the service user run synchronously here, unlike in SignOut, so
@@ -191,7 +182,7 @@ namespace MainShell {
 
 		    // Disconnect runs on the thread pool; MainPageVm is cleared right after, but the
 		    // queued work keeps its own reference.
-		    DisconnectVpnInProcNoCheck(mainPageVm, "Unexpected exception while disconnecting VPN triggered by sign out.");
+		    ThreadPool.QueueUserWorkItem(state => DisconnectVpnInProcNoCheck(mainPageVm, "Unexpected exception while disconnecting VPN triggered by sign out."));
 
 		    WpfApplication.GetInstance().GetAppState().MainPageVm = null;
 
@@ -236,16 +227,13 @@ namespace MainShell {
 	    private static void DisconnectVpnInProcNoCheck(MainPageVm vm, string errMsg) {
 		    if (vm == null) return;
 
-		    // Runs off the calling thread; failures are only logged, so quit and sign-out never
-		    // wait for or fail on the disconnect.
-		    ThreadPool.QueueUserWorkItem(state => {
-			    try {
-				    vm.DisconnectAllActiveConnections();
-			    }
-			    catch (Exception e) {
-				    log.Error(e, errMsg);
-			    }
-		    });
+		    // Failures are only logged, so quit and sign-out never fail on the disconnect.
+		    try {
+			    vm.DisconnectAllActiveConnections();
+		    }
+		    catch (Exception e) {
+			    log.Error(e, errMsg);
+		    }
 	    }
 
     }
