@@ -167,7 +167,7 @@ namespace DorlaTor.Core.Snowplow
                         Namespace= "DorlaTor.Core.Snowplow",                 
                         AppId = $"{DorlaTorProcess.ProductName.ToLower()}-win",
                         Platform = PLATFORM,
-                        Dtm = ((long)(EventTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds).ToString(),
+                        Dtm = new DateTimeOffset(EventTime).ToUnixTimeMilliseconds().ToString(),
                         TimeZone = TimeZoneConverter.TZConvert.WindowsToIana(TimeZoneInfo.Local.Id, "001"),
                         Event = UNSTRUCTURED_EVENT,
                         Eid = Guid.NewGuid().ToString().ToLower(),
