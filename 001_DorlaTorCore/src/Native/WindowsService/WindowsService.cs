@@ -144,7 +144,7 @@ namespace DorlaTor.Core.Native.WindowsService
 
         /// <summary>
         /// Stores the accepted-controls mask. If the service is already registered it also reports
-        /// the mask at once; otherwise it is only stored.
+        /// the mask at once; otherwise it is reported when the service starts running.
         /// </summary>
         public WindowsService EnableControls(int supportedControls)
         {
@@ -339,9 +339,8 @@ namespace DorlaTor.Core.Native.WindowsService
                     // Waits once, with no timeout, for the stop event; the stop itself runs later
                     // in ServiceStopCallback.
                     ThreadPool.RegisterWaitForSingleObject(_serviceStopEvent.WaitHandle, _serviceStopCallback, this, -1, true);
-                    // Passing 0 as controlsAccepted sets the accepted mask to zero, because only
-                    // SERVICE_NO_CHANGE keeps the previous value.
-                    SetStatus((int)SERVICE_STATE.SERVICE_RUNNING, 0);
+                    // Reports RUNNING with the controls that EnableControls stored.
+                    SetStatus((int)SERVICE_STATE.SERVICE_RUNNING, _supportedControls);
 
                     if(_whenStarted != null)
                     {
