@@ -373,9 +373,8 @@ namespace DorlaTor.Core.Native.WindowsService
                 {
                     case ServicecControlCommands.SERVICE_CONTROL_INTERROGATE:
                         _logger.Info($"Interrogate control received");
-                        // SetStatus(0, 0) resends the current state but replaces the
-                        // accepted-controls mask with 0, since 0 is not SERVICE_NO_CHANGE.
-                        SetStatus(0, 0);
+                        // Resends the current state and accepted controls unchanged.
+                        SetStatus();
                         break;
                     case ServicecControlCommands.SERVICE_CONTROL_PAUSE:
                         _logger.Info($"Pause control received");
@@ -385,7 +384,7 @@ namespace DorlaTor.Core.Native.WindowsService
                             _whenPause();
                         }
 
-                        SetStatus((int)SERVICE_STATE.SERVICE_PAUSED, 0);
+                        SetStatus((int)SERVICE_STATE.SERVICE_PAUSED, _supportedControls);
                         break;
                     case ServicecControlCommands.SERVICE_CONTROL_CONTINUE:
                         _logger.Info($"Continue control received");
@@ -396,7 +395,7 @@ namespace DorlaTor.Core.Native.WindowsService
                             _whenContinue();
                         }
 
-                        SetStatus((int)SERVICE_STATE.SERVICE_RUNNING, 0);
+                        SetStatus((int)SERVICE_STATE.SERVICE_RUNNING, _supportedControls);
                         break;
                     case ServicecControlCommands.SERVICE_CONTROL_POWER_EVENT:
                         _logger.Info($"Power event received");
@@ -409,13 +408,13 @@ namespace DorlaTor.Core.Native.WindowsService
                             eventSetting.DataLength,
                             eventData + Marshal.SizeOf<POWERBROADCAST_SETTING>());
 
-                        SetStatus(0, 0);
+                        SetStatus();
                         break;
                     case ServicecControlCommands.SERVICE_CONTROL_SESSIONCHANGE:
                         _logger.Info($"Session change");
 
                         _whenSessionChange?.Invoke((uint)eventType, eventData);
-                        SetStatus(0, 0);
+                        SetStatus();
                         break;
                     case ServicecControlCommands.SERVICE_CONTROL_STOP:
                         _logger.Info($"Stop control received");
@@ -426,7 +425,7 @@ namespace DorlaTor.Core.Native.WindowsService
                         _serviceStopEvent.Set();
                         break;
                     default:
-                        SetStatus(0, 0);
+                        SetStatus();
                         break;
                 }
             }
