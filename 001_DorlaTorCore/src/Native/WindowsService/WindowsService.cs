@@ -401,12 +401,13 @@ namespace DorlaTor.Core.Native.WindowsService
                         _logger.Info($"Power event received");
                         // eventData is read as a power broadcast setting header. The pointer
                         // passed on to the callback skips that header and points at the setting's
-                        // data bytes.
-                        var eventSetting = Marshal.PtrToStructure<Native.Power.POWERBROADCAST_SETTING>(eventData);
+                        // data bytes. Events without data (suspend, resume) pass an empty setting
+                        // and a null pointer.
+                        var eventSetting = eventData == IntPtr.Zero ? default : Marshal.PtrToStructure<Native.Power.POWERBROADCAST_SETTING>(eventData);
                         _whenPowerEvent?.Invoke((uint)eventType,
                             eventSetting.PowerSetting,
                             eventSetting.DataLength,
-                            eventData + Marshal.SizeOf<POWERBROADCAST_SETTING>());
+                            eventData == IntPtr.Zero ? IntPtr.Zero : eventData + Marshal.SizeOf<POWERBROADCAST_SETTING>());
 
                         SetStatus();
                         break;
