@@ -106,6 +106,8 @@ namespace DorlaTor.Service.NetworkFiltering
           try
           {
             string exePathByPid = null;
+            // The cache is shared with the process-exit handler, which runs on another thread.
+            lock (this.exePathByPid)
             if (!this.exePathByPid.TryGetValue(connInfo.processId, out exePathByPid))
             {
               // The path comes from NFAPI. The Process object is only used to learn when this PID
@@ -226,12 +228,15 @@ namespace DorlaTor.Service.NetworkFiltering
     {
       var process = (Process) sender;
       process.Exited -= OnProcessUsedInNetworkFilteringExited;
-      if (!exePathByPid.TryGetValue((uint) process.Id, out string exePath))
+      lock (exePathByPid)
       {
-        exePath = "<unknown name>";
+        if (!exePathByPid.TryGetValue((uint) process.Id, out string exePath))
+        {
+          exePath = "<unknown name>";
+        }
+        Logger.Info($"Process referenced in one of the netwrok filtering rules has exited: {process.Id} {exePath}");
+        exePathByPid.Remove((uint) process.Id);
       }
-      Logger.Info($"Process referenced in one of the netwrok filtering rules has exited: {process.Id} {exePath}");
-      exePathByPid.Remove((uint) process.Id);
     }
 
     /// <summary>
