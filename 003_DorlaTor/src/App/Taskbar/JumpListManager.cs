@@ -30,19 +30,17 @@ namespace App.Taskbar
             {
                 TaskbarManager.Instance.ApplicationId = appId;
 
-                // The "Exit" title is paired with the Signout argument and the log-out title with
-                // the Exit argument; the second instance started by a click acts on the argument,
-                // not the title.
-                exitLink = new JumpListLink(SingleInstanceApp.GetExecutablePath(), "Exit")
+                // The second instance started by a click acts on the argument, not the title.
+                exitLink = new JumpListLink(
+                    SingleInstanceApp.GetExecutablePath(),
+                    "Log out of " + DorlaTor.SkinManagement.SkinManager.Default.AppNameShort)
                 {
                     Arguments = CommandLineArguments.Signout,
                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                     IconReference = new IconReference(SingleInstanceApp.GetExecutablePath(), 0)
                 };
 
-                quitLink = new JumpListLink(
-                    SingleInstanceApp.GetExecutablePath(),
-                    "Log out of " + DorlaTor.SkinManagement.SkinManager.Default.AppNameShort)
+                quitLink = new JumpListLink(SingleInstanceApp.GetExecutablePath(), "Exit")
                 {
                     Arguments = CommandLineArguments.Exit,
                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
