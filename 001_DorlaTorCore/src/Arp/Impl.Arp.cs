@@ -132,7 +132,7 @@ internal static class NativeMethods
         [In, MarshalAs(UnmanagedType.U4)] uint destinationIp,
         [In, MarshalAs(UnmanagedType.U4)] uint sourceIp,
         [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)]
-        ref byte[] macAddress,
+        byte[] macAddress,
         [In, Out, MarshalAs(UnmanagedType.U4)] ref uint physicalAddrLength
     );
 
