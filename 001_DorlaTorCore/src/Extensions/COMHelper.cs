@@ -109,12 +109,22 @@ namespace DorlaTor.Core.Extensions
 			Guid iid = typeof(T).GUID;
 			IntPtr unknown = Marshal.GetIUnknownForObject(sourceObject);
 			IntPtr ptr = IntPtr.Zero;
-			var errorCode = Marshal.QueryInterface(unknown, ref iid, out ptr);
-			// A nonzero result becomes a COMException whose ErrorCode is that HRESULT.
-			if (errorCode != 0)
-				throw new COMException("Failed to retrieve interface " + typeof(T).Name, errorCode);
+			try
+			{
+				var errorCode = Marshal.QueryInterface(unknown, ref iid, out ptr);
+				// A nonzero result becomes a COMException whose ErrorCode is that HRESULT.
+				if (errorCode != 0)
+					throw new COMException("Failed to retrieve interface " + typeof(T).Name, errorCode);
 
-			return (T)Marshal.GetObjectForIUnknown(ptr);
+				return (T)Marshal.GetObjectForIUnknown(ptr);
+			}
+			finally
+			{
+				// Both pointers carry a reference of their own; the returned object holds its own.
+				Marshal.Release(unknown);
+				if (ptr != IntPtr.Zero)
+					Marshal.Release(ptr);
+			}
 		}
 	}
 }
